@@ -33,7 +33,7 @@ namespace ShopierPanel.UI
         /// <summary>Satış arşivindeki sipariş durum kodu -> Türkçe etiket.</summary>
         public static string SiparisDurumu(string deger)
         {
-            return ShopierPanel.Core.Etiketler.Coz(deger);
+            return ShopierPanel.Etiketler.Coz(deger);
         }
 
         public static string SeciliEtiket(ComboBox kutu)

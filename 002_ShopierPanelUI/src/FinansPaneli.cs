@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using ShopierPanel.Api.Modeller;
-using ShopierPanel.Core;
+using ShopierPanel;
 using ShopierPanel.Lisans;
 using ShopierPanel.Veri;
 

@@ -114,7 +114,7 @@ namespace ShopierPanel.Api
                 SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             if (_ayar.SslDogrulamasiniAtla)
             {
-                onay.ServerCertificateCustomValidationCallback = new Func<HttpRequestMessage, X509Certificate2, X509Chain, System.Net.Security.SslPolicyErrors, bool>((m, c, ch, e) => e == System.Net.Security.SslPolicyErrors.None);
+                onay.ServerCertificateCustomValidationCallback = new Func<HttpRequestMessage, X509Certificate2, X509Chain, System.Net.Security.SslPolicyErrors, bool>((m, c, ch, e) => true);
             }
             // The timeout is at least 5 s, and BaseAddress always ends with a slash so relative
             // paths append to its path instead of replacing its last segment.

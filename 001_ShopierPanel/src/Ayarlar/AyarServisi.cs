@@ -4,7 +4,9 @@
  * neither written nor read, so Yukleme, Lisans, HakkindaUcu and Belirtec always keep their
  * defaults after loading.
  */
+using System;
 using System.Collections.Generic;
+using System.IO;
 using Newtonsoft.Json;
 
 namespace ShopierPanel.Ayarlar
@@ -75,5 +77,72 @@ namespace ShopierPanel.Ayarlar
         /// </summary>
         public List<string> Profiller { get; set; } = new List<string>();
         public string LogSeviyesi { get; set; } = "bilgi";
+    }
+    /// <summary>
+    /// ayarlar.json'u okuyup yazan tek ornek. Exe klasorunde ayarlar.json varsa tasinabilir kip:
+    /// veri exe'nin yaninda durur; yoksa kullanicinin uygulama verisi klasorunde.
+    /// Dosya disaridan degisirse Ayar'a bir sonraki eriste yeniden okunur; Lisans ve Yukleme
+    /// JsonIgnore oldugu icin ayni nesneler kalir.
+    /// </summary>
+    public class AyarServisi
+    {
+        private static readonly Lazy<AyarServisi> _ornek = new Lazy<AyarServisi>(() => new AyarServisi());
+        public static AyarServisi Ornek { get { return _ornek.Value; } }
+
+        private readonly AyarKoku _ayar = new AyarKoku();
+        private DateTime _okunanDamga;
+
+        public bool TasinabilirKip { get; }
+        public string KokKlasor { get; }
+        public string DosyaYolu { get; }
+
+        private AyarServisi()
+        {
+            string exeKlasoru = AppDomain.CurrentDomain.BaseDirectory;
+            TasinabilirKip = File.Exists(Path.Combine(exeKlasoru, "ayarlar.json"));
+            KokKlasor = TasinabilirKip ? exeKlasoru
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ShopierPanel");
+            DosyaYolu = Path.Combine(KokKlasor, "ayarlar.json");
+            GerekirseOku();
+        }
+
+        public AyarKoku Ayar
+        {
+            get { GerekirseOku(); return _ayar; }
+        }
+
+        public string ProfillerKlasoru() { return Path.Combine(KokKlasor, "profiller"); }
+        public string LoglarKlasoru() { return Path.Combine(KokKlasor, "loglar"); }
+        public string YuklemeAnahtari() { return _ayar.Yukleme.GizliAnahtar ?? ""; }
+
+        public void Kaydet()
+        {
+            lock (_ayar)
+            {
+                Directory.CreateDirectory(KokKlasor);
+                File.WriteAllText(DosyaYolu, JsonConvert.SerializeObject(_ayar, Formatting.Indented));
+                _okunanDamga = File.GetLastWriteTimeUtc(DosyaYolu);
+            }
+        }
+
+        /// <summary>Dosya son okumadan beri degistiyse ayni nesnelerin ustune okur; okunamazsa eldekiler kalir.</summary>
+        private void GerekirseOku()
+        {
+            lock (_ayar)
+            {
+                DateTime damga = File.GetLastWriteTimeUtc(DosyaYolu);
+                if (damga == _okunanDamga) return;
+                _okunanDamga = damga;
+                try
+                {
+                    string json = File.ReadAllText(DosyaYolu);
+                    _ayar.Profiller.Clear();
+                    JsonConvert.PopulateObject(json, _ayar);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+                {
+                }
+            }
+        }
     }
 }

@@ -74,7 +74,7 @@ ON CONFLICT(tur) DO UPDATE SET
                     // With no row for this tur, the result carries only Tur, so a caller can treat
                     // that kind as never synced.
                     if (!r.Read()) return new SenkronKaydi { Tur = tur };
-                    DateTime parsed;
+                    DateTime parsed = default(DateTime);
                     // A null or unparseable time gives a null Zaman instead of an exception; a
                     // valid time is normalised to UTC.
                     var ok = !r.IsDBNull(0) && DateTime.TryParse(r.GetString(0),

@@ -32,8 +32,10 @@ namespace ShopierPanel.Veri
             return DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
-        public void Ekle(long yazma = 0, long yeniUrun = 0, long yukleme = 0, long yuklenenBayt = 0)
+        /// <summary>Bir sipariş işlemi (siparis) bir yazma olarak sayılır.</summary>
+        public void Ekle(long yazma = 0, long yeniUrun = 0, long yukleme = 0, long yuklenenBayt = 0, long siparis = 0)
         {
+            yazma += siparis;
             if (yazma == 0 && yeniUrun == 0 && yukleme == 0 && yuklenenBayt == 0) return;
             try
             {

@@ -373,10 +373,11 @@ FROM urun" + kosul + siralama + " LIMIT @al OFFSET @atla";
             if (f.SadeceGorselsiz) kosullar.Add("(medya_json IS NULL OR medya_json IN ('', '[]'))");
             if (f.SadeceYerTutuculu)
             {
-                kosullar.Add("medya_json LIKE @yerTutucu");
                 // This is a substring match on the media JSON, so any product whose media contains
-                // the placeholder image value is included.
-                p.Add(new SQLiteParameter("@yerTutucu", "%" + GizliUclar.YerTutucuGorsel + "%"));
+                // the placeholder image value is included. With no placeholder set, none matches.
+                string tutucu = AyarServisi.Ornek.Ayar.Yukleme.YerTutucuGorsel;
+                kosullar.Add(string.IsNullOrEmpty(tutucu) ? "0" : "medya_json LIKE @yerTutucu");
+                p.Add(new SQLiteParameter("@yerTutucu", "%" + tutucu + "%"));
             }
 
             return (kosullar.Count == 0) ? "" : " WHERE " + string.Join(" AND ", kosullar.ToArray());
