@@ -64,6 +64,7 @@ namespace ShopierPanel.UI
         private LisansPaneli _lisans;
         private HakkindaPaneli _hakkinda;
         private AyarlarPaneli _ayarlar;
+        private KesifPaneli _kesif;
         /// <summary>
         /// Kept in a field so OnFormClosed can remove the same delegate from the static
         /// Oturum.DurumDegisti event. A newly written lambda would not match the one that was
@@ -183,6 +184,7 @@ namespace ShopierPanel.UI
             _lisans = new LisansPaneli { Dock = DockStyle.Fill, Visible = false };
             _hakkinda = new HakkindaPaneli { Dock = DockStyle.Fill, Visible = false };
             _ayarlar = new AyarlarPaneli { Dock = DockStyle.Fill, Visible = false };
+            _kesif = new KesifPaneli { Dock = DockStyle.Fill, Visible = false };
 
             // The call order sets each button's vertical position and its index in _bolumler.
             // Index 0 is the section shown at startup and after each successful connection.
@@ -194,6 +196,7 @@ namespace ShopierPanel.UI
             BolumEkle("Dükkan", "Dükkan bilgisi ve ayarlar", _dukkan);
             BolumEkle("Varyasyonlar", "Ana varyasyon tanımları", _varyasyonlar);
             BolumEkle("Lisans", "Plan, limitler ve kullanım", _lisans);
+            BolumEkle("Keşif", "Salt okunur uç nokta keşfi", _kesif);
             BolumEkle("Ayarlar", "Bağlantı, profil ve uygulama tercihleri", _ayarlar);
             BolumEkle("Hakkında", "Sürüm, projeler ve iletişim", _hakkinda);
 
@@ -671,10 +674,10 @@ namespace ShopierPanel.UI
                 DuyuruyuGoster();
             }
 
-            // Oturum açılamadıysa son bölüme (Ayarlar) geç
+            // Oturum açılamadıysa Ayarlar bölümüne geç
             if (Oturum.Etkin == null || !Oturum.Etkin.Acik)
             {
-                Bolum ayar = _bolumler[_bolumler.Count - 1];
+                Bolum ayar = _bolumler.Find(b => b.Panel == _ayarlar);
                 BolumSec(ayar);
                 Durum(denenecek
                     ? "Bağlanılamadı. Erişim anahtarını kontrol edip yeniden dene."
@@ -718,6 +721,7 @@ namespace ShopierPanel.UI
             _varyasyonlar.OturumTazele();
             _lisans.OturumTazele();
             _ayarlar.OturumTazele();
+            _kesif.OturumTazele();
         }
 
         public void Durum(string mesaj)

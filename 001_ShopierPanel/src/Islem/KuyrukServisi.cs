@@ -85,8 +85,8 @@ namespace ShopierPanel.Islem
                         sonuc.Basarili++;
                         durum.Basarili++;
                         // Usage is added only after a successful request, and only when a usage
-                        // store was given.
-                        if (_kullanim != null) _kullanim.Ekle(1, 0, 0, 0);
+                        // store was given; a created product also counts as a new product.
+                        if (_kullanim != null) _kullanim.Ekle(1, isi.Islem == "urun_olustur" ? 1 : 0, 0, 0);
                         // Yereldeki ürünü de güncelle; yoksa değişiklik panele yansımaz.
                         AynayaYaz(sonuc2.Value.Value);
                     }

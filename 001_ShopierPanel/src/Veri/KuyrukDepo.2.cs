@@ -173,11 +173,12 @@ namespace ShopierPanel.Veri
             return liste;
         }
 
-        /// <summary>Bu grupta henüz geri alınmamış anlık görüntüsü olan kaç ürün var.</summary>
+        /// <summary>Bu grupta başarıyla gönderilmiş, henüz geri alınmamış anlık görüntüsü olan kaç ürün var.</summary>
         public int GeriAlinabilirSayisi(string grupId)
         {
             using (var cmd = _db.Komut(
-                "SELECT COUNT(DISTINCT varlik_id) FROM anlik_goruntu WHERE grup_id=@g AND geri_alindi=0", null))
+                "SELECT COUNT(DISTINCT varlik_id) FROM anlik_goruntu a WHERE grup_id=@g AND geri_alindi=0" +
+                " AND EXISTS (SELECT 1 FROM kuyruk k WHERE k.grup_id=a.grup_id AND k.hedef_id=a.varlik_id AND k.durum='basarili')", null))
             {
                 cmd.Parameters.AddWithValue("@g", grupId);
                 object o = cmd.ExecuteScalar();
@@ -232,18 +233,18 @@ namespace ShopierPanel.Veri
         private static Dictionary<string, object> GovdeKur(Dictionary<string, string> alanlar)
         {
             var g = new Dictionary<string, object>();
-            string fiyat = Al(alanlar, "price"), para = Al(alanlar, "currency");
+            string fiyat = Al(alanlar, "fiyat"), para = Al(alanlar, "currency");
             if (fiyat != null || para != null)
                 g["priceData"] = new Dictionary<string, object> { { "currency", para ?? "TRY" }, { "price", fiyat ?? "0.00" } };
-            string stok = Al(alanlar, "stock");
+            string stok = Al(alanlar, "stok");
             int s;
             if (stok != null && int.TryParse(stok, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out s))
                 g["stockQuantity"] = s;
-            string baslik = Al(alanlar, "title"); if (baslik != null) g["title"] = baslik;
-            string kim = Al(alanlar, "shipping"); if (kim != null) g["shippingPayer"] = kim;
-            string gorun = Al(alanlar, "listing"); if (gorun != null) g["customListing"] = gorun == "Gizli";
-            string not = Al(alanlar, "note"); if (not != null) g["customNote"] = not;
-            string desc = Al(alanlar, "description"); if (desc != null) g["description"] = desc;
+            string baslik = Al(alanlar, "başlık"); if (baslik != null) g["title"] = baslik;
+            string kim = Al(alanlar, "kargo ödeyen"); if (kim != null) g["shippingPayer"] = kim;
+            string gorun = Al(alanlar, "listeleme"); if (gorun != null) g["customListing"] = gorun == "Gizli";
+            string not = Al(alanlar, "özel not"); if (not != null) g["customNote"] = not;
+            string desc = Al(alanlar, "açıklama"); if (desc != null) g["description"] = desc;
             // Geri alma yaması da doğrudan yazılabilir olmayan bir anahtar taşımasın.
             return Api.YazilabilirAlanlar.Temizle(g);
         }

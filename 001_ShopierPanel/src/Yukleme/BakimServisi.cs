@@ -291,7 +291,7 @@ namespace ShopierPanel.Yukleme
         }
 
         /// <summary>Sunucu hatayı {"hata":"…"} olarak döndürür — ham JSON'u göstermek yerine mesajı al.</summary>
-        private static string SunucuHatasi(string govde)
+        internal static string SunucuHatasi(string govde)
         {
             // Empty or whitespace bodies get a placeholder so the message never ends with a bare
             // colon.
@@ -310,7 +310,7 @@ namespace ShopierPanel.Yukleme
         }
 
         /// <summary>Asıl neden çoğu zaman en içteki istisnadadır.</summary>
-        private static string KokMesaj(Exception ex)
+        internal static string KokMesaj(Exception ex)
         {
             // E.g. an HttpRequestException wrapping a socket error returns the socket error's
             // message.

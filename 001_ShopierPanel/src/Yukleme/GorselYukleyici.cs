@@ -108,7 +108,7 @@ namespace ShopierPanel.Yukleme
                         // Unreadable files, network failures, timeouts and cancellation become this
                         // file's Hata; the next file is still tried.
                         try { await GonderAsync(istemci, sonuc, iptal).ConfigureAwait(false); }
-                        catch (Exception hata) { sonuc.Hata = KokMesaj(hata); }
+                        catch (Exception hata) { sonuc.Hata = BakimServisi.KokMesaj(hata); }
                     }
                     sonuclar.Add(sonuc);
                     if (ilerleme != null)
@@ -141,7 +141,7 @@ namespace ShopierPanel.Yukleme
                     string cevap = await yanit.Content.ReadAsStringAsync().ConfigureAwait(false);
                     if (!yanit.IsSuccessStatusCode)
                     {
-                        sonuc.Hata = "HTTP " + (int)yanit.StatusCode + ": " + SunucuHatasi(cevap);
+                        sonuc.Hata = "HTTP " + (int)yanit.StatusCode + ": " + BakimServisi.SunucuHatasi(cevap);
                         return;
                     }
 
@@ -207,28 +207,6 @@ namespace ShopierPanel.Yukleme
                     }
                 }
             }
-        }
-
-        /// <summary>Sunucu hatayı {"hata":"…"} olarak döndürür — ham JSON'u göstermek yerine mesajı al.</summary>
-        private static string SunucuHatasi(string govde)
-        {
-            if (string.IsNullOrWhiteSpace(govde)) return "(boş yanıt)";
-            try
-            {
-                string hata = (string)JObject.Parse(govde)["hata"];
-                if (!string.IsNullOrEmpty(hata)) return hata;
-            }
-            catch (Exception) { }
-            string tekSatir = govde.Replace("\r", " ").Replace("\n", " ").Trim();
-            return tekSatir.Length > 200 ? tekSatir.Substring(0, 200) + "..." : tekSatir;
-        }
-
-        /// <summary>Asıl neden çoğu zaman en içteki istisnadadır.</summary>
-        private static string KokMesaj(Exception ex)
-        {
-            Exception kok = ex;
-            while (kok.InnerException != null) kok = kok.InnerException;
-            return kok.Message;
         }
     }
 }
