@@ -110,7 +110,10 @@ ON CONFLICT(id) DO UPDATE SET
             }
         }
 
-        /// <summary>Liste tablosu; sayfa 1'den başlar, en yeni sipariş önce.</summary>
+        /// <summary>
+        /// Liste tablosu; sayfa 1'den başlar, en yeni sipariş önce. Tutar metin döner: panel onu
+        /// biçimlenmiş metinle değiştirir.
+        /// </summary>
         public DataTable Listele(SiparisFiltresi filtre, int sayfa, int sayfaBoyu)
         {
             var parametreler = new List<SQLiteParameter>();
@@ -118,7 +121,7 @@ ON CONFLICT(id) DO UPDATE SET
             string sql = @"
 SELECT id, olusturma, alici_ad, alici_il,
        (SELECT COUNT(*) FROM siparis_kalem k WHERE k.siparis_id = siparis.id) AS kalem,
-       toplam, durum, odeme_durum, takip_no, kargo_firma
+       CAST(toplam AS TEXT) AS toplam, durum, odeme_durum, takip_no, kargo_firma
 FROM siparis" + kosul + " ORDER BY olusturma DESC LIMIT @al OFFSET @atla";
 
             var dt = new DataTable();
