@@ -1,8 +1,12 @@
 using System.IO;
 using Newtonsoft.Json.Linq;
 using ShopierPanel.Api.Modeller;
+using System.Windows.Forms;
 using ShopierPanel.Ayarlar;
+using ShopierPanel.Guvenlik;
+using ShopierPanel.UI;
 using ShopierPanel.Veri;
+using ShopierPanel.Yukleme;
 using Xunit;
 
 namespace ShopierPanel.Tests
@@ -62,6 +66,112 @@ namespace ShopierPanel.Tests
             yukleme.YerTutucuGorsel = "http://127.0.0.1/a.jpg";
             Assert.Equal(1, depo.Sayi(new UrunFiltresi { SadeceYerTutuculu = true }));
             yukleme.YerTutucuGorsel = "";
+        }
+    }
+
+    public class AyarlarPaneliTestleri
+    {
+        private static AyarlarPaneli YeniPanel(string profil)
+        {
+            AyarServisi.Ornek.Ayar.SonProfil = profil;
+            if (!AyarServisi.Ornek.Ayar.Profiller.Contains(profil)) AyarServisi.Ornek.Ayar.Profiller.Add(profil);
+            return new AyarlarPaneli();
+        }
+
+        private static T Kontrol<T>(AyarlarPaneli panel, string ad) where T : Control
+        {
+            return (T)AnaFormTestleri.Alan(panel, ad);
+        }
+
+        [Fact]
+        public void BaglanAnahtariSifreliSaklarBaglantiyiKesKapatir()
+        {
+            using (var s = new StubOturumu())
+            {
+                Oturum.Kapat();
+                string profil = Ortak.YeniProfil();
+                using (var panel = YeniPanel(profil))
+                {
+                    Kontrol<TextBox>(panel, "_txtPat").Text = Ortak.Token;
+                    Kontrol<CheckBox>(panel, "_chkSakla").Checked = true;
+                    AnaFormTestleri.Calistir(panel, "BaglanAsync", true);
+
+                    Assert.True(Oturum.Etkin.Acik);
+                    Assert.Equal(profil, Oturum.Etkin.Profil);
+                    Assert.Equal(Ortak.Token, TokenDepo.Oku(profil));
+                    string dosya = Path.Combine(AyarServisi.Ornek.ProfillerKlasoru(), profil, "pat.dat");
+                    Assert.DoesNotContain(Ortak.Token, File.ReadAllText(dosya));
+
+                    AnaFormTestleri.Tikla(Kontrol<Button>(panel, "_btnKes"));
+                    Assert.Null(Oturum.Etkin);
+                }
+            }
+        }
+
+        [Fact]
+        public void EklenenProfilKaydedilirSeciliProfilinAnahtariGosterilir()
+        {
+            string profil = Ortak.YeniProfil(), yeni = Ortak.YeniProfil();
+            TokenDepo.Kaydet("ilk-anahtar", profil);
+            using (var panel = YeniPanel(profil))
+            {
+                Assert.Equal("ilk-anahtar", Kontrol<TextBox>(panel, "_txtPat").Text);
+
+                Kontrol<TextBox>(panel, "_txtYeniProfil").Text = yeni;
+                AnaFormTestleri.Calistir(panel, "ProfilEkle");
+                Assert.Contains(yeni, JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu))["Profiller"].ToObject<string[]>());
+                Assert.Equal("", Kontrol<TextBox>(panel, "_txtPat").Text);
+
+                Kontrol<ComboBox>(panel, "_cmbProfil").SelectedItem = profil;
+                Assert.Equal("ilk-anahtar", Kontrol<TextBox>(panel, "_txtPat").Text);
+            }
+        }
+
+        [Fact]
+        public void UygulamaAyarlariDenetlenipKaydedilirOtomatikBaglanHemenYazilir()
+        {
+            using (var panel = YeniPanel("varsayilan"))
+            {
+                Kontrol<TextBox>(panel, "_txtBekleme").Text = "abc";
+                Kontrol<TextBox>(panel, "_txtYenileme").Text = "45";
+                AnaFormTestleri.Calistir(panel, "AyarlariKaydet");
+                Assert.NotEqual(45, (int)JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu))["AynaYenilemeDakika"]);
+
+                Kontrol<TextBox>(panel, "_txtBekleme").Text = "500";
+                Kontrol<TextBox>(panel, "_txtYenileme").Text = "3";
+                AnaFormTestleri.Calistir(panel, "AyarlariKaydet");
+                Assert.NotEqual(500, (int)JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu))["Api"]["IsteklerArasiMs"]);
+
+                Kontrol<TextBox>(panel, "_txtYenileme").Text = "45";
+                AnaFormTestleri.Calistir(panel, "AyarlariKaydet");
+                var dosya = JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu));
+                Assert.Equal(500, (int)dosya["Api"]["IsteklerArasiMs"]);
+                Assert.Equal(45, (int)dosya["AynaYenilemeDakika"]);
+
+                var otomatik = Kontrol<CheckBox>(panel, "_chkOtomatik");
+                otomatik.Checked = !otomatik.Checked;
+                Assert.Equal(otomatik.Checked, (bool)JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu))["OtomatikBaglan"]);
+            }
+            AyarServisi.Ornek.Ayar.AynaYenilemeDakika = 30;
+            AyarServisi.Ornek.Kaydet();
+        }
+
+        [Fact]
+        public void LoglarKlasoruYoksaAcilirkenOlusturulur()
+        {
+            string klasor = AyarServisi.Ornek.LoglarKlasoru();
+            if (Directory.Exists(klasor)) Directory.Delete(klasor, true);
+            using (var panel = YeniPanel("varsayilan"))
+                AnaFormTestleri.Calistir(panel, "KlasorAc", klasor);
+            Assert.True(Directory.Exists(klasor));
+        }
+
+        [Fact]
+        public void GorselOnbellegiTemizlenir()
+        {
+            File.WriteAllBytes(Path.Combine(GorselOnbellek.Klasor(), "deneme.jpg"), new byte[100]);
+            Assert.True(GorselOnbellek.Temizle() >= 100);
+            Assert.Empty(Directory.GetFiles(GorselOnbellek.Klasor()));
         }
     }
 }

@@ -1,0 +1,121 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ShopierPanel.Ayarlar;
+using ShopierPanel.Guvenlik;
+using ShopierPanel.Kesif;
+using ShopierPanel.Senkron;
+using ShopierPanel.UI;
+using ShopierPanel.Veri;
+using Xunit;
+
+namespace ShopierPanel.Tests
+{
+    public class AnaFormTestleri
+    {
+        internal static object Alan(object nesne, string ad)
+        {
+            return nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(nesne);
+        }
+
+        /// <summary>Görünmeyen bir düğmenin Click olayını kullanıcı basmış gibi tetikler.</summary>
+        internal static void Tikla(Control dugme)
+        {
+            Calistir(dugme, "OnClick", EventArgs.Empty);
+        }
+
+        internal static void Calistir(object nesne, string metot, params object[] argumanlar)
+        {
+            object donen = nesne.GetType().GetMethod(metot, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+                .Invoke(nesne, argumanlar);
+            // Formun await'leri mesaj döngüsüne döner; görev bitene kadar döngü çalıştırılır.
+            var gorev = donen as Task;
+            var sinir = DateTime.UtcNow.AddSeconds(30);
+            while (gorev != null && !gorev.IsCompleted && DateTime.UtcNow < sinir) { Application.DoEvents(); Thread.Sleep(5); }
+            if (gorev != null) gorev.GetAwaiter().GetResult();
+        }
+
+        private static string AcilistaSecilenBolum(string anahtar, bool sozlesmeOnayli)
+        {
+            string profil = Ortak.YeniProfil();
+            TokenDepo.Kaydet(anahtar, profil);
+            if (sozlesmeOnayli) SozlesmeFormu.OnayYaz(new Veritabani(profil));
+            var ayar = AyarServisi.Ornek.Ayar;
+            ayar.SonProfil = profil;
+            ayar.Profiller.Add(profil);
+            ayar.OtomatikBaglan = true;
+            using (var form = new AnaForm())
+            {
+                Calistir(form, "AcilistaBaglanAsync");
+                return ((Label)Alan(form, "_lblBolumBasligi")).Text;
+            }
+        }
+
+        [Fact]
+        public void AnaPencereKesifDahilOnBirBolumleAcilir()
+        {
+            using (var form = new AnaForm())
+            {
+                var adlar = ((IEnumerable)Alan(form, "_bolumler")).Cast<object>().Select(b => (string)Alan(b, "Ad")).ToList();
+                Assert.Equal(new[] { "Panel", "Ürünler", "Siparişler", "Finans", "İndirimler", "Dükkan",
+                    "Varyasyonlar", "Lisans", "Keşif", "Ayarlar", "Hakkında" }, adlar);
+                Assert.Equal("Panel", ((Label)Alan(form, "_lblBolumBasligi")).Text);
+            }
+        }
+
+        [Fact]
+        public void AcilistaBaglanilamazsaAyarlarAcilir()
+        {
+            using (new StubOturumu())
+            {
+                Oturum.Kapat();
+                Assert.Equal("Ayarlar", AcilistaSecilenBolum("yanlis-anahtar", false));
+                Assert.Null(Oturum.Etkin);
+            }
+        }
+
+        [Fact]
+        public void AcilistaSaklananAnahtarlaBaglanirHesapGorunur()
+        {
+            using (var s = new StubOturumu())
+            {
+                Oturum.Kapat();
+                Assert.Equal("Panel", AcilistaSecilenBolum(Ortak.Token, true));
+                Assert.True(Oturum.Etkin.Acik);
+                Assert.Equal(s.Sunucu.HesapKimligi, Oturum.Etkin.HesapKimligi);
+            }
+        }
+
+        [Fact]
+        public void ArkaPlanYenilemesiEskiBolumuCekerTazeyiAtlar()
+        {
+            using (var s = new StubOturumu())
+            {
+                var servis = new AynaSenkronServisi(s.Oturum.Api, s.Oturum.Db);
+                Assert.False(servis.GerekirseAsync("bakiye", TimeSpan.FromMinutes(30)).Result.Atlandi);
+                Assert.NotEmpty(new AynaDepo(s.Oturum.Db).BakiyeOku());
+                Assert.True(servis.GerekirseAsync("bakiye", TimeSpan.FromMinutes(30)).Result.Atlandi);
+            }
+        }
+
+        [Fact]
+        public void KesifUclariYoklarVeUrunuInceler()
+        {
+            using (var s = new StubOturumu())
+            {
+                var genel = new KesifServisi(s.Oturum.Istemci).CalistirAsync().Result;
+                Assert.Contains(genel.Satirlar, r => r.Yol.StartsWith("v1/products") && r.HttpKod == 200);
+                Assert.True(File.Exists(genel.OzetDosyasi));
+
+                var urun = new KesifServisi(s.Oturum.Istemci).UrunIncelemeAsync(genel.OrnekUrunId).Result;
+                Assert.NotEmpty(urun.Satirlar);
+                Assert.True(Directory.Exists(urun.Klasor));
+            }
+        }
+    }
+}
