@@ -70,6 +70,9 @@ namespace ShopierPanel.UI
             KurYerlesim();
             AyarlariDoldur();
             OturumTazele();
+            // Bölüm her açıldığında alanlar ayarlardan yeniden dolar; ayarlar.json elle
+            // değiştirildiyse yeni değerler burada görünür.
+            VisibleChanged += (s, e) => { if (Visible) { AyarlariDoldur(); OturumTazele(); } };
         }
 
         // ---------- yerleşim ----------

@@ -38,6 +38,7 @@ namespace ShopierPanel.Tests
             var lisans = servis.Ayar.Lisans;
             var api = servis.Ayar.Api;
             servis.Kaydet();
+            var panel = new AyarlarPaneli { Visible = false };
 
             var dosya = JObject.Parse(File.ReadAllText(servis.DosyaYolu));
             dosya["AynaYenilemeDakika"] = 7;
@@ -45,6 +46,8 @@ namespace ShopierPanel.Tests
             File.WriteAllText(servis.DosyaYolu, dosya.ToString());
             File.SetLastWriteTimeUtc(servis.DosyaYolu, System.DateTime.UtcNow.AddSeconds(5));
 
+            panel.Visible = true;
+            Assert.Equal("7", ((TextBox)AnaFormTestleri.Alan(panel, "_txtYenileme")).Text);
             Assert.Equal(7, servis.Ayar.AynaYenilemeDakika);
             Assert.Same(lisans, servis.Ayar.Lisans);
             Assert.Same(api, servis.Ayar.Api);
