@@ -63,13 +63,19 @@ namespace ShopierPanel.Yukleme
         /// <summary>Yükleme yapılandırılmamışsa sebebi — bakım da yükleme altyapısına bağlı.</summary>
         public string YapilandirmaSorunu()
         {
-            if (string.IsNullOrWhiteSpace(_ayar.UcNokta))
+            return YapilandirmaSorunu(_ayar, _anahtar, _hesapKimligi);
+        }
+
+        /// <summary>GorselYukleyici de aynı denetimleri kullanır.</summary>
+        internal static string YapilandirmaSorunu(YuklemeAyari ayar, string anahtar, string hesapKimligi)
+        {
+            if (string.IsNullOrWhiteSpace(ayar.UcNokta))
                 return "Yükleme uç noktası tanımlı değil.";
             // Either the key or the token is enough; only when both are blank is authorisation
             // missing.
-            if (string.IsNullOrWhiteSpace(_anahtar) && string.IsNullOrWhiteSpace(_ayar.Belirtec))
+            if (string.IsNullOrWhiteSpace(anahtar) && string.IsNullOrWhiteSpace(ayar.Belirtec))
                 return "Yükleme yetkisi yok. Lisans doğrulaması yapılmadıysa Ayarlar bölümünden bağlan.";
-            if (string.IsNullOrWhiteSpace(_hesapKimligi))
+            if (string.IsNullOrWhiteSpace(hesapKimligi))
                 return "Hesap kimliği yok; önce bağlanmak gerekiyor.";
             // Null means ready; both request methods stop with this text as Hata otherwise.
             return null;

@@ -66,13 +66,7 @@ namespace ShopierPanel.Yukleme
         /// <summary>Yükleme yapılandırılmamışsa sebebi; hazırsa null. BakimServisi ile aynı denetimler.</summary>
         public string YapilandirmaSorunu()
         {
-            if (string.IsNullOrWhiteSpace(_ayar.UcNokta))
-                return "Yükleme uç noktası tanımlı değil.";
-            if (string.IsNullOrWhiteSpace(_anahtar) && string.IsNullOrWhiteSpace(_ayar.Belirtec))
-                return "Yükleme yetkisi yok. Lisans doğrulaması yapılmadıysa Ayarlar bölümünden bağlan.";
-            if (string.IsNullOrWhiteSpace(_hesapKimligi))
-                return "Hesap kimliği yok; önce bağlanmak gerekiyor.";
-            return null;
+            return BakimServisi.YapilandirmaSorunu(_ayar, _anahtar, _hesapKimligi);
         }
 
         public static bool UzantiUygun(string dosya)
