@@ -387,6 +387,12 @@ namespace ShopierPanel.UI
                     // price going from 100 to 120 is stored under that field as {"100", "120"},
                     // which is what lets undo send the old value back.
                     foreach (var d in s.Degisiklikler) eski.Add(new KeyValuePair<string, string[]>(d.Alan, new[] { d.EskiDeger, d.YeniDeger }));
+                    // Fiyat değiştiyse para birimi de yazılır; geri alma fiyatı ürünün kendi para birimiyle gönderir.
+                    if (s.Govde.ContainsKey("priceData"))
+                    {
+                        string para = (string)((Dictionary<string, object>)s.Govde["priceData"])["currency"];
+                        eski.Add(new KeyValuePair<string, string[]>("currency", new[] { para, para }));
+                    }
                     kuyruk.Ekle(_grupId, "urun_guncelle", s.UrunId, s.Govde, eski);
                 }
             }

@@ -542,7 +542,12 @@ namespace ShopierPanel.UI
                 // The price is recorded only when it actually changes, and a missing old price is
                 // stored as an empty string.
                 if (s.YeniFiyat != null && s.YeniFiyat != s.EskiFiyat)
+                {
                     geriAlGovde.Add(new KeyValuePair<string, string[]>("fiyat", new[] { s.EskiFiyat ?? "", s.YeniFiyat }));
+                    // Para birimi de yazılır; geri alma fiyatı ürünün kendi para birimiyle gönderir.
+                    string para = (string)((Dictionary<string, object>)s.Govde["priceData"])["currency"];
+                    geriAlGovde.Add(new KeyValuePair<string, string[]>("currency", new[] { para, para }));
+                }
                 // Listing is recorded only when both states are known and differ, stored as Gizli
                 // or Açık.
                 if (s.YeniGizli != null && s.EskiGizli != null && s.EskiGizli != s.YeniGizli)

@@ -1,0 +1,520 @@
+/*
+ * Ürünler bölümünün işleri: ayna listesi, senkron, ürün formu (oluşturma, düzenleme, görseller,
+ * kategoriler), varyant formu ve silme. Formlar Xvfb altında kurulur; onay kutusu (MessageBox)
+ * olan adımlarda formun çağırdıkları aynı sırayla çağrılır. Formların özel üyelerine FormYardimi
+ * ile yansımayla erişilir.
+ */
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ShopierPanel.Api.Modeller;
+using ShopierPanel.Senkron;
+using ShopierPanel.UI;
+using ShopierPanel.Veri;
+using Xunit;
+
+namespace ShopierPanel.Tests
+{
+    /// <summary>Formların özel alan ve metotlarına erişim, mesaj döngüsünü döndürerek bekleme.</summary>
+    internal static class FormYardimi
+    {
+        private const BindingFlags Bayrak = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        public static T Alan<T>(object nesne, string ad)
+        {
+            return (T)nesne.GetType().GetField(ad, Bayrak).GetValue(nesne);
+        }
+
+        public static object Cagir(object nesne, string ad, params object[] argumanlar)
+        {
+            try { return nesne.GetType().GetMethod(ad, Bayrak).Invoke(nesne, argumanlar); }
+            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+        }
+
+        /// <summary>Async metodu çağırır ve biterken mesaj döngüsünü döndürür.</summary>
+        public static void CagirBekle(object nesne, string ad, params object[] argumanlar)
+        {
+            var gorev = (Task)Cagir(nesne, ad, argumanlar);
+            Bekle(() => gorev.IsCompleted);
+            gorev.GetAwaiter().GetResult();
+        }
+
+        public static void Bekle(Func<bool> kosul)
+        {
+            var sure = Stopwatch.StartNew();
+            while (!kosul())
+            {
+                Assert.True(sure.Elapsed < TimeSpan.FromSeconds(20), "Beklenen durum gelmedi.");
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+        }
+
+        /// <summary>
+        /// Başlığı verilen önekle başlayan pencere açılınca (ShowDialog içindeyken) işlemi bir kez
+        /// üzerinde çalıştırır.
+        /// </summary>
+        public static IDisposable PencereyiYanitla(string baslikOneki, Action<Form> islem)
+        {
+            var saat = new System.Windows.Forms.Timer { Interval = 30 };
+            saat.Tick += (s, e) =>
+            {
+                foreach (Form acik in Application.OpenForms)
+                {
+                    if (!acik.Visible || !acik.Text.StartsWith(baslikOneki, StringComparison.Ordinal)) continue;
+                    saat.Stop();
+                    islem(acik);
+                    return;
+                }
+            };
+            saat.Start();
+            return saat;
+        }
+
+        /// <summary>UiYardimci.MetinSor penceresini verilen metinle "Tamam"lar.</summary>
+        public static IDisposable MetinYanitla(string pencereBasligi, string yanit)
+        {
+            return PencereyiYanitla(pencereBasligi, pencere =>
+            {
+                foreach (Control k in pencere.Controls)
+                    if (k is TextBox) k.Text = yanit;
+                pencere.DialogResult = DialogResult.OK;
+            });
+        }
+
+        /// <summary>Panelin "Tam senkron"u: önce kategoriler, sonra bütün ürün sayfaları.</summary>
+        public static SenkronSonucu Aynala(Oturum oturum, bool etagKullan = false,
+            IProgress<SenkronDurumu> ilerleme = null, CancellationToken iptal = default(CancellationToken))
+        {
+            var servis = new SenkronServisi(oturum.Api, oturum.Db);
+            Assert.True(servis.KategorileriSenkronlaAsync(iptal).Result.Basarili);
+            return servis.UrunleriSenkronlaAsync(etagKullan, ilerleme, iptal).Result;
+        }
+
+        /// <summary>Panelin AynayaYaz'ı: formun döndürdüğü ürün aynaya yazılır.</summary>
+        public static void AynayaYaz(Oturum oturum, Urun urun)
+        {
+            new UrunDepo(oturum.Db).Kaydet(urun, DateTime.UtcNow.ToString("o"), null);
+        }
+
+        public static Urun Sunucudan(Oturum oturum, string id)
+        {
+            var yanit = oturum.Api.UrunGetirAsync(id).Result;
+            Assert.True(yanit.Basarili, yanit.HataMetni);
+            return yanit.Veri;
+        }
+    }
+
+    public class UrunTestleri
+    {
+        private static Dictionary<string, object> GovdeKur(UrunFormu f, out string hata)
+        {
+            var argumanlar = new object[] { null };
+            var govde = (Dictionary<string, object>)FormYardimi.Cagir(f, "GovdeKur", argumanlar);
+            hata = (string)argumanlar[0];
+            return govde;
+        }
+
+        private static void KategorileriBekle(UrunFormu f)
+        {
+            FormYardimi.Bekle(() => FormYardimi.Alan<List<string>>(f, "_kategoriIlkDurum") != null);
+        }
+
+        private static List<string> KategoriAdlari(UrunFormu f)
+        {
+            return FormYardimi.Alan<CheckedListBox>(f, "_kategoriListe").Items.Cast<FiltreSecenek>().Select(k => k.Etiket).ToList();
+        }
+
+        // ------------------------------------------------------------------ 10. liste
+
+        [Fact]
+        public void AynaListesiAranirSuzulurSayfalanir()
+        {
+            using (var s = new StubOturumu())
+            using (var panel = new UrunlerPaneli())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                var depo = new UrunDepo(s.Oturum.Db);
+                for (int i = 0; i < 200; i++)
+                    depo.Kaydet(new Urun { Id = "d" + i, Baslik = "Dolgu " + i, Tip = "digital" }, "d");
+                Func<DataRow[]> satirlar = () => ((DataTable)FormYardimi.Alan<DataGridView>(panel, "_tablo").DataSource).Rows.Cast<DataRow>().ToArray();
+                Func<string> sayfa = () => FormYardimi.Alan<Label>(panel, "_lblSayfa").Text;
+
+                panel.OturumTazele();
+                Assert.Equal("Sayfa 1 / 2", sayfa());
+                Assert.Equal(200, satirlar().Length);
+                FormYardimi.Alan<Button>(panel, "_btnSonraki").PerformClick();
+                Assert.Equal("Sayfa 2 / 2", sayfa());
+                Assert.Equal(6, satirlar().Length);
+
+                // Süzgeç değişince 1. sayfaya dönülür.
+                FiltreSecenek.Sec(FormYardimi.Alan<ComboBox>(panel, "_cmbTip"), "physical");
+                Assert.Equal("Sayfa 1 / 1", sayfa());
+                Assert.Equal(5, satirlar().Length);
+                Assert.All(satirlar(), r => Assert.Equal("Fiziksel", r["tip"]));
+
+                FormYardimi.Alan<TextBox>(panel, "_txtArama").Text = "lavanta";
+                panel.Tazele();
+                Assert.Equal("41027736", satirlar().Single()["id"]);
+
+                FiltreSecenek.Sec(FormYardimi.Alan<ComboBox>(panel, "_cmbTip"), null);
+                FormYardimi.Alan<TextBox>(panel, "_txtArama").Text = "";
+                FiltreSecenek.Sec(FormYardimi.Alan<ComboBox>(panel, "_cmbGorsel"), "yok");
+                Assert.Equal(200, satirlar().Length);
+            }
+        }
+
+        // ------------------------------------------------------------------ 11. senkron
+
+        [Fact]
+        public void TamSenkronHepsiniYazarHizliSenkronDegismeyenSayfayiAtlar()
+        {
+            using (var s = new StubOturumu())
+            {
+                var tam = FormYardimi.Aynala(s.Oturum, false);
+                Assert.True(tam.Basarili, tam.Hata);
+                Assert.Equal(6, tam.Islenen);
+                Assert.Equal(6, tam.Degisen);
+                Assert.Equal(3, Convert.ToInt32(s.Oturum.Db.TekDeger("SELECT COUNT(*) FROM kategori")));
+                Assert.NotNull(s.Oturum.Db.AyarOku("son_tam_senkron"));
+
+                var servis = new SenkronServisi(s.Oturum.Api, s.Oturum.Db);
+                var ilk = servis.UrunleriSenkronlaAsync(true).Result;
+                Assert.Equal(0, ilk.AtlananSayfa);
+                Assert.Equal(0, ilk.Degisen);
+                var ikinci = servis.UrunleriSenkronlaAsync(true).Result;
+                Assert.True(ikinci.Basarili, ikinci.Hata);
+                Assert.Equal(1, ikinci.AtlananSayfa);
+
+                // Shopier'de değişen ürün sayfayı da değiştirir; hızlı senkron onu indirir.
+                Assert.True(s.Oturum.Api.UrunGuncelleAsync("41027736", new Dictionary<string, object> { { "stockQuantity", 64 } }).Result.Basarili);
+                var ucuncu = servis.UrunleriSenkronlaAsync(true).Result;
+                Assert.Equal(0, ucuncu.AtlananSayfa);
+                Assert.Equal(1, ucuncu.Degisen);
+                Assert.Equal(64, new UrunDepo(s.Oturum.Db).Getir("41027736").StokAdedi);
+            }
+        }
+
+        private sealed class IptalEdenIlerleme : IProgress<SenkronDurumu>
+        {
+            private readonly CancellationTokenSource _kaynak;
+            public IptalEdenIlerleme(CancellationTokenSource kaynak) { _kaynak = kaynak; }
+            public void Report(SenkronDurumu durum) { _kaynak.Cancel(); }
+        }
+
+        [Fact]
+        public void IptalEdilenSenkronTamSenkronSayilmazSilineniSaymaz()
+        {
+            using (var s = new StubOturumu())
+            {
+                Assert.True(FormYardimi.Aynala(s.Oturum).Basarili);
+                string tamDamga = s.Oturum.Db.AyarOku("son_tam_senkron");
+                Assert.True(s.Oturum.Api.UrunSilAsync("41027735").Result.Basarili);
+
+                // "İptal" ilk ilerleme bildiriminde basılır.
+                using (var kaynak = new CancellationTokenSource())
+                {
+                    var iptal = new SenkronServisi(s.Oturum.Api, s.Oturum.Db)
+                        .UrunleriSenkronlaAsync(false, new IptalEdenIlerleme(kaynak), kaynak.Token).Result;
+                    Assert.True(iptal.IptalEdildi);
+                    Assert.Equal(0, iptal.Kaybolan);
+                    Assert.Equal(tamDamga, s.Oturum.Db.AyarOku("son_tam_senkron"));
+                }
+
+                var tam = FormYardimi.Aynala(s.Oturum);
+                Assert.Equal(1, tam.Kaybolan);
+            }
+        }
+
+        // ------------------------------------------------------------------ 13. yeni ürün
+
+        [Fact]
+        public void YeniUrunFormdanOlusturulurAynayaVeGunlukSayacaYazilir()
+        {
+            using (var s = new StubOturumu())
+            using (var f = new UrunFormu(null))
+            {
+                KategorileriBekle(f);
+                FormYardimi.Alan<TextBox>(f, "_txtBaslik").Text = "  Zeytin Ağacı Kaşık ";
+                FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "149,5";
+                FormYardimi.Alan<TextBox>(f, "_txtStok").Text = "7";
+                FormYardimi.Alan<List<string>>(f, "_gorseller").Add("https://gorsel.example/kasik.jpg");
+                FormYardimi.Alan<CheckedListBox>(f, "_kategoriListe").SetItemChecked(0, true);
+
+                // KaydetAsync'in adımları (onay penceresi dışında).
+                Assert.True(Lisans.LisansKapisi.YeniUrunIzni(1).Izinli);
+                string hata;
+                var govde = GovdeKur(f, out hata);
+                Assert.Null(hata);
+                var yanit = s.Oturum.Api.UrunOlusturAsync(govde).Result;
+                Assert.True(yanit.Basarili, yanit.HataMetni);
+                s.Oturum.Kullanim.Ekle(1, 1, 0, 0);
+                FormYardimi.AynayaYaz(s.Oturum, yanit.Veri);
+
+                var ayna = new UrunDepo(s.Oturum.Db).Getir(yanit.Veri.Id);
+                Assert.Equal("Zeytin Ağacı Kaşık", ayna.Baslik);
+                Assert.Equal("149.50", ayna.Fiyat.Fiyat);
+                Assert.Equal(7, ayna.StokAdedi);
+                Assert.Equal("3001", ayna.Kategoriler.Single().Id);
+                Assert.Equal("https://gorsel.example/kasik.jpg", FormYardimi.Sunucudan(s.Oturum, yanit.Veri.Id).Medyalar.Single().Url);
+                Assert.Equal(1, s.Oturum.Kullanim.Bugunku().YeniUrun);
+            }
+        }
+
+        [Fact]
+        public void YeniUrunFormuEksikBilgiyleGovdeKurmaz()
+        {
+            using (var f = new UrunFormu(null))
+            {
+                string hata;
+                FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "10";
+                FormYardimi.Alan<List<string>>(f, "_gorseller").Add("https://gorsel.example/a.jpg");
+                FormYardimi.Alan<TextBox>(f, "_txtBaslik").Text = "   ";
+                Assert.Null(GovdeKur(f, out hata));
+                Assert.Equal("Başlık boş olamaz.", hata);
+
+                FormYardimi.Alan<TextBox>(f, "_txtBaslik").Text = "Ürün";
+                FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "-5";
+                Assert.Null(GovdeKur(f, out hata));
+                Assert.Equal("Fiyat geçerli bir sayı olmalı.", hata);
+
+                FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "10";
+                FormYardimi.Alan<List<string>>(f, "_gorseller").Clear();
+                Assert.Null(GovdeKur(f, out hata));
+                Assert.StartsWith("Shopier görsel adresi olmadan", hata);
+            }
+        }
+
+        // ------------------------------------------------------------------ 14. düzenleme
+
+        [Fact]
+        public void DuzenlemeYalnizDegisenAlanlariGonderirAynayaYazar()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                var depo = new UrunDepo(s.Oturum.Db);
+                using (var f = new UrunFormu(depo.Getir("41027732")))
+                {
+                    KategorileriBekle(f);
+                    FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "134,5";
+                    FormYardimi.Alan<TextBox>(f, "_txtStok").Text = "35";
+
+                    Assert.True(Lisans.LisansKapisi.YazmaIzni().Izinli);
+                    string hata;
+                    var govde = GovdeKur(f, out hata);
+                    Assert.Equal(new[] { "priceData", "stockQuantity" }, govde.Keys.OrderBy(k => k, StringComparer.Ordinal));
+                    var yanit = s.Oturum.Api.UrunGuncelleAsync("41027732", govde).Result;
+                    Assert.True(yanit.Basarili, yanit.HataMetni);
+                    FormYardimi.AynayaYaz(s.Oturum, yanit.Veri);
+                }
+
+                var ayna = depo.Getir("41027732");
+                Assert.Equal("134.50", ayna.Fiyat.Fiyat);
+                Assert.Equal("29.90", ayna.Fiyat.KargoFiyati);
+                Assert.Equal(35, ayna.StokAdedi);
+                Assert.Equal("Zeytinyağlı Doğal Sabun (3'lü)", ayna.Baslik);
+            }
+        }
+
+        [Fact]
+        public void DokunulmayanUrunFormuBosGovdeKurar()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                foreach (var urun in new UrunDepo(s.Oturum.Db).HepsiniOku(null))
+                {
+                    using (var f = new UrunFormu(urun))
+                    {
+                        KategorileriBekle(f);
+                        string hata;
+                        var govde = GovdeKur(f, out hata);
+                        Assert.Null(hata);
+                        Assert.True(govde.Count == 0, urun.Id + ": " + string.Join(", ", govde.Keys));
+                    }
+                }
+            }
+        }
+
+        // ------------------------------------------------------------------ 15. görseller
+
+        [Fact]
+        public void GorselAdresleriEklenirOneAlinirKaldirilir()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                using (var f = new UrunFormu(new UrunDepo(s.Oturum.Db).Getir("41027731")))
+                {
+                    f.Show();
+                    var liste = FormYardimi.Alan<ListView>(f, "_gorselListe");
+                    var gorseller = FormYardimi.Alan<List<string>>(f, "_gorseller");
+                    using (FormYardimi.MetinYanitla("Görsel adresi ekle", " https://gorsel.example/yeni.jpg "))
+                        FormYardimi.Cagir(f, "AdresEkle");
+                    Assert.Equal(3, liste.Items.Count);
+
+                    liste.Items[2].Selected = true;
+                    FormYardimi.Cagir(f, "OneAl");
+                    liste.Items[0].Selected = true;
+                    FormYardimi.Cagir(f, "Kaldir");
+                    Assert.Equal(new[] { "https://gorsel.example/yeni.jpg", "https://gorsel.example/anadoluatolye/kupa-2.jpg" }, gorseller);
+
+                    string hata;
+                    var govde = GovdeKur(f, out hata);
+                    Assert.Equal("media", govde.Keys.Single());
+                    var yanit = s.Oturum.Api.UrunGuncelleAsync("41027731", govde).Result;
+                    Assert.True(yanit.Basarili, yanit.HataMetni);
+                    Assert.Equal(gorseller, yanit.Veri.Medyalar.Select(m => m.Url));
+
+                    // "Dosyadan yükle" yükleme yapılandırılmadan bu iletide durur.
+                    Assert.True(Lisans.LisansKapisi.OzellikIzni("gorsel_yukleme", "Görsel yükleme").Izinli);
+                    Assert.Equal("Yükleme uç noktası tanımlı değil.", new Yukleme.GorselYukleyici(null, null, null).YapilandirmaSorunu());
+                }
+            }
+        }
+
+        [Fact]
+        public void GecersizVeTekrarlananGorselAdresiEklenmez()
+        {
+            using (var f = new UrunFormu(null))
+            {
+                f.Show();
+                var gorseller = FormYardimi.Alan<List<string>>(f, "_gorseller");
+                using (FormYardimi.MetinYanitla("Görsel adresi ekle", "ftp://gorsel.example/a.jpg"))
+                    FormYardimi.Cagir(f, "AdresEkle");
+                Assert.Empty(gorseller);
+                Assert.Equal("Adres http veya https ile başlamalı.", FormYardimi.Alan<Label>(f, "_lblDurum").Text);
+
+                for (int i = 0; i < 2; i++)
+                    using (FormYardimi.MetinYanitla("Görsel adresi ekle", "https://gorsel.example/a.jpg"))
+                        FormYardimi.Cagir(f, "AdresEkle");
+                Assert.Single(gorseller);
+                Assert.Equal("Bu adres zaten listede.", FormYardimi.Alan<Label>(f, "_lblDurum").Text);
+            }
+        }
+
+        // ------------------------------------------------------------------ 16. kategoriler
+
+        [Fact]
+        public void UrunFormundaKategoriEklenirAdiDegisirSilinir()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                using (var f = new UrunFormu(new UrunDepo(s.Oturum.Db).Getir("41027731")))
+                {
+                    f.Show();
+                    KategorileriBekle(f);
+                    var liste = FormYardimi.Alan<CheckedListBox>(f, "_kategoriListe");
+                    Assert.Equal(new[] { "Mutfak ve Sofra", "Doğal Bakım", "Dijital Ürünler" }, KategoriAdlari(f));
+                    Assert.Equal(new[] { 0 }, liste.CheckedIndices.Cast<int>());
+
+                    using (FormYardimi.MetinYanitla("Yeni kategori", " Hediyelik "))
+                        FormYardimi.CagirBekle(f, "KategoriEkleAsync");
+                    FormYardimi.Bekle(() => KategoriAdlari(f).Count == 4);
+                    Assert.Equal("Hediyelik", KategoriAdlari(f)[3]);
+
+                    liste.SelectedIndex = 3;
+                    using (FormYardimi.MetinYanitla("Kategori adını değiştir", "Hediye"))
+                        FormYardimi.CagirBekle(f, "KategoriAdDegistirAsync");
+                    FormYardimi.Bekle(() => KategoriAdlari(f)[3] == "Hediye");
+
+                    // KategoriSilAsync'in onaydan sonraki adımları.
+                    Assert.True(Lisans.LisansKapisi.OzellikIzni("kategori_yonetimi", "Kategori yönetimi").Izinli);
+                    Assert.True(s.Oturum.Api.KategoriSilAsync(((FiltreSecenek)liste.Items[3]).Deger).Result.Basarili);
+                    FormYardimi.Cagir(f, "KategorileriYukleAsync");
+                    FormYardimi.Bekle(() => KategoriAdlari(f).Count == 3);
+                }
+            }
+        }
+
+        [Fact]
+        public void KategoriIsaretiDegisinceTumIsaretlilerGonderilir()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                using (var f = new UrunFormu(new UrunDepo(s.Oturum.Db).Getir("41027731")))
+                {
+                    KategorileriBekle(f);
+                    var liste = FormYardimi.Alan<CheckedListBox>(f, "_kategoriListe");
+                    liste.SetItemChecked(1, true);
+                    string hata;
+                    var govde = GovdeKur(f, out hata);
+                    Assert.Equal("categories", govde.Keys.Single());
+                    var yanit = s.Oturum.Api.UrunGuncelleAsync("41027731", govde).Result;
+                    Assert.True(yanit.Basarili, yanit.HataMetni);
+                    Assert.Equal(new[] { "3001", "3002" }, yanit.Veri.Kategoriler.Select(k => k.Id));
+
+                    liste.SetItemChecked(1, false);
+                    Assert.Empty(GovdeKur(f, out hata));
+                }
+            }
+        }
+
+        // ------------------------------------------------------------------ 17. varyantlar
+
+        [Fact]
+        public void VaryantFiyatVeStokuGuncellenir()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                var urun = new UrunDepo(s.Oturum.Db).Getir("41027731");
+                using (var f = new VaryantFormu(urun))
+                {
+                    var izgara = FormYardimi.Alan<DataGridView>(f, "_izgara");
+                    Assert.Equal(4, izgara.Rows.Count);
+                    izgara.Rows[1].Cells["fiyat"].Value = "279,90";
+                    izgara.Rows[2].Cells["stok"].Value = "6";
+
+                    // GonderAsync'in adımları (onay penceresi dışında).
+                    Assert.True(Lisans.LisansKapisi.OzellikIzni("varyant_yazma", "Varyant düzenleme").Izinli);
+                    var argumanlar = new object[] { null, null };
+                    var govde = FormYardimi.Cagir(f, "GovdeKur", argumanlar);
+                    Assert.Equal(2, ((List<string>)argumanlar[1]).Count);
+                    var yanit = s.Oturum.Api.UrunGuncelleAsync(urun.Id, govde).Result;
+                    Assert.True(yanit.Basarili, yanit.HataMetni);
+                    FormYardimi.AynayaYaz(s.Oturum, yanit.Veri);
+                }
+
+                var varyantlar = FormYardimi.Sunucudan(s.Oturum, "41027731").Varyantlar;
+                Assert.Equal(new[] { "249.90", "279.90", "249.90", "269.90" }, varyantlar.Select(v => v.Fiyat.Fiyat));
+                Assert.Equal(new int?[] { 5, 4, 6, 9 }, varyantlar.Select(v => v.StokAdedi));
+                Assert.Equal("inStock", varyantlar[2].StokDurumu);
+                Assert.Equal("279.90", new UrunDepo(s.Oturum.Db).Getir("41027731").Varyantlar[1].Fiyat.Fiyat);
+            }
+        }
+
+        // ------------------------------------------------------------------ 18. silme
+
+        [Fact]
+        public void SilinenUrunSunucudanVeAynadanKalkar()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                var depo = new UrunDepo(s.Oturum.Db);
+
+                // SilAsync'in adımları (onay pencereleri dışında).
+                Assert.True(Lisans.LisansKapisi.YazmaIzni().Izinli);
+                var sonuc = s.Oturum.Api.UrunSilAsync("41027733").Result;
+                Assert.True(sonuc.Basarili, sonuc.HataMetni);
+                s.Oturum.Kullanim.Ekle(1, 0, 0, 0);
+                Assert.True(depo.Sil("41027733"));
+
+                Assert.Equal(404, s.Oturum.Api.UrunGetirAsync("41027733").Result.HttpKod);
+                Assert.Null(depo.Getir("41027733"));
+                Assert.Equal(5, depo.Sayi());
+            }
+        }
+    }
+}
