@@ -283,9 +283,10 @@ namespace ShopierPanel.UI
             // After a first load only the mirror render above is repeated.
             if (_yuklendi) return;
             var depo = new AynaDepo(Oturum.Etkin.Db);
-            // No time on the payout sync record means the mirror was never filled, so a full
-            // refresh runs instead; it sets _yuklendi itself on success.
-            if (!depo.ZamanOku("odeme").Zaman.HasValue) { await YenileAsync(); return; }
+            // No time on the refund sync record, the last one every fill writes (the background
+            // refresh fills bakiye, odeme, iade a tick apart), means the mirror is not filled yet,
+            // so a full refresh runs instead; it sets _yuklendi itself on success.
+            if (!depo.ZamanOku("iade").Zaman.HasValue) { await YenileAsync(); return; }
             _yuklendi = true;
             // Balance movements are not kept in the mirror, so they are fetched live every time,
             // page 1 with 50 rows.
@@ -812,6 +813,7 @@ namespace ShopierPanel.UI
                     // the mirror, before the balance call.
                     await IadeleriYukleAsync();
                     await BakiyeYukleAsync(); // iade, net bakiyeyi etkiledi
+                    OzetiKur(_bakiyeler, _odemeler, TumIadeler());
                     // Index 2 is the refund tab, so the reloaded list is in view.
                     _sekmeler.SelectedIndex = 2;
                     Durum("İade oluşturuldu: sipariş " + form.SiparisId, "basarili");
