@@ -95,6 +95,13 @@ namespace ShopierPanel.Tests
                 string profil = Ortak.YeniProfil();
                 using (var panel = YeniPanel(profil))
                 {
+                    // Yanlış anahtar: sunucunun hata mesajı durum satırında, oturum açılmaz.
+                    Kontrol<TextBox>(panel, "_txtPat").Text = "yanlis-anahtar";
+                    AnaFormTestleri.Calistir(panel, "BaglanAsync", true);
+                    Assert.Null(Oturum.Etkin);
+                    Assert.StartsWith("Bağlanamadı: ", Kontrol<Label>(panel, "_lblDurum").Text);
+                    Assert.True(string.IsNullOrEmpty(TokenDepo.Oku(profil)));
+
                     Kontrol<TextBox>(panel, "_txtPat").Text = Ortak.Token;
                     Kontrol<CheckBox>(panel, "_chkSakla").Checked = true;
                     AnaFormTestleri.Calistir(panel, "BaglanAsync", true);
