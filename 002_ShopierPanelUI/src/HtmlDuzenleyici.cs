@@ -420,7 +420,7 @@ namespace ShopierPanel.UI
         public bool Degisti
         {
             // The comparison is ordinal, so any character difference counts as a change.
-            get { return !string.Equals(Html, _temelHtml, StringComparison.Ordinal); }
+            get { return (_hazir || _kaynakKipi) && !string.Equals(Html, _temelHtml, StringComparison.Ordinal); }
         }
 
         /// <summary>Şu anki içeriği değişiklik karşılaştırmasının temeli yapar.</summary>
