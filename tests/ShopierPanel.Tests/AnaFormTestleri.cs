@@ -18,28 +18,6 @@ namespace ShopierPanel.Tests
 {
     public class AnaFormTestleri
     {
-        internal static object Alan(object nesne, string ad)
-        {
-            return nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(nesne);
-        }
-
-        /// <summary>Görünmeyen bir düğmenin Click olayını kullanıcı basmış gibi tetikler.</summary>
-        internal static void Tikla(Control dugme)
-        {
-            Calistir(dugme, "OnClick", EventArgs.Empty);
-        }
-
-        internal static void Calistir(object nesne, string metot, params object[] argumanlar)
-        {
-            object donen = nesne.GetType().GetMethod(metot, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
-                .Invoke(nesne, argumanlar);
-            // Formun await'leri mesaj döngüsüne döner; görev bitene kadar döngü çalıştırılır.
-            var gorev = donen as Task;
-            var sinir = DateTime.UtcNow.AddSeconds(30);
-            while (gorev != null && !gorev.IsCompleted && DateTime.UtcNow < sinir) { Application.DoEvents(); Thread.Sleep(5); }
-            if (gorev != null) gorev.GetAwaiter().GetResult();
-        }
-
         private static string AcilistaSecilenBolum(string anahtar, bool sozlesmeOnayli)
         {
             string profil = Ortak.YeniProfil();
@@ -51,8 +29,8 @@ namespace ShopierPanel.Tests
             ayar.OtomatikBaglan = true;
             using (var form = new AnaForm())
             {
-                Calistir(form, "AcilistaBaglanAsync");
-                return ((Label)Alan(form, "_lblBolumBasligi")).Text;
+                FormYardimi.CagirBekle(form, "AcilistaBaglanAsync");
+                return FormYardimi.Alan<Label>(form, "_lblBolumBasligi").Text;
             }
         }
 
@@ -61,10 +39,10 @@ namespace ShopierPanel.Tests
         {
             using (var form = new AnaForm())
             {
-                var adlar = ((IEnumerable)Alan(form, "_bolumler")).Cast<object>().Select(b => (string)Alan(b, "Ad")).ToList();
+                var adlar = FormYardimi.Alan<IEnumerable>(form, "_bolumler").Cast<object>().Select(b => FormYardimi.Alan<string>(b, "Ad")).ToList();
                 Assert.Equal(new[] { "Panel", "Ürünler", "Siparişler", "Finans", "İndirimler", "Dükkan",
                     "Varyasyonlar", "Lisans", "Keşif", "Ayarlar", "Hakkında" }, adlar);
-                Assert.Equal("Panel", ((Label)Alan(form, "_lblBolumBasligi")).Text);
+                Assert.Equal("Panel", FormYardimi.Alan<Label>(form, "_lblBolumBasligi").Text);
             }
         }
 

@@ -47,7 +47,7 @@ namespace ShopierPanel.Tests
             File.SetLastWriteTimeUtc(servis.DosyaYolu, System.DateTime.UtcNow.AddSeconds(5));
 
             panel.Visible = true;
-            Assert.Equal("7", ((TextBox)AnaFormTestleri.Alan(panel, "_txtYenileme")).Text);
+            Assert.Equal("7", FormYardimi.Alan<TextBox>(panel, "_txtYenileme").Text);
             Assert.Equal(7, servis.Ayar.AynaYenilemeDakika);
             Assert.Same(lisans, servis.Ayar.Lisans);
             Assert.Same(api, servis.Ayar.Api);
@@ -83,7 +83,7 @@ namespace ShopierPanel.Tests
 
         private static T Kontrol<T>(AyarlarPaneli panel, string ad) where T : Control
         {
-            return (T)AnaFormTestleri.Alan(panel, ad);
+            return FormYardimi.Alan<T>(panel, ad);
         }
 
         [Fact]
@@ -97,14 +97,14 @@ namespace ShopierPanel.Tests
                 {
                     // Yanlış anahtar: sunucunun hata mesajı durum satırında, oturum açılmaz.
                     Kontrol<TextBox>(panel, "_txtPat").Text = "yanlis-anahtar";
-                    AnaFormTestleri.Calistir(panel, "BaglanAsync", true);
+                    FormYardimi.CagirBekle(panel, "BaglanAsync", true);
                     Assert.Null(Oturum.Etkin);
                     Assert.StartsWith("Bağlanamadı: ", Kontrol<Label>(panel, "_lblDurum").Text);
                     Assert.True(string.IsNullOrEmpty(TokenDepo.Oku(profil)));
 
                     Kontrol<TextBox>(panel, "_txtPat").Text = Ortak.Token;
                     Kontrol<CheckBox>(panel, "_chkSakla").Checked = true;
-                    AnaFormTestleri.Calistir(panel, "BaglanAsync", true);
+                    FormYardimi.CagirBekle(panel, "BaglanAsync", true);
 
                     Assert.True(Oturum.Etkin.Acik);
                     Assert.Equal(profil, Oturum.Etkin.Profil);
@@ -112,7 +112,7 @@ namespace ShopierPanel.Tests
                     string dosya = Path.Combine(AyarServisi.Ornek.ProfillerKlasoru(), profil, "pat.dat");
                     Assert.DoesNotContain(Ortak.Token, File.ReadAllText(dosya));
 
-                    AnaFormTestleri.Tikla(Kontrol<Button>(panel, "_btnKes"));
+                    FormYardimi.Tikla(Kontrol<Button>(panel, "_btnKes"));
                     Assert.Null(Oturum.Etkin);
                 }
             }
@@ -128,7 +128,7 @@ namespace ShopierPanel.Tests
                 Assert.Equal("ilk-anahtar", Kontrol<TextBox>(panel, "_txtPat").Text);
 
                 Kontrol<TextBox>(panel, "_txtYeniProfil").Text = yeni;
-                AnaFormTestleri.Calistir(panel, "ProfilEkle");
+                FormYardimi.CagirBekle(panel, "ProfilEkle");
                 Assert.Contains(yeni, JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu))["Profiller"].ToObject<string[]>());
                 Assert.Equal("", Kontrol<TextBox>(panel, "_txtPat").Text);
 
@@ -144,16 +144,16 @@ namespace ShopierPanel.Tests
             {
                 Kontrol<TextBox>(panel, "_txtBekleme").Text = "abc";
                 Kontrol<TextBox>(panel, "_txtYenileme").Text = "45";
-                AnaFormTestleri.Calistir(panel, "AyarlariKaydet");
+                FormYardimi.CagirBekle(panel, "AyarlariKaydet");
                 Assert.NotEqual(45, (int)JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu))["AynaYenilemeDakika"]);
 
                 Kontrol<TextBox>(panel, "_txtBekleme").Text = "500";
                 Kontrol<TextBox>(panel, "_txtYenileme").Text = "3";
-                AnaFormTestleri.Calistir(panel, "AyarlariKaydet");
+                FormYardimi.CagirBekle(panel, "AyarlariKaydet");
                 Assert.NotEqual(500, (int)JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu))["Api"]["IsteklerArasiMs"]);
 
                 Kontrol<TextBox>(panel, "_txtYenileme").Text = "45";
-                AnaFormTestleri.Calistir(panel, "AyarlariKaydet");
+                FormYardimi.CagirBekle(panel, "AyarlariKaydet");
                 var dosya = JObject.Parse(File.ReadAllText(AyarServisi.Ornek.DosyaYolu));
                 Assert.Equal(500, (int)dosya["Api"]["IsteklerArasiMs"]);
                 Assert.Equal(45, (int)dosya["AynaYenilemeDakika"]);
@@ -172,7 +172,7 @@ namespace ShopierPanel.Tests
             string klasor = AyarServisi.Ornek.LoglarKlasoru();
             if (Directory.Exists(klasor)) Directory.Delete(klasor, true);
             using (var panel = YeniPanel("varsayilan"))
-                AnaFormTestleri.Calistir(panel, "KlasorAc", klasor);
+                FormYardimi.CagirBekle(panel, "KlasorAc", klasor);
             Assert.True(Directory.Exists(klasor));
         }
 

@@ -16,15 +16,11 @@ namespace ShopierPanel.Tests
 {
     public class FinansTestleri
     {
-        private static T Alan<T>(object nesne, string ad)
-        {
-            return (T)AnaFormTestleri.Alan(nesne, ad);
-        }
 
         /// <summary>Başlığı verilen özet kartındaki yazılar.</summary>
         private static List<string> Kart(FinansPaneli panel, string baslik)
         {
-            return Alan<TableLayoutPanel>(panel, "_ozetSerit").Controls.Cast<Control>()
+            return FormYardimi.Alan<TableLayoutPanel>(panel, "_ozetSerit").Controls.Cast<Control>()
                 .Select(Yazilar).Single(y => y.Contains(baslik));
         }
 
@@ -54,14 +50,14 @@ namespace ShopierPanel.Tests
 
                 panel.OturumTazele();
                 panel.BolumAcildi();
-                var hareket = Alan<DataGridView>(panel, "_tabloHareket");
-                SiparisTestleri.Bekle(() => hareket.Rows.Count > 0);
+                var hareket = FormYardimi.Alan<DataGridView>(panel, "_tabloHareket");
+                FormYardimi.Bekle(() => hareket.Rows.Count > 0);
 
                 Assert.Equal(6, hareket.Rows.Count);
                 // Aynadan okunan ödemeler en yeni önde.
-                Assert.Equal(new[] { "66000002", "66000001" }, Sutun(Alan<DataGridView>(panel, "_tabloOdeme"), "id"));
-                Assert.Equal(2, Alan<DataGridView>(panel, "_tabloIade").Rows.Count);
-                Assert.StartsWith("Güncel bakiye:  576,88 TRY", Alan<Label>(panel, "_lblBakiye").Text);
+                Assert.Equal(new[] { "66000002", "66000001" }, Sutun(FormYardimi.Alan<DataGridView>(panel, "_tabloOdeme"), "id"));
+                Assert.Equal(2, FormYardimi.Alan<DataGridView>(panel, "_tabloIade").Rows.Count);
+                Assert.StartsWith("Güncel bakiye:  576,88 TRY", FormYardimi.Alan<Label>(panel, "_lblBakiye").Text);
                 Assert.Contains("1.013,22 TRY", Kart(panel, "Toplam ödenen"));
                 Assert.Contains("0,00", Kart(panel, "Bekleyen ödeme"));
                 Assert.Contains("89,90 TRY", Kart(panel, "Bekleyen iade"));
@@ -82,9 +78,9 @@ namespace ShopierPanel.Tests
 
                 panel.OturumTazele();
                 panel.BolumAcildi();
-                SiparisTestleri.Bekle(() => Alan<Label>(panel, "_lblDurum").Text.StartsWith("Güncellendi"));
+                FormYardimi.Bekle(() => FormYardimi.Alan<Label>(panel, "_lblDurum").Text.StartsWith("Güncellendi"));
 
-                Assert.Equal(2, Alan<DataGridView>(panel, "_tabloIade").Rows.Count);
+                Assert.Equal(2, FormYardimi.Alan<DataGridView>(panel, "_tabloIade").Rows.Count);
                 Assert.Contains("89,90 TRY", Kart(panel, "Bekleyen iade"));
             }
         }
@@ -96,16 +92,16 @@ namespace ShopierPanel.Tests
             using (var panel = new FinansPaneli())
             {
                 panel.OturumTazele();
-                AnaFormTestleri.Calistir(panel, "YenileAsync");
+                FormYardimi.CagirBekle(panel, "YenileAsync");
 
-                Assert.StartsWith("Güncellendi", Alan<Label>(panel, "_lblDurum").Text);
+                Assert.StartsWith("Güncellendi", FormYardimi.Alan<Label>(panel, "_lblDurum").Text);
                 var depo = new AynaDepo(s.Oturum.Db);
                 Assert.Equal("576.88", depo.BakiyeOku().Single(b => b.ParaBirimi == "TRY").Tutar);
                 Assert.Equal(new[] { "66000002", "66000001" }, depo.OdemeleriOku().Select(o => o.Id));
                 Assert.Equal(new[] { "77000002", "77000001" }, depo.IadeleriOku().Select(i => i.Id));
                 foreach (var tur in new[] { "bakiye", "odeme", "iade" })
                     Assert.NotNull(depo.ZamanOku(tur).Zaman);
-                Assert.Equal(6, Alan<DataGridView>(panel, "_tabloHareket").Rows.Count);
+                Assert.Equal(6, FormYardimi.Alan<DataGridView>(panel, "_tabloHareket").Rows.Count);
                 Assert.Contains("1.013,22 TRY", Kart(panel, "Toplam ödenen"));
             }
         }
@@ -117,13 +113,13 @@ namespace ShopierPanel.Tests
             using (var panel = new FinansPaneli())
             {
                 panel.OturumTazele();
-                AnaFormTestleri.Calistir(panel, "YenileAsync");
-                var tablo = Alan<DataGridView>(panel, "_tabloOdeme");
+                FormYardimi.CagirBekle(panel, "YenileAsync");
+                var tablo = FormYardimi.Alan<DataGridView>(panel, "_tabloOdeme");
                 tablo.ClearSelection();
                 tablo.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["id"].Value == "66000001").Selected = true;
-                AnaFormTestleri.Calistir(panel, "OdemeAyrintisiAsync");
+                FormYardimi.CagirBekle(panel, "OdemeAyrintisiAsync");
 
-                string ayrinti = Alan<TextBox>(panel, "_txtOdemeAyrinti").Text;
+                string ayrinti = FormYardimi.Alan<TextBox>(panel, "_txtOdemeAyrinti").Text;
                 Assert.Contains("ÖDEME 66000001", ayrinti);
                 Assert.Contains("İÇİNDEKİ SİPARİŞLER (2)", ayrinti);
                 Assert.Contains("sipariş 90000101", ayrinti);
@@ -139,9 +135,9 @@ namespace ShopierPanel.Tests
             using (var panel = new FinansPaneli())
             {
                 panel.OturumTazele();
-                AnaFormTestleri.Calistir(panel, "YenileAsync");
-                var durum = Alan<ComboBox>(panel, "_cmbIadeDurum");
-                var tablo = Alan<DataGridView>(panel, "_tabloIade");
+                FormYardimi.CagirBekle(panel, "YenileAsync");
+                var durum = FormYardimi.Alan<ComboBox>(panel, "_cmbIadeDurum");
+                var tablo = FormYardimi.Alan<DataGridView>(panel, "_tabloIade");
 
                 durum.SelectedIndex = 1; // Bekleyen
                 Assert.Equal(new[] { "90000104" }, Sutun(tablo, "siparis"));
@@ -168,16 +164,16 @@ namespace ShopierPanel.Tests
                 var sonuc = oturum.Api.IadeOlusturAsync("90000105", "100.00", "Kupa kırık geldi.").Result;
                 Assert.True(sonuc.Basarili, sonuc.HataMetni);
                 oturum.Kullanim.Ekle(1, 0, 0, 0);
-                AnaFormTestleri.Calistir(panel, "IadeleriYukleAsync");
-                AnaFormTestleri.Calistir(panel, "BakiyeYukleAsync");
-                AnaFormTestleri.Calistir(panel, "OzetiKur", Alan<List<Bakiye>>(panel, "_bakiyeler"),
-                    Alan<List<Odeme>>(panel, "_odemeler"), new AynaDepo(oturum.Db).IadeleriOku());
+                FormYardimi.CagirBekle(panel, "IadeleriYukleAsync");
+                FormYardimi.CagirBekle(panel, "BakiyeYukleAsync");
+                FormYardimi.CagirBekle(panel, "OzetiKur", FormYardimi.Alan<List<Bakiye>>(panel, "_bakiyeler"),
+                    FormYardimi.Alan<List<Odeme>>(panel, "_odemeler"), new AynaDepo(oturum.Db).IadeleriOku());
 
                 var yeni = new AynaDepo(oturum.Db).IadeleriOku("pending").Single(i => i.Id == sonuc.Veri.Id);
                 Assert.Equal("90000105", yeni.SiparisId);
                 Assert.Equal("100.00", yeni.Toplam);
                 Assert.Equal("Kupa kırık geldi.", yeni.Not);
-                Assert.Contains("90000105", Sutun(Alan<DataGridView>(panel, "_tabloIade"), "siparis"));
+                Assert.Contains("90000105", Sutun(FormYardimi.Alan<DataGridView>(panel, "_tabloIade"), "siparis"));
                 Assert.Contains("189,90 TRY", Kart(panel, "Bekleyen iade"));
                 Assert.Equal(1, oturum.Kullanim.Bugunku().Yazma);
             }
@@ -188,10 +184,10 @@ namespace ShopierPanel.Tests
         {
             using (var form = new IadeFormu())
             {
-                Alan<TextBox>(form, "_txtSiparis").Text = "90000105";
-                Alan<TextBox>(form, "_txtTutar").Text = "150,5";
-                var onay = Alan<CheckBox>(form, "_chkAnladim");
-                var gonder = Alan<Button>(form, "_btnGonder");
+                FormYardimi.Alan<TextBox>(form, "_txtSiparis").Text = "90000105";
+                FormYardimi.Alan<TextBox>(form, "_txtTutar").Text = "150,5";
+                var onay = FormYardimi.Alan<CheckBox>(form, "_chkAnladim");
+                var gonder = FormYardimi.Alan<Button>(form, "_btnGonder");
 
                 Assert.False(gonder.Enabled);
                 onay.Checked = true;

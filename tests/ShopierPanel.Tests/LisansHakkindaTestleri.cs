@@ -22,35 +22,6 @@ namespace ShopierPanel.Tests
 {
     public class LisansHakkindaTestleri
     {
-        private const BindingFlags Her = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-        private static object Cagir(object nesne, string ad, params object[] ler)
-        {
-            return nesne.GetType().GetMethod(ad, Her).Invoke(nesne, ler);
-        }
-
-        private static T Alan<T>(object nesne, string ad)
-        {
-            return (T)nesne.GetType().GetField(ad, Her).GetValue(nesne);
-        }
-
-        /// <summary>Form görevini mesaj kuyruğunu işleterek bekler.</summary>
-        private static T Bekle<T>(Task<T> gorev) { Bekle((Task)gorev); return gorev.Result; }
-
-        private static void Bekle(object gorev)
-        {
-            var g = (Task)gorev;
-            Kadar(() => g.IsCompleted);
-            g.GetAwaiter().GetResult();
-        }
-
-        private static void Kadar(Func<bool> kosul, int saniye = 30)
-        {
-            DateTime son = DateTime.UtcNow.AddSeconds(saniye);
-            while (!kosul() && DateTime.UtcNow < son) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(kosul(), "zaman aşımı");
-        }
-
         // ------------------------------------------------------------------ Lisans
 
         [Fact]
@@ -59,11 +30,11 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var panel = new LisansPaneli())
             {
-                Assert.Equal("Lisans bilgisi yok", Alan<Label>(panel, "_lblPlan").Text);
-                Assert.Equal("Lisans uç noktaları tanımlı değil.", Alan<Label>(panel, "_lblDurum").Text);
+                Assert.Equal("Lisans bilgisi yok", FormYardimi.Alan<Label>(panel, "_lblPlan").Text);
+                Assert.Equal("Lisans uç noktaları tanımlı değil.", FormYardimi.Alan<Label>(panel, "_lblDurum").Text);
                 // Paket yokken limit kartı ve geçmiş boş kalır; sayaçlar yine de günlük tutulur.
-                Assert.Empty(Alan<Panel>(panel, "_limitKart").Controls.Cast<Control>());
-                Assert.Equal(0, Alan<DataGridView>(panel, "_gecmis").Rows.Count);
+                Assert.Empty(FormYardimi.Alan<Panel>(panel, "_limitKart").Controls.Cast<Control>());
+                Assert.Equal(0, FormYardimi.Alan<DataGridView>(panel, "_gecmis").Rows.Count);
 
                 s.Oturum.Kullanim.Ekle(yazma: 2, yeniUrun: 1);
                 s.Oturum.Kullanim.Ekle(siparis: 1, yukleme: 3, yuklenenBayt: 4096);
@@ -107,13 +78,13 @@ namespace ShopierPanel.Tests
             {
                 s.Oturum.Kullanim.Ekle(yazma: 4);
                 // "Lisansı yenile": LisansPaneli.YenileAsync → Oturum.LisansiYenileAsync → DogrulaAsync.
-                Bekle(Cagir(panel, "YenileAsync"));
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
 
                 var durum = LisansKapisi.Durum;
                 Assert.False(durum.Cevrimici);
                 Assert.False(durum.PaketVar);
                 Assert.Equal("Lisans bilgisi yok (Lisans uç noktaları tanımlı değil.)", durum.Ozet());
-                Assert.Equal("Lisans uç noktaları tanımlı değil.", Alan<Label>(panel, "_lblDurum").Text);
+                Assert.Equal("Lisans uç noktaları tanımlı değil.", FormYardimi.Alan<Label>(panel, "_lblDurum").Text);
                 Assert.Null(s.Oturum.SonLisansKontrolu);
                 // Sunucu cevap vermediği için artış onaylanmaz; bir sonraki doğrulamada yine gider.
                 Assert.Equal(4L, s.Oturum.Kullanim.BildirilecekArtis()["yazma"]);
@@ -126,23 +97,23 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var form = new PaketlerFormu())
             {
-                var liste = Alan<FlowLayoutPanel>(form, "_liste");
+                var liste = FormYardimi.Alan<FlowLayoutPanel>(form, "_liste");
                 Assert.Equal("Lisans bilgisi yok. Ayarlar bölümünden bağlan, sonra buraya dön.", liste.Controls[0].Text);
-                Assert.False(Alan<Button>(form, "_btnSiparisBildir").Enabled);
+                Assert.False(FormYardimi.Alan<Button>(form, "_btnSiparisBildir").Enabled);
 
                 // "Lisansı yenile" formun içinden: yenilenir, liste yeniden kurulur.
-                Bekle(Cagir(form, "LisansiYenileAsync"));
+                FormYardimi.Bekle(FormYardimi.Cagir(form, "LisansiYenileAsync"));
                 Assert.True(form.LisansDegisti);
                 Assert.Single(liste.Controls.Cast<Control>());
 
                 // "Sipariş numaramı gir": SiparisBildirFormu OK → SatinAlmaBildirAsync(profil, no, plan).
                 var bildir = new SiparisBildirFormu(new List<SatilanPlan> { new SatilanPlan { Kod = "yillik", Ad = "Yıllık", SureAy = 12 } });
-                Alan<TextBox>(bildir, "_txtSiparis").Text = " AB 12-34 ";
-                Cagir(bildir, "Gonder");
+                FormYardimi.Alan<TextBox>(bildir, "_txtSiparis").Text = " AB 12-34 ";
+                FormYardimi.Cagir(bildir, "Gonder");
                 Assert.Equal(DialogResult.OK, bildir.DialogResult);
                 Assert.Equal("AB12-34", bildir.SiparisNo);
 
-                var sonuc = Bekle(new LisansServisi().SatinAlmaBildirAsync(s.Oturum.Profil, bildir.SiparisNo, bildir.PlanKodu));
+                var sonuc = FormYardimi.Bekle(new LisansServisi().SatinAlmaBildirAsync(s.Oturum.Profil, bildir.SiparisNo, bildir.PlanKodu));
                 Assert.False(sonuc.Basarili);
                 Assert.False(sonuc.Onaylandi);
                 Assert.Equal("Satın alma adresi tanımlı değil.", sonuc.Mesaj);
@@ -163,7 +134,7 @@ namespace ShopierPanel.Tests
                 Assert.Equal(HakkindaServisi.VarsayilanHtml(), yerel.Html);
                 Assert.Contains("<h2>ShopierPanel</h2>", yerel.Html);
 
-                var cekilen = Bekle(servis.CekAsync());
+                var cekilen = FormYardimi.Bekle(servis.CekAsync());
                 Assert.True(cekilen.Varsayilan);
                 Assert.Equal("Hakkında adresi tanımlı değil.", cekilen.Hata);
                 Assert.Equal(yerel.Html, cekilen.Html);
@@ -171,10 +142,10 @@ namespace ShopierPanel.Tests
 
                 // Panel: BolumAcildi → yerel içerik → tazeleme gerekli → YenileAsync.
                 panel.BolumAcildi();
-                var durum = Alan<Label>(panel, "_lblDurum");
-                Kadar(() => durum.Text.StartsWith("İçerik alınamadı"));
+                var durum = FormYardimi.Alan<Label>(panel, "_lblDurum");
+                FormYardimi.Bekle(() => durum.Text.StartsWith("İçerik alınamadı"));
                 Assert.Equal("İçerik alınamadı (Hakkında adresi tanımlı değil.); gömülü varsayılan gösteriliyor.", durum.Text);
-                Assert.True(Alan<Button>(panel, "_btnYenile").Enabled);
+                Assert.True(FormYardimi.Alan<Button>(panel, "_btnYenile").Enabled);
             }
         }
 
@@ -189,17 +160,17 @@ namespace ShopierPanel.Tests
                 LisansServisi.VeriGonderimiKapali = true;
                 try
                 {
-                    Bekle(s.Oturum.LisansiYenileAsync());
+                    FormYardimi.Bekle(s.Oturum.LisansiYenileAsync());
                     Assert.StartsWith("Aydınlatma metni onaylanmadığı için", LisansKapisi.Durum.CevrimdisiSebep);
 
                     using (var form = new SozlesmeFormu())
                     {
                         form.Show();
                         // Mono'da tarayıcı bir şey göstermez; onay kutusu zamanlayıcıyla açılır.
-                        var kutu = Alan<CheckBox>(form, "_chkOkudum");
-                        Kadar(() => kutu.Enabled, 15);
+                        var kutu = FormYardimi.Alan<CheckBox>(form, "_chkOkudum");
+                        FormYardimi.Bekle(() => kutu.Enabled);
                         kutu.Checked = true;
-                        var onayla = Alan<Button>(form, "_btnOnayla");
+                        var onayla = FormYardimi.Alan<Button>(form, "_btnOnayla");
                         Assert.True(onayla.Enabled);
                         onayla.PerformClick();
                         Assert.True(form.Onaylandi);
@@ -211,7 +182,7 @@ namespace ShopierPanel.Tests
                     Assert.False(SozlesmeFormu.OnayGerekli(db));
                     Assert.Equal("1", db.AyarOku("kvkk_onay_surum"));
                     Assert.True((DateTime.UtcNow - SozlesmeFormu.OnayZamani(db).Value).TotalMinutes < 1);
-                    Bekle(s.Oturum.LisansiYenileAsync());
+                    FormYardimi.Bekle(s.Oturum.LisansiYenileAsync());
                     Assert.Equal("Lisans uç noktaları tanımlı değil.", LisansKapisi.Durum.CevrimdisiSebep);
                 }
                 finally
@@ -231,7 +202,7 @@ namespace ShopierPanel.Tests
             {
                 Assert.False(LisansKapisi.Durum.PaketVar);
                 var tuslar = new KeyEventArgs(Keys.Control | Keys.Alt | Keys.A);
-                Assert.False((bool)Cagir(ana, "KonsolKisayoluMu", tuslar));
+                Assert.False((bool)FormYardimi.Cagir(ana, "KonsolKisayoluMu", tuslar));
             }
         }
 
@@ -241,16 +212,16 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var konsol = new KonsolFormu())
             {
-                var durum = Alan<Label>(konsol, "_lblGirisDurum");
-                Bekle(Cagir(konsol, "GirAsync"));
+                var durum = FormYardimi.Alan<Label>(konsol, "_lblGirisDurum");
+                FormYardimi.Bekle(FormYardimi.Cagir(konsol, "GirAsync"));
                 Assert.Equal("Şifre gir.", durum.Text);
 
-                Alan<TextBox>(konsol, "_txtSifre").Text = "gizli";
-                Bekle(Cagir(konsol, "GirAsync"));
+                FormYardimi.Alan<TextBox>(konsol, "_txtSifre").Text = "gizli";
+                FormYardimi.Bekle(FormYardimi.Cagir(konsol, "GirAsync"));
                 Assert.Equal("Konsol adresi tanımlı değil.", durum.Text);
-                Assert.False(Alan<Panel>(konsol, "_icerik").Visible);
-                Assert.Equal("gizli", Alan<TextBox>(konsol, "_txtSifre").Text);
-                Assert.True(Alan<Button>(konsol, "_btnGir").Enabled);
+                Assert.False(FormYardimi.Alan<Panel>(konsol, "_icerik").Visible);
+                Assert.Equal("gizli", FormYardimi.Alan<TextBox>(konsol, "_txtSifre").Text);
+                Assert.True(FormYardimi.Alan<Button>(konsol, "_btnGir").Enabled);
             }
         }
 
@@ -260,26 +231,26 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var konsol = new KonsolFormu())
             {
-                var senkron = Bekle(new SenkronServisi(s.Oturum.Api, s.Oturum.Db).SiparisleriSenkronlaAsync());
+                var senkron = FormYardimi.Bekle(new SenkronServisi(s.Oturum.Api, s.Oturum.Db).SiparisleriSenkronlaAsync());
                 Assert.True(senkron.Basarili, senkron.Hata);
-                var tani = Alan<TextBox>(konsol, "_txtTani");
-                var durum = Alan<Label>(konsol, "_lblDurum");
+                var tani = FormYardimi.Alan<TextBox>(konsol, "_txtTani");
+                var durum = FormYardimi.Alan<Label>(konsol, "_lblDurum");
 
-                Bekle(Cagir(konsol, "EylemAsync", "tani"));
+                FormYardimi.Bekle(FormYardimi.Cagir(konsol, "EylemAsync", "tani"));
                 Assert.StartsWith("TANI RAPORU", tani.Text);
                 Assert.Contains("  hesap       : 2481357", tani.Text);
                 Assert.Contains("  çevrimdışı  : Lisans uç noktaları tanımlı değil.", tani.Text);
                 Assert.Contains("  siparis      :     5 kayıt", tani.Text);
                 Assert.Equal("Tanı raporu üretildi.", durum.Text);
 
-                Bekle(Cagir(konsol, "EylemAsync", "ayna"));
+                FormYardimi.Bekle(FormYardimi.Cagir(konsol, "EylemAsync", "ayna"));
                 Assert.Contains("  siparis      : 5", tani.Text);
 
                 // "Sipariş aynasını temizle": onaydan sonra SiparisDepo.Bosalt; sonra ayna boş.
                 Assert.Equal(5, new SiparisDepo(s.Oturum.Db).Bosalt());
-                Bekle(Cagir(konsol, "EylemAsync", "siparisAyna"));
+                FormYardimi.Bekle(FormYardimi.Cagir(konsol, "EylemAsync", "siparisAyna"));
                 Assert.Equal("Sipariş aynası zaten boş.", durum.Text);
-                Bekle(Cagir(konsol, "EylemAsync", "ayna"));
+                FormYardimi.Bekle(FormYardimi.Cagir(konsol, "EylemAsync", "ayna"));
                 Assert.Contains("  siparis      : 0", tani.Text);
             }
         }

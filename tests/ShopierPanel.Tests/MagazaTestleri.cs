@@ -24,35 +24,6 @@ namespace ShopierPanel.Tests
 {
     public class MagazaTestleri
     {
-        private const BindingFlags Her = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-        private static object Cagir(object nesne, string ad, params object[] ler)
-        {
-            return nesne.GetType().GetMethod(ad, Her).Invoke(nesne, ler);
-        }
-
-        private static T Alan<T>(object nesne, string ad)
-        {
-            return (T)nesne.GetType().GetField(ad, Her).GetValue(nesne);
-        }
-
-        /// <summary>Panel görevini mesaj kuyruğunu işleterek bekler.</summary>
-        private static T Bekle<T>(Task<T> gorev) { Bekle((Task)gorev); return gorev.Result; }
-
-        private static void Bekle(object gorev)
-        {
-            var g = (Task)gorev;
-            Kadar(() => g.IsCompleted);
-            g.GetAwaiter().GetResult();
-        }
-
-        private static void Kadar(Func<bool> kosul, int saniye = 30)
-        {
-            DateTime son = DateTime.UtcNow.AddSeconds(saniye);
-            while (!kosul() && DateTime.UtcNow < son) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(kosul(), "zaman aşımı");
-        }
-
         /// <summary>Program paneli görünür kılıp öyle açar (AnaForm.BolumSec); burada da öyle.</summary>
         private static Form Goster(Control panel)
         {
@@ -76,19 +47,19 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var panel = new IndirimlerPaneli())
             {
-                Bekle(Cagir(panel, "YenileAsync"));
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
 
-                var kodlar = Alan<DataGridView>(panel, "_tabloKod");
+                var kodlar = FormYardimi.Alan<DataGridView>(panel, "_tabloKod");
                 Assert.Equal(new[] { "YILBASI10", "HOSGELDIN50" }, Sutun(kodlar, 0));
                 Assert.Equal("10%", kodlar.Rows[0].Cells[1].Value);
                 Assert.Equal("12 / 100", kodlar.Rows[0].Cells[3].Value);
                 Assert.Equal("etkin", kodlar.Rows[0].Cells[5].Value);
                 Assert.Equal("süresi geçti · tükendi", kodlar.Rows[1].Cells[5].Value);
-                var oto = Alan<DataGridView>(panel, "_tabloOtomatik");
+                var oto = FormYardimi.Alan<DataGridView>(panel, "_tabloOtomatik");
                 Assert.Equal("1 kategori", oto.Rows[0].Cells[2].Value);
                 Assert.Equal("en az 3 ürün", oto.Rows[0].Cells[3].Value);
-                Assert.Equal("2 indirim kodu · 1 otomatik indirim", Alan<Label>(panel, "_lblDurum").Text);
-                Assert.Equal(3, Alan<List<Kategori>>(panel, "_kategoriler").Count);
+                Assert.Equal("2 indirim kodu · 1 otomatik indirim", FormYardimi.Alan<Label>(panel, "_lblDurum").Text);
+                Assert.Equal(3, FormYardimi.Alan<List<Kategori>>(panel, "_kategoriler").Count);
             }
         }
 
@@ -100,24 +71,24 @@ namespace ShopierPanel.Tests
             {
                 // Panelin KodEkleAsync'i: form OK → IndirimKoduOlusturAsync(form.Govde) → sayaç → Yenile.
                 var form = new IndirimKoduFormu();
-                Alan<TextBox>(form, "_txtKod").Text = "YAZ20";
-                Alan<ComboBox>(form, "_cmbTip").SelectedIndex = 1;
-                Alan<TextBox>(form, "_txtDeger").Text = "12,5";
-                Alan<TextBox>(form, "_txtAdet").Text = "20";
-                Cagir(form, "Olustur");
+                FormYardimi.Alan<TextBox>(form, "_txtKod").Text = "YAZ20";
+                FormYardimi.Alan<ComboBox>(form, "_cmbTip").SelectedIndex = 1;
+                FormYardimi.Alan<TextBox>(form, "_txtDeger").Text = "12,5";
+                FormYardimi.Alan<TextBox>(form, "_txtAdet").Text = "20";
+                FormYardimi.Cagir(form, "Olustur");
                 Assert.Equal(DialogResult.OK, form.DialogResult);
                 Assert.Equal("12.5", form.Govde["percentOff"]);
                 Assert.False(form.Govde.ContainsKey("amountOff"));
 
-                var sonuc = Bekle(s.Oturum.Api.IndirimKoduOlusturAsync(form.Govde));
+                var sonuc = FormYardimi.Bekle(s.Oturum.Api.IndirimKoduOlusturAsync(form.Govde));
                 Assert.True(sonuc.Basarili, sonuc.HataMetni);
                 Assert.Equal(201, sonuc.HttpKod);
                 Assert.Equal("12.5%", sonuc.Veri.IndirimMetni);
                 Assert.Equal(DateTime.Today.AddMonths(1), sonuc.Veri.BitisTarihi.Value.Date);
                 s.Oturum.Kullanim.Ekle(1);
-                Bekle(Cagir(panel, "YenileAsync"));
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
 
-                Assert.Contains("YAZ20", Sutun(Alan<DataGridView>(panel, "_tabloKod"), 0));
+                Assert.Contains("YAZ20", Sutun(FormYardimi.Alan<DataGridView>(panel, "_tabloKod"), 0));
                 Assert.Equal(1, s.Oturum.Kullanim.Bugunku().Yazma);
             }
         }
@@ -128,17 +99,17 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             {
                 var form = new IndirimKoduFormu();
-                Alan<TextBox>(form, "_txtKod").Text = "KIS25";
-                Alan<TextBox>(form, "_txtDeger").Text = "25";
-                Alan<TextBox>(form, "_txtEnAz").Text = "199,9";
-                Alan<ComboBox>(form, "_cmbParaBirimi").SelectedIndex = 1;
-                Cagir(form, "Olustur");
+                FormYardimi.Alan<TextBox>(form, "_txtKod").Text = "KIS25";
+                FormYardimi.Alan<TextBox>(form, "_txtDeger").Text = "25";
+                FormYardimi.Alan<TextBox>(form, "_txtEnAz").Text = "199,9";
+                FormYardimi.Alan<ComboBox>(form, "_cmbParaBirimi").SelectedIndex = 1;
+                FormYardimi.Cagir(form, "Olustur");
                 Assert.Equal("25.00", form.Govde["amountOff"]);
                 Assert.False(form.Govde.ContainsKey("percentOff"));
                 Assert.Equal("199.90", form.Govde["amountMinimum"]);
                 Assert.Equal(100, form.Govde["numAvailable"]);
 
-                var sonuc = Bekle(s.Oturum.Api.IndirimKoduOlusturAsync(form.Govde));
+                var sonuc = FormYardimi.Bekle(s.Oturum.Api.IndirimKoduOlusturAsync(form.Govde));
                 Assert.True(sonuc.Basarili, sonuc.HataMetni);
                 Assert.Equal("25.00 USD", sonuc.Veri.IndirimMetni);
                 Assert.Equal(100, sonuc.Veri.KalanAdet);
@@ -153,29 +124,29 @@ namespace ShopierPanel.Tests
             using (var panel = new IndirimlerPaneli())
             {
                 // Seçili ürünler listesi yerel aynadan okunur.
-                var senkron = Bekle(new SenkronServisi(s.Oturum.Api, s.Oturum.Db).UrunleriSenkronlaAsync(false));
+                var senkron = FormYardimi.Bekle(new SenkronServisi(s.Oturum.Api, s.Oturum.Db).UrunleriSenkronlaAsync(false));
                 Assert.True(senkron.Basarili, senkron.Hata);
-                Bekle(Cagir(panel, "YenileAsync"));
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
 
                 var sonuclar = new List<OtomatikIndirim>();
                 for (int kapsam = 0; kapsam < 3; kapsam++)
                 {
                     // Panelin OtomatikEkleAsync'i: form(_kategoriler) OK → OtomatikIndirimOlusturAsync(form.Govde).
-                    var form = new OtomatikIndirimFormu(Alan<List<Kategori>>(panel, "_kategoriler"));
-                    Alan<TextBox>(form, "_txtBaslik").Text = "Kış indirimi " + kapsam;
-                    Alan<TextBox>(form, "_txtDeger").Text = "15";
-                    Alan<ComboBox>(form, "_cmbKapsam").SelectedIndex = kapsam;
-                    var liste = Alan<CheckedListBox>(form, "_liste");
+                    var form = new OtomatikIndirimFormu(FormYardimi.Alan<List<Kategori>>(panel, "_kategoriler"));
+                    FormYardimi.Alan<TextBox>(form, "_txtBaslik").Text = "Kış indirimi " + kapsam;
+                    FormYardimi.Alan<TextBox>(form, "_txtDeger").Text = "15";
+                    FormYardimi.Alan<ComboBox>(form, "_cmbKapsam").SelectedIndex = kapsam;
+                    var liste = FormYardimi.Alan<CheckedListBox>(form, "_liste");
                     if (kapsam > 0)
                     {
                         Assert.True(liste.Items.Count >= 3);
                         liste.SetItemChecked(0, true);
                         liste.SetItemChecked(1, true);
                     }
-                    Cagir(form, "Olustur");
+                    FormYardimi.Cagir(form, "Olustur");
                     Assert.Equal(DialogResult.OK, form.DialogResult);
 
-                    var sonuc = Bekle(s.Oturum.Api.OtomatikIndirimOlusturAsync(form.Govde));
+                    var sonuc = FormYardimi.Bekle(s.Oturum.Api.OtomatikIndirimOlusturAsync(form.Govde));
                     Assert.True(sonuc.Basarili, sonuc.HataMetni);
                     sonuclar.Add(sonuc.Veri);
                 }
@@ -184,8 +155,8 @@ namespace ShopierPanel.Tests
                 Assert.Equal("15%", sonuclar[0].IndirimMetni);
                 Assert.Equal("en az 0.00 TRY", sonuclar[0].KosulMetni);
                 Assert.Equal(new[] { "3001", "3002" }, sonuclar[1].KategoriIdleri);
-                Bekle(Cagir(panel, "YenileAsync"));
-                Assert.Equal(4, Alan<DataGridView>(panel, "_tabloOtomatik").Rows.Count);
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
+                Assert.Equal(4, FormYardimi.Alan<DataGridView>(panel, "_tabloOtomatik").Rows.Count);
             }
         }
 
@@ -195,23 +166,23 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var panel = new IndirimlerPaneli())
             {
-                Bekle(Cagir(panel, "YenileAsync"));
-                var kodlar = Alan<DataGridView>(panel, "_tabloKod");
-                var oto = Alan<DataGridView>(panel, "_tabloOtomatik");
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
+                var kodlar = FormYardimi.Alan<DataGridView>(panel, "_tabloKod");
+                var oto = FormYardimi.Alan<DataGridView>(panel, "_tabloOtomatik");
 
                 // Panelin KodSilAsync / OtomatikSilAsync'i: seçili satırın Tag'i → onay → Sil → Yenile.
                 kodlar.Rows[1].Selected = true;
                 var kod = (IndirimKodu)kodlar.SelectedRows[0].Tag;
                 oto.Rows[0].Selected = true;
                 var otomatik = (OtomatikIndirim)oto.SelectedRows[0].Tag;
-                Assert.True(Bekle(s.Oturum.Api.IndirimKoduSilAsync(kod.Id)).Veri);
-                Assert.True(Bekle(s.Oturum.Api.OtomatikIndirimSilAsync(otomatik.Id)).Veri);
-                Bekle(Cagir(panel, "YenileAsync"));
+                Assert.True(FormYardimi.Bekle(s.Oturum.Api.IndirimKoduSilAsync(kod.Id)).Veri);
+                Assert.True(FormYardimi.Bekle(s.Oturum.Api.OtomatikIndirimSilAsync(otomatik.Id)).Veri);
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
 
                 Assert.Equal(new[] { "YILBASI10" }, Sutun(kodlar, 0));
                 Assert.Equal(0, oto.Rows.Count);
                 // Zaten silinmiş kayıt: 404 hedefe uyar.
-                var tekrar = Bekle(s.Oturum.Api.IndirimKoduSilAsync(kod.Id));
+                var tekrar = FormYardimi.Bekle(s.Oturum.Api.IndirimKoduSilAsync(kod.Id));
                 Assert.True(tekrar.Basarili && tekrar.Veri);
                 Assert.Equal(404, tekrar.HttpKod);
             }
@@ -233,20 +204,20 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var panel = new DukkanPaneli())
             {
-                Bekle(Cagir(panel, "GetirAsync"));
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "GetirAsync"));
 
-                Assert.Equal("Anadolu Atölye", Alan<TextBox>(panel, "_txtBaslik").Text);
-                Assert.Equal("anadoluatolye", Alan<TextBox>(panel, "_txtKisaAd").Text);
-                Assert.Equal("Çift sütunlu (satırda iki ürün)", Alan<ComboBox>(panel, "_cmbMobil").Text);
-                Assert.True(Alan<CheckBox>(panel, "_chkSepet").Checked);
-                Assert.False(Alan<Button>(panel, "_btnKaydet").Enabled);
-                var sahip = Alan<TextBox>(panel, "_txtSahip");
+                Assert.Equal("Anadolu Atölye", FormYardimi.Alan<TextBox>(panel, "_txtBaslik").Text);
+                Assert.Equal("anadoluatolye", FormYardimi.Alan<TextBox>(panel, "_txtKisaAd").Text);
+                Assert.Equal("Çift sütunlu (satırda iki ürün)", FormYardimi.Alan<ComboBox>(panel, "_cmbMobil").Text);
+                Assert.True(FormYardimi.Alan<CheckBox>(panel, "_chkSepet").Checked);
+                Assert.False(FormYardimi.Alan<Button>(panel, "_btnKaydet").Enabled);
+                var sahip = FormYardimi.Alan<TextBox>(panel, "_txtSahip");
                 Assert.Contains("Ad soyad       : Elif Yılmaz", sahip.Text);
                 Assert.Contains("Üyelik tipi    : kurumsal", sahip.Text);
                 Assert.Contains("İl / ülke      : Eskişehir / Türkiye", sahip.Text);
                 Assert.DoesNotContain("TR33", sahip.Text);
 
-                Alan<CheckBox>(panel, "_chkHassas").Checked = true;
+                FormYardimi.Alan<CheckBox>(panel, "_chkHassas").Checked = true;
                 Assert.Contains("IBAN           : TR330006100519786457841326", sahip.Text);
                 Assert.Contains("Vergi          : Eskişehir / 0680123456", sahip.Text);
             }
@@ -259,22 +230,22 @@ namespace ShopierPanel.Tests
             using (var panel = new DukkanPaneli())
             {
                 panel.OturumTazele();
-                Alan<TextBox>(panel, "_txtSlogan").Text = "Yeni slogan";
-                Alan<CheckBox>(panel, "_chkSepet").Checked = false;
-                Assert.True(Alan<Button>(panel, "_btnKaydet").Enabled);
+                FormYardimi.Alan<TextBox>(panel, "_txtSlogan").Text = "Yeni slogan";
+                FormYardimi.Alan<CheckBox>(panel, "_chkSepet").Checked = false;
+                Assert.True(FormYardimi.Alan<Button>(panel, "_btnKaydet").Enabled);
 
                 // Panelin KaydetAsync'i: GovdeKur → onay → GonderAsync(govde, istekJson, "ayar").
-                var govde = (DukkanAyariGuncelleme)Cagir(panel, "GovdeKur");
+                var govde = (DukkanAyariGuncelleme)FormYardimi.Cagir(panel, "GovdeKur");
                 string istek = JsonConvert.SerializeObject(govde, Formatting.Indented);
                 Assert.Equal(new[] { "slogan", "cart" }, JObject.Parse(istek).Properties().Select(p => p.Name));
-                Bekle(Cagir(panel, "GonderAsync", govde, istek, "ayar"));
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "GonderAsync", govde, istek, "ayar"));
 
-                var sunucuda = Bekle(s.Oturum.Api.DukkanAyariGetirAsync()).Veri;
+                var sunucuda = FormYardimi.Bekle(s.Oturum.Api.DukkanAyariGetirAsync()).Veri;
                 Assert.Equal("Yeni slogan", sunucuda.Slogan);
                 Assert.False(sunucuda.SepetAcik);
                 Assert.Equal("Anadolu Atölye", sunucuda.Baslik);
                 Assert.Equal("Yeni slogan", s.Oturum.DukkanAyari.Slogan);
-                Assert.False(Alan<Button>(panel, "_btnKaydet").Enabled);
+                Assert.False(FormYardimi.Alan<Button>(panel, "_btnKaydet").Enabled);
 
                 string klasor = KayitKlasoru("ayar");
                 Assert.Equal(istek, File.ReadAllText(Path.Combine(klasor, "01-istek.json")));
@@ -294,9 +265,9 @@ namespace ShopierPanel.Tests
                 int istekler = 0;
                 s.Oturum.Istemci.IstekTamamlandi += (y, c) => istekler++;
 
-                var govde = (DukkanAyariGuncelleme)Cagir(panel, "GovdeKur");
+                var govde = (DukkanAyariGuncelleme)FormYardimi.Cagir(panel, "GovdeKur");
                 Assert.Equal(0, govde.DoluAlanSayisi());
-                var sonuc = Bekle(s.Oturum.Api.DukkanAyariGuncelleAsync(govde));
+                var sonuc = FormYardimi.Bekle(s.Oturum.Api.DukkanAyariGuncelleAsync(govde));
 
                 Assert.False(sonuc.Basarili);
                 Assert.Equal("bosGovde", sonuc.Hata.Kod);
@@ -314,14 +285,14 @@ namespace ShopierPanel.Tests
                 foreach (bool beklenen in new[] { true, false })
                 {
                     // Panelin TatilAsync'i: yüklenen değerin tersi → onay → SadeceTatilModu → GonderAsync(..., "tatil").
-                    var govde = DukkanAyariGuncelleme.SadeceTatilModu(!Alan<DukkanAyari>(panel, "_yuklenen").TatilModu);
+                    var govde = DukkanAyariGuncelleme.SadeceTatilModu(!FormYardimi.Alan<DukkanAyari>(panel, "_yuklenen").TatilModu);
                     string json = JsonConvert.SerializeObject(govde, Formatting.Indented);
-                    Bekle(Cagir(panel, "GonderAsync", govde, json, "tatil"));
+                    FormYardimi.Bekle(FormYardimi.Cagir(panel, "GonderAsync", govde, json, "tatil"));
 
-                    Assert.Equal(beklenen, Bekle(s.Oturum.Api.DukkanAyariGetirAsync()).Veri.TatilModu);
-                    Assert.Equal(beklenen, Alan<CheckBox>(panel, "_chkTatil").Checked);
+                    Assert.Equal(beklenen, FormYardimi.Bekle(s.Oturum.Api.DukkanAyariGetirAsync()).Veri.TatilModu);
+                    Assert.Equal(beklenen, FormYardimi.Alan<CheckBox>(panel, "_chkTatil").Checked);
                     Assert.Equal(beklenen, s.Oturum.DukkanAyari.TatilModu);
-                    Assert.True(Alan<Button>(panel, "_btnTatil").Enabled);
+                    Assert.True(FormYardimi.Alan<Button>(panel, "_btnTatil").Enabled);
                 }
                 var istek = JObject.Parse(File.ReadAllText(Path.Combine(KayitKlasoru("tatil"), "01-istek.json")));
                 Assert.Equal(new[] { "vacationMode" }, istek.Properties().Select(p => p.Name));
@@ -341,13 +312,13 @@ namespace ShopierPanel.Tests
                 int degisti = 0;
                 duzenleyici.IcerikDegisti += (g, e) => degisti++;
 
-                var kaynak = Alan<TextBox>(duzenleyici, "_kaynak");
-                Kadar(() => kaynak.Visible, 20);
+                var kaynak = FormYardimi.Alan<TextBox>(duzenleyici, "_kaynak");
+                FormYardimi.Bekle(() => kaynak.Visible);
 
                 Assert.Equal("<p>Yılbaşı <b>kargo</b></p>", kaynak.Text);
                 Assert.Equal(kaynak.Text, duzenleyici.Html);
                 Assert.False(duzenleyici.Degisti);
-                Assert.False(Alan<Button>(duzenleyici, "_btnKaynak").Enabled);
+                Assert.False(FormYardimi.Alan<Button>(duzenleyici, "_btnKaynak").Enabled);
                 Assert.Equal(0, degisti);
 
                 kaynak.Text = "<p>Yeni metin</p>";
@@ -368,21 +339,21 @@ namespace ShopierPanel.Tests
                 using (Goster(panel))
                 {
                     // BolumAcildi: ayna boş → YenileAsync.
-                    Assert.False((bool)Cagir(panel, "AynadanYukle"));
-                    Bekle(Cagir(panel, "YenileAsync"));
-                    var izgara = Alan<DataGridView>(panel, "_izgara");
+                    Assert.False((bool)FormYardimi.Cagir(panel, "AynadanYukle"));
+                    FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
+                    var izgara = FormYardimi.Alan<DataGridView>(panel, "_izgara");
                     Assert.Equal(new[] { "Renk", "Boy" }, Sutun(izgara, 1));
-                    Kadar(() => Alan<DataGridView>(panel, "_secimIzgara").Rows.Count == 3);
-                    Assert.Equal(new[] { "Beyaz", "Lacivert", "Yeşil" }, Sutun(Alan<DataGridView>(panel, "_secimIzgara"), 1));
-                    Assert.Equal("2 varyasyon listelendi.", Alan<Label>(panel, "_lblDurum").Text);
+                    FormYardimi.Bekle(() => FormYardimi.Alan<DataGridView>(panel, "_secimIzgara").Rows.Count == 3);
+                    Assert.Equal(new[] { "Beyaz", "Lacivert", "Yeşil" }, Sutun(FormYardimi.Alan<DataGridView>(panel, "_secimIzgara"), 1));
+                    Assert.Equal("2 varyasyon listelendi.", FormYardimi.Alan<Label>(panel, "_lblDurum").Text);
                 }
                 using (var panel = new VaryasyonlarPaneli())
                 using (Goster(panel))
                 {
-                    Assert.True((bool)Cagir(panel, "AynadanYukle"));
-                    Assert.Equal(new[] { "Renk", "Boy" }, Sutun(Alan<DataGridView>(panel, "_izgara"), 1));
-                    Assert.StartsWith("2 varyasyon  ·  ayna ", Alan<Label>(panel, "_lblDurum").Text);
-                    Kadar(() => Alan<DataGridView>(panel, "_secimIzgara").Rows.Count == 3);
+                    Assert.True((bool)FormYardimi.Cagir(panel, "AynadanYukle"));
+                    Assert.Equal(new[] { "Renk", "Boy" }, Sutun(FormYardimi.Alan<DataGridView>(panel, "_izgara"), 1));
+                    Assert.StartsWith("2 varyasyon  ·  ayna ", FormYardimi.Alan<Label>(panel, "_lblDurum").Text);
+                    FormYardimi.Bekle(() => FormYardimi.Alan<DataGridView>(panel, "_secimIzgara").Rows.Count == 3);
                 }
             }
         }
@@ -394,27 +365,27 @@ namespace ShopierPanel.Tests
             using (var panel = new VaryasyonlarPaneli())
             using (Goster(panel))
             {
-                Bekle(Cagir(panel, "YenileAsync"));
-                var izgara = Alan<DataGridView>(panel, "_izgara");
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
+                var izgara = FormYardimi.Alan<DataGridView>(panel, "_izgara");
 
-                Alan<TextBox>(panel, "_txtYeniAd").Text = "  Beden ";
-                Bekle(Cagir(panel, "EkleAsync"));
+                FormYardimi.Alan<TextBox>(panel, "_txtYeniAd").Text = "  Beden ";
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "EkleAsync"));
                 Assert.Equal(new[] { "Renk", "Boy", "Beden" }, Sutun(izgara, 1));
-                Assert.Equal("", Alan<TextBox>(panel, "_txtYeniAd").Text);
-                Assert.StartsWith("Dükkanda 3 varyasyon var", Alan<Label>(panel, "_lblSinir").Text);
+                Assert.Equal("", FormYardimi.Alan<TextBox>(panel, "_txtYeniAd").Text);
+                Assert.StartsWith("Dükkanda 3 varyasyon var", FormYardimi.Alan<Label>(panel, "_lblSinir").Text);
 
                 // AdDegistirAsync / SilAsync: pencereden sonra Guncelle / Sil → YenileAsync.
                 izgara.Rows[2].Selected = true;
-                var secili = (Varyasyon)Cagir(panel, "SeciliKayit");
-                Assert.True(Bekle(s.Oturum.Api.VaryasyonGuncelleAsync(secili.Id, "Ölçü")).Basarili);
-                Bekle(Cagir(panel, "YenileAsync"));
+                var secili = (Varyasyon)FormYardimi.Cagir(panel, "SeciliKayit");
+                Assert.True(FormYardimi.Bekle(s.Oturum.Api.VaryasyonGuncelleAsync(secili.Id, "Ölçü")).Basarili);
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
                 Assert.Equal("Ölçü", Sutun(izgara, 1)[2]);
 
-                Assert.True(Bekle(s.Oturum.Api.VaryasyonSilAsync(secili.Id)).Veri);
-                Bekle(Cagir(panel, "YenileAsync"));
+                Assert.True(FormYardimi.Bekle(s.Oturum.Api.VaryasyonSilAsync(secili.Id)).Veri);
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
                 Assert.Equal(new[] { "Renk", "Boy" }, Sutun(izgara, 1));
                 Assert.Equal(new[] { "Renk", "Boy" }, new AynaDepo(s.Oturum.Db).VaryasyonlariOku().Select(v => v.Baslik));
-                Assert.Equal("", Alan<Label>(panel, "_lblSinir").Text);
+                Assert.Equal("", FormYardimi.Alan<Label>(panel, "_lblSinir").Text);
             }
         }
 
@@ -425,25 +396,25 @@ namespace ShopierPanel.Tests
             using (var panel = new VaryasyonlarPaneli())
             using (Goster(panel))
             {
-                Bekle(Cagir(panel, "YenileAsync"));
-                var secimler = Alan<DataGridView>(panel, "_secimIzgara");
-                Kadar(() => secimler.Rows.Count == 3);
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
+                var secimler = FormYardimi.Alan<DataGridView>(panel, "_secimIzgara");
+                FormYardimi.Bekle(() => secimler.Rows.Count == 3);
 
-                Alan<TextBox>(panel, "_txtSecimAd").Text = "Kırmızı";
-                Bekle(Cagir(panel, "SecimEkleAsync"));
+                FormYardimi.Alan<TextBox>(panel, "_txtSecimAd").Text = "Kırmızı";
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "SecimEkleAsync"));
                 Assert.Equal(new[] { "Beyaz", "Lacivert", "Yeşil", "Kırmızı" }, Sutun(secimler, 1));
 
                 // SecimAdDegistirAsync / SecimSilAsync: pencereden sonra Guncelle / Sil → SecimleriYukleAsync.
                 secimler.Rows[3].Selected = true;
-                var secim = (VaryasyonSecimi)Cagir(panel, "SeciliSecim");
+                var secim = (VaryasyonSecimi)FormYardimi.Cagir(panel, "SeciliSecim");
                 Assert.Equal("5001", secim.VaryasyonId);
-                Assert.True(Bekle(s.Oturum.Api.SecimGuncelleAsync(secim.Id, "Bordo")).Basarili);
-                Bekle(Cagir(panel, "SecimleriYukleAsync"));
+                Assert.True(FormYardimi.Bekle(s.Oturum.Api.SecimGuncelleAsync(secim.Id, "Bordo")).Basarili);
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "SecimleriYukleAsync"));
                 Assert.Equal("Bordo", Sutun(secimler, 1)[3]);
 
-                Assert.True(Bekle(s.Oturum.Api.SecimSilAsync(secim.Id)).Veri);
-                Bekle(Cagir(panel, "SecimleriYukleAsync"));
-                Assert.Equal("3 seçenek", Alan<Label>(panel, "_lblSecimNot").Text);
+                Assert.True(FormYardimi.Bekle(s.Oturum.Api.SecimSilAsync(secim.Id)).Veri);
+                FormYardimi.Bekle(FormYardimi.Cagir(panel, "SecimleriYukleAsync"));
+                Assert.Equal("3 seçenek", FormYardimi.Alan<Label>(panel, "_lblSecimNot").Text);
             }
         }
 
@@ -456,11 +427,11 @@ namespace ShopierPanel.Tests
                 s.Oturum.Istemci.IstekTamamlandi += (y, c) => istekler++;
                 var api = s.Oturum.Api;
 
-                Assert.Equal("bosBaslik", Bekle(api.VaryasyonOlusturAsync("  ")).Hata.Kod);
-                Assert.Equal("bosBaslik", Bekle(api.VaryasyonGuncelleAsync("5001", "")).Hata.Kod);
-                Assert.Equal("varyasyonYok", Bekle(api.SecimOlusturAsync(" ", "")).Hata.Kod);
-                Assert.Equal("bosBaslik", Bekle(api.SecimOlusturAsync("5001", "\t")).Hata.Kod);
-                var sonuc = Bekle(api.SecimGuncelleAsync("5101", null));
+                Assert.Equal("bosBaslik", FormYardimi.Bekle(api.VaryasyonOlusturAsync("  ")).Hata.Kod);
+                Assert.Equal("bosBaslik", FormYardimi.Bekle(api.VaryasyonGuncelleAsync("5001", "")).Hata.Kod);
+                Assert.Equal("varyasyonYok", FormYardimi.Bekle(api.SecimOlusturAsync(" ", "")).Hata.Kod);
+                Assert.Equal("bosBaslik", FormYardimi.Bekle(api.SecimOlusturAsync("5001", "\t")).Hata.Kod);
+                var sonuc = FormYardimi.Bekle(api.SecimGuncelleAsync("5101", null));
                 Assert.Equal("Seçenek adı boş olamaz.", sonuc.HataMetni);
                 Assert.Equal(0, istekler);
             }

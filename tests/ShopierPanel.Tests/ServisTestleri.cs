@@ -19,10 +19,6 @@ namespace ShopierPanel.Tests
     {
         private const string UrunId = "41027732";
 
-        private static T Bekle<T>(Task<T> gorev)
-        {
-            return gorev.GetAwaiter().GetResult();
-        }
 
         private static ShopierServisi Servis(string adres, string token)
         {
@@ -37,14 +33,14 @@ namespace ShopierPanel.Tests
         {
             using (var s = new StubOturumu())
             {
-                var sonuc = Bekle(new YazmaTestiServisi(s.Oturum.Api).CalistirAsync(UrunId));
+                var sonuc = FormYardimi.Bekle(new YazmaTestiServisi(s.Oturum.Api).CalistirAsync(UrunId));
 
                 Assert.True(sonuc.Tamamlandi, sonuc.Hata);
                 Assert.True(sonuc.KismiGovdeKabulEdiliyor);
                 Assert.Empty(sonuc.KaybolanAlanlar);
                 Assert.Empty(sonuc.DegisenAlanlar);
                 Assert.True(sonuc.EskiHalineDondu);
-                Assert.Equal("129.00", Bekle(s.Oturum.Api.UrunGetirAsync(UrunId)).Veri.Fiyat.Fiyat);
+                Assert.Equal("129.00", FormYardimi.Bekle(s.Oturum.Api.UrunGetirAsync(UrunId)).Veri.Fiyat.Fiyat);
                 Assert.Equal(new[] { "00-RAPOR.txt", "01-once-YEDEK.json", "02-kismi-istek.json", "03-kismi-yanit.json",
                     "04-sonra.json", "05-geri-alma-istegi.json", "06-geri-alma-sonrasi.json" },
                     Directory.GetFiles(sonuc.Klasor).Select(Path.GetFileName).OrderBy(a => a));
@@ -61,21 +57,21 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             {
                 var servis = new YazmaTestiServisi(s.Oturum.Api);
-                var ilk = Bekle(servis.CalistirAsync(UrunId));
+                var ilk = FormYardimi.Bekle(servis.CalistirAsync(UrunId));
                 string yedek = Path.Combine(ilk.Klasor, "01-once-YEDEK.json");
                 // Test yarıda kalmış gibi: fiyat değişmiş durumda.
-                Assert.True(Bekle(s.Oturum.Api.UrunGuncelleAsync(UrunId, YazilabilirAlanlar.SadeceFiyat("TRY", "555.00"))).Basarili);
+                Assert.True(FormYardimi.Bekle(s.Oturum.Api.UrunGuncelleAsync(UrunId, YazilabilirAlanlar.SadeceFiyat("TRY", "555.00"))).Basarili);
 
-                Assert.Null(Bekle(servis.YedektenFiyatiGeriAlAsync(yedek)));
-                var urun = Bekle(s.Oturum.Api.UrunGetirAsync(UrunId)).Veri;
+                Assert.Null(FormYardimi.Bekle(servis.YedektenFiyatiGeriAlAsync(yedek)));
+                var urun = FormYardimi.Bekle(s.Oturum.Api.UrunGetirAsync(UrunId)).Veri;
                 Assert.Equal("129.00", urun.Fiyat.Fiyat);
                 Assert.Equal(40, urun.StokAdedi);
 
-                Assert.StartsWith("Yedek dosya bulunamadı", Bekle(servis.YedektenFiyatiGeriAlAsync(yedek + ".yok")));
-                var bos = Bekle(servis.CalistirAsync(" "));
+                Assert.StartsWith("Yedek dosya bulunamadı", FormYardimi.Bekle(servis.YedektenFiyatiGeriAlAsync(yedek + ".yok")));
+                var bos = FormYardimi.Bekle(servis.CalistirAsync(" "));
                 Assert.Null(bos.Klasor);
                 Assert.Equal("Test için bir ürün kimliği gerekli.", bos.Hata);
-                var yok = Bekle(servis.CalistirAsync("99999999"));
+                var yok = FormYardimi.Bekle(servis.CalistirAsync("99999999"));
                 Assert.False(yok.Tamamlandi);
                 Assert.Equal("Ölçülemedi", yok.Karar);
                 Assert.Equal("Test ürünü okunamadı. Kimliği doğru mu?", yok.Hata);
@@ -91,31 +87,31 @@ namespace ShopierPanel.Tests
             {
                 var api = s.Oturum.Api;
 
-                var webhook = Bekle(api.WebhooklariListeleAsync()).Veri.Single();
+                var webhook = FormYardimi.Bekle(api.WebhooklariListeleAsync()).Veri.Single();
                 Assert.Equal("order.created", webhook.Olay);
                 Assert.Equal("https://otomasyon.example/hook/siparis", webhook.Url);
 
-                var kargolar = Bekle(api.KargolariListeleAsync());
+                var kargolar = FormYardimi.Bekle(api.KargolariListeleAsync());
                 Assert.Equal(1, kargolar.Sayfa.ToplamKayit);
                 Assert.Equal("KK100001", kargolar.Veri[0].Kod);
                 Assert.Equal("YK20261129001", kargolar.Veri[0].TakipNo);
                 Assert.Equal("90000103", (string)kargolar.Veri[0].Ek["orderId"]);
 
-                var siparis = Bekle(api.SiparisGetirAsync("90000102")).Veri;
+                var siparis = FormYardimi.Bekle(api.SiparisGetirAsync("90000102")).Veri;
                 Assert.Equal("fulfilled", siparis.Durum);
                 Assert.Equal(new DateTimeOffset(2026, 8, 30, 11, 12, 55, TimeSpan.FromHours(3)), siparis.OlusturmaTarihi);
                 Assert.Equal("279.40", siparis.Toplamlar.Toplam);
                 Assert.Equal("Hediye paketi", (string)siparis.Kalemler.Single().Opsiyonlar.Single()["title"]);
                 Assert.Equal("İzmir", siparis.TeslimatBilgisi.Il);
                 Assert.Equal("MNG7788123", siparis.Sevkiyatlar.Single().TakipNo);
-                Assert.Equal("77000001", Bekle(api.SiparisGetirAsync("90000103")).Veri.ParaIadeleri.Single().Id);
+                Assert.Equal("77000001", FormYardimi.Bekle(api.SiparisGetirAsync("90000103")).Veri.ParaIadeleri.Single().Id);
 
-                Assert.Equal("Renk", Bekle(api.VaryasyonGetirAsync("5001")).Veri.Baslik);
-                var secim = Bekle(api.SecimGetirAsync("5102")).Veri;
+                Assert.Equal("Renk", FormYardimi.Bekle(api.VaryasyonGetirAsync("5001")).Veri.Baslik);
+                var secim = FormYardimi.Bekle(api.SecimGetirAsync("5102")).Veri;
                 Assert.Equal("Lacivert", secim.Baslik);
                 Assert.Equal("5001", secim.VaryasyonId);
 
-                var yok = Bekle(api.SecimGetirAsync("0"));
+                var yok = FormYardimi.Bekle(api.SecimGetirAsync("0"));
                 Assert.Equal(404, yok.HttpKod);
                 Assert.Equal("bulunamadi", yok.Hata.Kod);
             }
@@ -128,27 +124,27 @@ namespace ShopierPanel.Tests
             {
                 var api = s.Oturum.Api;
 
-                Assert.True(Bekle(api.KargoKoduSilAsync("KK100001")).Veri);
-                Assert.Empty(Bekle(api.KargolariListeleAsync()).Veri);
-                var tekrar = Bekle(api.KargoKoduSilAsync("KK100001"));
+                Assert.True(FormYardimi.Bekle(api.KargoKoduSilAsync("KK100001")).Veri);
+                Assert.Empty(FormYardimi.Bekle(api.KargolariListeleAsync()).Veri);
+                var tekrar = FormYardimi.Bekle(api.KargoKoduSilAsync("KK100001"));
                 Assert.True(tekrar.Veri);
                 Assert.Equal(404, tekrar.HttpKod);
 
                 // Yalnız gönderilen alan değişir.
-                var kod = Bekle(api.IndirimKoduGuncelleAsync("84000001", new { numAvailable = 5, expiresAt = "2027-02-01+0300" }));
+                var kod = FormYardimi.Bekle(api.IndirimKoduGuncelleAsync("84000001", new { numAvailable = 5, expiresAt = "2027-02-01+0300" }));
                 Assert.True(kod.Basarili, kod.HataMetni);
                 Assert.Equal(5, kod.Veri.KalanAdet);
                 Assert.Equal(12, kod.Veri.KullanilanAdet);
                 Assert.Equal("YILBASI10", kod.Veri.Kod);
                 Assert.Equal(new DateTime(2027, 2, 1), kod.Veri.BitisTarihi.Value.Date);
 
-                var oto = Bekle(api.OtomatikIndirimGuncelleAsync("85000001", new { title = "Mutfakta 3 al %20", percentOff = "20" }));
+                var oto = FormYardimi.Bekle(api.OtomatikIndirimGuncelleAsync("85000001", new { title = "Mutfakta 3 al %20", percentOff = "20" }));
                 Assert.True(oto.Basarili, oto.HataMetni);
                 Assert.Equal("20%", oto.Veri.IndirimMetni);
                 Assert.Equal("1 kategori", oto.Veri.KapsamMetni);
-                Assert.Equal("Mutfakta 3 al %20", Bekle(api.OtomatikIndirimlerAsync()).Veri.Single().Baslik);
+                Assert.Equal("Mutfakta 3 al %20", FormYardimi.Bekle(api.OtomatikIndirimlerAsync()).Veri.Single().Baslik);
 
-                var gecersiz = Bekle(api.OtomatikIndirimGuncelleAsync("85000001", new { expiresAt = "2026-11-01+0300" }));
+                var gecersiz = FormYardimi.Bekle(api.OtomatikIndirimGuncelleAsync("85000001", new { expiresAt = "2026-11-01+0300" }));
                 Assert.Equal(400, gecersiz.HttpKod);
                 Assert.Equal("gecersizTarih", gecersiz.Hata.Kod);
             }
@@ -163,11 +159,11 @@ namespace ShopierPanel.Tests
             {
                 var api = s.Oturum.Api;
 
-                var bakiye = Bekle(api.BakiyeGetirAsync()).Veri.Single();
+                var bakiye = FormYardimi.Bekle(api.BakiyeGetirAsync()).Veri.Single();
                 Assert.Equal("TRY", bakiye.ParaBirimi);
                 Assert.Equal("576.88", bakiye.Tutar);
 
-                var islem = Bekle(api.SiparisIslemiAsync("90000101")).Veri;
+                var islem = FormYardimi.Bekle(api.SiparisIslemiAsync("90000101")).Veri;
                 Assert.Equal("charge", islem.Tip);
                 Assert.Equal("416.90", islem.Brut.KaynakTutar);
                 Assert.Equal("1.0000", islem.Brut.DovizKuru);
@@ -175,15 +171,15 @@ namespace ShopierPanel.Tests
                 Assert.Equal("381.93", islem.Net.Single().Tutar);
                 Assert.Equal("66000001", (string)islem.Ek["payoutId"]);
 
-                var odemeler = Bekle(api.OdemeleriListeleAsync()).Veri;
+                var odemeler = FormYardimi.Bekle(api.OdemeleriListeleAsync()).Veri;
                 Assert.Equal(2, odemeler.Count);
                 var odeme = odemeler.Single(o => o.Id == "66000001");
                 Assert.Equal("paid", odeme.Durum);
                 Assert.Equal("TR330006100519786457841326", odeme.Hedef.Iban);
                 Assert.Equal(new DateTimeOffset(2026, 9, 5, 10, 0, 0, TimeSpan.FromHours(3)), odeme.Tarih);
-                Assert.Equal(new[] { "88000001", "88000002" }, Bekle(api.OdemeIslemleriAsync("66000001")).Veri.Select(i => i.Id).OrderBy(i => i));
+                Assert.Equal(new[] { "88000001", "88000002" }, FormYardimi.Bekle(api.OdemeIslemleriAsync("66000001")).Veri.Select(i => i.Id).OrderBy(i => i));
 
-                var iadeler = Bekle(api.IadeleriListeleAsync()).Veri;
+                var iadeler = FormYardimi.Bekle(api.IadeleriListeleAsync()).Veri;
                 var kismi = iadeler.Single(i => i.Id == "77000001");
                 Assert.Equal("59.90", kismi.Toplam);
                 Assert.Equal("90000103", kismi.SiparisId);
@@ -199,7 +195,7 @@ namespace ShopierPanel.Tests
         {
             using (var s = new StubOturumu())
             {
-                var sonuc = Bekle(Servis(s.Sunucu.Adres, "yanlis-token").UrunleriListeleAsync());
+                var sonuc = FormYardimi.Bekle(Servis(s.Sunucu.Adres, "yanlis-token").UrunleriListeleAsync());
 
                 Assert.False(sonuc.Basarili);
                 Assert.Equal(401, sonuc.HttpKod);
@@ -214,7 +210,7 @@ namespace ShopierPanel.Tests
         [Fact]
         public void KapaliPortaIstekAgHatasiOlarakDoner()
         {
-            var sonuc = Bekle(Servis("http://127.0.0.1:" + YerelDinleyici.BosPort() + "/", Ortak.Token).UrunGetirAsync(UrunId));
+            var sonuc = FormYardimi.Bekle(Servis("http://127.0.0.1:" + YerelDinleyici.BosPort() + "/", Ortak.Token).UrunGetirAsync(UrunId));
 
             Assert.False(sonuc.Basarili);
             Assert.Equal(0, sonuc.HttpKod);
@@ -229,10 +225,10 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             {
                 var api = s.Oturum.Api;
-                var ilk = Bekle(api.UrunleriListeleAsync());
+                var ilk = FormYardimi.Bekle(api.UrunleriListeleAsync());
                 Assert.False(string.IsNullOrEmpty(ilk.ETag));
 
-                var ayni = Bekle(api.UrunleriListeleAsync(1, 50, ilk.ETag));
+                var ayni = FormYardimi.Bekle(api.UrunleriListeleAsync(1, 50, ilk.ETag));
                 Assert.True(ayni.Basarili);
                 Assert.True(ayni.Degismedi);
                 Assert.Equal(304, ayni.HttpKod);
@@ -240,8 +236,8 @@ namespace ShopierPanel.Tests
                 Assert.Null(ayni.HataMetni);
                 Assert.Equal(ilk.Sayfa.ToplamKayit, ayni.Sayfa.ToplamKayit);
 
-                Bekle(api.UrunGuncelleAsync(UrunId, new { stockQuantity = 39 }));
-                var yeni = Bekle(api.UrunleriListeleAsync(1, 50, ilk.ETag));
+                FormYardimi.Bekle(api.UrunGuncelleAsync(UrunId, new { stockQuantity = 39 }));
+                var yeni = FormYardimi.Bekle(api.UrunleriListeleAsync(1, 50, ilk.ETag));
                 Assert.False(yeni.Degismedi);
                 Assert.NotEqual(ilk.ETag, yeni.ETag);
                 Assert.Equal(39, yeni.Veri.Single(u => u.Id == UrunId).StokAdedi);
@@ -257,11 +253,11 @@ namespace ShopierPanel.Tests
             {
                 var api = Servis(sunucu.Adres, Ortak.Token);
 
-                var hata = Bekle(api.UrunGetirAsync(UrunId));
+                var hata = FormYardimi.Bekle(api.UrunGetirAsync(UrunId));
                 Assert.Equal("http502", hata.Hata.Kod);
                 Assert.Equal("<html>bakim</html>", hata.HataMetni);
 
-                var bozuk = Bekle(api.UrunGetirAsync(UrunId));
+                var bozuk = FormYardimi.Bekle(api.UrunGetirAsync(UrunId));
                 Assert.False(bozuk.Basarili);
                 Assert.Equal(200, bozuk.HttpKod);
                 Assert.Equal("ayristirma", bozuk.Hata.Kod);

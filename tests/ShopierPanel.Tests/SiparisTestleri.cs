@@ -24,18 +24,7 @@ namespace ShopierPanel.Tests
 {
     public class SiparisTestleri
     {
-        /// <summary>Koşul tutana kadar (en çok 30 sn) mesaj döngüsünü çalıştırır.</summary>
-        internal static void Bekle(Func<bool> kosul)
-        {
-            var sinir = DateTime.UtcNow.AddSeconds(30);
-            while (!kosul() && DateTime.UtcNow < sinir) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(kosul(), "Beklenen durum oluşmadı.");
-        }
 
-        private static T Alan<T>(object nesne, string ad)
-        {
-            return (T)AnaFormTestleri.Alan(nesne, ad);
-        }
 
         private static List<string> Kimlikler(SiparisDepo depo, SiparisFiltresi filtre = null)
         {
@@ -61,11 +50,11 @@ namespace ShopierPanel.Tests
 
                 // Ayna boşken bölüm açılınca varsayılan kapsamla (kargolanmamışlar) çekilir.
                 panel.BolumAcildi();
-                Bekle(() => Alan<CancellationTokenSource>(panel, "_iptalKaynak") == null);
+                FormYardimi.Bekle(() => FormYardimi.Alan<CancellationTokenSource>(panel, "_iptalKaynak") == null);
                 Assert.Equal(tum.Where(x => x.Durum == "unfulfilled").Select(x => x.Id).OrderBy(x => x),
                              Kimlikler(depo).OrderBy(x => x));
 
-                var kapsam = Alan<ComboBox>(panel, "_cmbKapsam");
+                var kapsam = FormYardimi.Alan<ComboBox>(panel, "_cmbKapsam");
                 var beklenen = new Dictionary<string, Func<Siparis, bool>>
                 {
                     { "son90", x => x.OlusturmaTarihi >= DateTimeOffset.UtcNow.AddDays(-90) },
@@ -82,10 +71,10 @@ namespace ShopierPanel.Tests
                     string deger = ((FiltreSecenek)kapsam.SelectedItem).Deger ?? "";
                     if (deger == "aralik")
                     {
-                        Alan<DateTimePicker>(panel, "_dtBaslangic").Value = new DateTime(2026, 8, 30);
-                        Alan<DateTimePicker>(panel, "_dtBitis").Value = new DateTime(2026, 11, 28);
+                        FormYardimi.Alan<DateTimePicker>(panel, "_dtBaslangic").Value = new DateTime(2026, 8, 30);
+                        FormYardimi.Alan<DateTimePicker>(panel, "_dtBitis").Value = new DateTime(2026, 11, 28);
                     }
-                    AnaFormTestleri.Calistir(panel, "SenkronlaAsync");
+                    FormYardimi.CagirBekle(panel, "SenkronlaAsync");
                     Assert.True(depo.Sayi() > 0, deger);
                     Assert.Equal(tum.Where(beklenen[deger]).Select(x => x.Id).OrderBy(x => x), Kimlikler(depo).OrderBy(x => x));
                 }
@@ -99,8 +88,8 @@ namespace ShopierPanel.Tests
             using (var panel = new SiparislerPaneli())
             {
                 HepsiniCek(s.Oturum);
-                var tablo = Alan<DataGridView>(panel, "_tablo");
-                var sayac = Alan<Label>(panel, "_lblSayac");
+                var tablo = FormYardimi.Alan<DataGridView>(panel, "_tablo");
+                var sayac = FormYardimi.Alan<Label>(panel, "_lblSayac");
                 panel.Tazele();
                 Assert.Equal(5, tablo.Rows.Count);
                 // En yeni önde; tutar Türkçe biçimde, durum etiketle.
@@ -110,24 +99,24 @@ namespace ShopierPanel.Tests
                 Assert.Equal("5 sipariş (aynada)", sayac.Text);
 
                 // Arama, durum, ödeme ve takip süzgeçleri.
-                Alan<TextBox>(panel, "_txtArama").Text = "kaya";
+                FormYardimi.Alan<TextBox>(panel, "_txtArama").Text = "kaya";
                 panel.Tazele();
                 Assert.Equal(new[] { "90000102" }, tablo.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["id"].Value));
                 Assert.Equal("1 / 5 sipariş (filtreli / aynada)", sayac.Text);
-                Alan<TextBox>(panel, "_txtArama").Text = "";
-                Alan<ComboBox>(panel, "_cmbDurum").SelectedIndex = 1;
+                FormYardimi.Alan<TextBox>(panel, "_txtArama").Text = "";
+                FormYardimi.Alan<ComboBox>(panel, "_cmbDurum").SelectedIndex = 1;
                 Assert.Equal(2, tablo.Rows.Count);
-                Alan<ComboBox>(panel, "_cmbDurum").SelectedIndex = 0;
-                Alan<ComboBox>(panel, "_cmbOdeme").SelectedIndex = 2;
+                FormYardimi.Alan<ComboBox>(panel, "_cmbDurum").SelectedIndex = 0;
+                FormYardimi.Alan<ComboBox>(panel, "_cmbOdeme").SelectedIndex = 2;
                 Assert.Equal(0, tablo.Rows.Count);
-                Alan<ComboBox>(panel, "_cmbOdeme").SelectedIndex = 0;
-                Alan<ComboBox>(panel, "_cmbTakip").SelectedIndex = 2;
+                FormYardimi.Alan<ComboBox>(panel, "_cmbOdeme").SelectedIndex = 0;
+                FormYardimi.Alan<ComboBox>(panel, "_cmbTakip").SelectedIndex = 2;
                 Assert.Equal(3, tablo.Rows.Count);
-                Alan<ComboBox>(panel, "_cmbTakip").SelectedIndex = 0;
+                FormYardimi.Alan<ComboBox>(panel, "_cmbTakip").SelectedIndex = 0;
 
                 // Seçilen siparişin ayrıntısı aynadaki tam kayıttan.
                 tablo.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["id"].Value == "90000103").Selected = true;
-                string ayrinti = Alan<TextBox>(panel, "_txtAyrinti").Text;
+                string ayrinti = FormYardimi.Alan<TextBox>(panel, "_txtAyrinti").Text;
                 Assert.Contains("KALEMLER (2)", ayrinti);
                 Assert.Contains("YK20261129001", ayrinti);
                 Assert.Contains("İADELER (1)", ayrinti);
@@ -155,7 +144,7 @@ namespace ShopierPanel.Tests
 
                 using (var form = new KargoFormu(id, "", "", false))
                 {
-                    Alan<TextBox>(form, "_txtTakip").Text = "YK555";
+                    FormYardimi.Alan<TextBox>(form, "_txtTakip").Text = "YK555";
                     var sonuc = oturum.Api.SiparisGuncelleAsync(id, form.Govde).Result;
                     Assert.True(sonuc.Basarili, sonuc.HataMetni);
                     depo.Kaydet(sonuc.Veri, DateTime.UtcNow.ToString("o"));
@@ -179,7 +168,7 @@ namespace ShopierPanel.Tests
                 using (var form = new KargoFormu("90000104", "", "", true))
                 {
                     Assert.Empty(form.Govde);
-                    Alan<TextBox>(form, "_txtNot").Text = "İndirme bağlantısı e-postayla gönderildi.";
+                    FormYardimi.Alan<TextBox>(form, "_txtNot").Text = "İndirme bağlantısı e-postayla gönderildi.";
                     var f = (Dictionary<string, object>)form.Govde["fulfillments"];
                     Assert.Equal("digital", f["productType"]);
                     Assert.False(f.ContainsKey("shippingCompany"));
@@ -221,8 +210,8 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var form = new KargoKoduFormu("90000105"))
             {
-                Alan<ComboBox>(form, "_cmbFirma").SelectedIndex = 1;
-                Alan<ComboBox>(form, "_cmbTip").SelectedIndex = 2;
+                FormYardimi.Alan<ComboBox>(form, "_cmbFirma").SelectedIndex = 1;
+                FormYardimi.Alan<ComboBox>(form, "_cmbTip").SelectedIndex = 2;
                 form.GetType().GetMethod("Uret", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
                 Assert.Equal(DialogResult.OK, form.DialogResult);
 
@@ -315,11 +304,11 @@ namespace ShopierPanel.Tests
 
                     using (var panel = new SiparislerPaneli())
                     {
-                        var tablo = Alan<DataGridView>(panel, "_tablo");
+                        var tablo = FormYardimi.Alan<DataGridView>(panel, "_tablo");
                         Assert.Equal(100, tablo.Rows.Count);
                         Assert.Equal("80000119", tablo.Rows[0].Cells["id"].Value);
-                        AnaFormTestleri.Tikla(Alan<Button>(panel, "_btnSonraki"));
-                        Assert.Equal("Sayfa 2 / 2", Alan<Label>(panel, "_lblSayfa").Text);
+                        FormYardimi.Tikla(FormYardimi.Alan<Button>(panel, "_btnSonraki"));
+                        Assert.Equal("Sayfa 2 / 2", FormYardimi.Alan<Label>(panel, "_lblSayfa").Text);
                         Assert.Equal(20, tablo.Rows.Count);
                         Assert.Equal("80000019", tablo.Rows[0].Cells["id"].Value);
                     }

@@ -22,73 +22,8 @@ using Xunit;
 
 namespace ShopierPanel.Tests
 {
-    /// <summary>Formların özel alan ve metotlarına erişim, mesaj döngüsünü döndürerek bekleme.</summary>
-    internal static class FormYardimi
+    internal static partial class FormYardimi
     {
-        private const BindingFlags Bayrak = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-        public static T Alan<T>(object nesne, string ad)
-        {
-            return (T)nesne.GetType().GetField(ad, Bayrak).GetValue(nesne);
-        }
-
-        public static object Cagir(object nesne, string ad, params object[] argumanlar)
-        {
-            try { return nesne.GetType().GetMethod(ad, Bayrak).Invoke(nesne, argumanlar); }
-            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
-
-        /// <summary>Async metodu çağırır ve biterken mesaj döngüsünü döndürür.</summary>
-        public static void CagirBekle(object nesne, string ad, params object[] argumanlar)
-        {
-            var gorev = (Task)Cagir(nesne, ad, argumanlar);
-            Bekle(() => gorev.IsCompleted);
-            gorev.GetAwaiter().GetResult();
-        }
-
-        public static void Bekle(Func<bool> kosul)
-        {
-            var sure = Stopwatch.StartNew();
-            while (!kosul())
-            {
-                Assert.True(sure.Elapsed < TimeSpan.FromSeconds(20), "Beklenen durum gelmedi.");
-                Application.DoEvents();
-                Thread.Sleep(5);
-            }
-        }
-
-        /// <summary>
-        /// Başlığı verilen önekle başlayan pencere açılınca (ShowDialog içindeyken) işlemi bir kez
-        /// üzerinde çalıştırır.
-        /// </summary>
-        public static IDisposable PencereyiYanitla(string baslikOneki, Action<Form> islem)
-        {
-            var saat = new System.Windows.Forms.Timer { Interval = 30 };
-            saat.Tick += (s, e) =>
-            {
-                foreach (Form acik in Application.OpenForms)
-                {
-                    if (!acik.Visible || !acik.Text.StartsWith(baslikOneki, StringComparison.Ordinal)) continue;
-                    saat.Stop();
-                    islem(acik);
-                    return;
-                }
-            };
-            saat.Start();
-            return saat;
-        }
-
-        /// <summary>UiYardimci.MetinSor penceresini verilen metinle "Tamam"lar.</summary>
-        public static IDisposable MetinYanitla(string pencereBasligi, string yanit)
-        {
-            return PencereyiYanitla(pencereBasligi, pencere =>
-            {
-                foreach (Control k in pencere.Controls)
-                    if (k is TextBox) k.Text = yanit;
-                pencere.DialogResult = DialogResult.OK;
-            });
-        }
-
         /// <summary>Panelin "Tam senkron"u: önce kategoriler, sonra bütün ürün sayfaları.</summary>
         public static SenkronSonucu Aynala(Oturum oturum, bool etagKullan = false,
             IProgress<SenkronDurumu> ilerleme = null, CancellationToken iptal = default(CancellationToken))
