@@ -35,44 +35,29 @@ namespace ShopierPanel.Tests
             return f;
         }
 
-        /// <summary>KuralFormu.UygulaAsync'in onaydan sonraki kuyruk yazımı.</summary>
-        private static string KuralKuyrugaYaz(KuralPlani plan, KuyrukDepo kuyruk)
+        /// <summary>Formun "Uygula"sı; onay penceresi "Evet"lenir. Dönen: kuyruk grubunun kimliği.</summary>
+        private static string FormlaUygula(Form f, string onayBasligi)
         {
-            Assert.True(LisansKapisi.TopluIzni(plan.UygulanabilirSayisi, "toplu_kural").Izinli);
-            string grupId = KuyrukDepo.YeniGrupId();
-            kuyruk.GrupAciklamasi(grupId, "Toplu kural · " + plan.UygulanabilirSayisi + " ürün");
-            foreach (KuralSatiri s in plan.Satirlar)
-            {
-                if (!s.Uygulanabilir) continue;
-                var geriAlGovde = new List<KeyValuePair<string, string[]>>();
-                if (s.YeniFiyat != null && s.YeniFiyat != s.EskiFiyat)
-                {
-                    geriAlGovde.Add(new KeyValuePair<string, string[]>("fiyat", new[] { s.EskiFiyat ?? "", s.YeniFiyat }));
-                    string para = (string)((Dictionary<string, object>)s.Govde["priceData"])["currency"];
-                    geriAlGovde.Add(new KeyValuePair<string, string[]>("currency", new[] { para, para }));
-                }
-                if (s.YeniGizli != null && s.EskiGizli != null && s.EskiGizli != s.YeniGizli)
-                    geriAlGovde.Add(new KeyValuePair<string, string[]>("listeleme",
-                        new[] { s.EskiGizli.Value ? "Gizli" : "Açık", s.YeniGizli.Value ? "Gizli" : "Açık" }));
-                if (s.YeniStok != null)
-                    geriAlGovde.Add(new KeyValuePair<string, string[]>("stok",
-                        new[] { s.EskiStok == null ? "" : s.EskiStok.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), s.YeniStok.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) }));
-                kuyruk.Ekle(grupId, "urun_guncelle", s.UrunId, s.Govde, geriAlGovde);
-            }
-            return grupId;
+            using (FormYardimi.PencereyiYanitla(onayBasligi, p => p.DialogResult = DialogResult.Yes))
+                FormYardimi.CagirBekle(f, "UygulaAsync");
+            return FormYardimi.Alan<string>(f, "_grupId");
+        }
+
+        /// <summary>Formun "Bu işlemi geri al"ı; onay penceresi "Evet"lenir.</summary>
+        private static void FormlaGeriAl(Form f)
+        {
+            using (FormYardimi.PencereyiYanitla("Geri al", p => p.DialogResult = DialogResult.Yes))
+                FormYardimi.CagirBekle(f, "GeriAlAsync");
+        }
+
+        private static GrupOzeti Grup(Oturum oturum, string grupId)
+        {
+            return new KuyrukDepo(oturum.Db).Gruplar().Single(g => g.GrupId == grupId);
         }
 
         private static KuyrukServisi Servis(Oturum oturum)
         {
             return new KuyrukServisi(oturum.Api, new KuyrukDepo(oturum.Db), new UrunDepo(oturum.Db), oturum.Kullanim);
-        }
-
-        /// <summary>Formların GeriAlAsync'i (onay penceresi dışında).</summary>
-        private static KuyrukSonucu GeriAl(Oturum oturum, string grupId)
-        {
-            Assert.True(LisansKapisi.OzellikIzni("geri_alma", "İşlemi geri alma").Izinli);
-            Assert.True(new KuyrukDepo(oturum.Db).GeriAlinabilirSayisi(grupId) > 0);
-            return Servis(oturum).GeriAlAsync(grupId, null, CancellationToken.None).Result;
         }
 
         /// <summary>İlk satırı başlık olan "Ürünler" sayfalı bir çalışma kitabı yazar.</summary>
@@ -99,39 +84,6 @@ namespace ShopierPanel.Tests
             FormYardimi.Alan<TextBox>(f, "_txtDosya").Text = yol;
             FormYardimi.Cagir(f, "Onizle");
             return f;
-        }
-
-        /// <summary>IceAktarmaFormu.UygulaAsync'in onaydan sonraki adımları.</summary>
-        private static KeyValuePair<string, KuyrukSonucu> IceAktarmaUygula(Oturum oturum, IceAktarmaFormu f)
-        {
-            var plan = FormYardimi.Alan<IceAktarmaPlani>(f, "_plan");
-            Assert.True(LisansKapisi.TopluIzni(plan.UygulanabilirSayisi, null).Izinli);
-            var kuyruk = new KuyrukDepo(oturum.Db);
-            string grupId = KuyrukDepo.YeniGrupId();
-            kuyruk.GrupAciklamasi(grupId, "Excel toplu güncelleme · " + Path.GetFileName(plan.DosyaYolu) + " · " + plan.UygulanabilirSayisi + " ürün");
-            if (plan.YeniSayisi > 0)
-                FormYardimi.CagirBekle(f, "GorselleriYukleAsync");
-            foreach (IceAktarmaSatiri s in plan.Satirlar)
-            {
-                if (!s.Uygulanabilir) continue;
-                if (s.YeniMi)
-                {
-                    if (FormYardimi.Alan<string>(f, "_yeniUrunKapali") == null) kuyruk.Ekle(grupId, "urun_olustur", s.UrunId ?? "", s.Govde, null);
-                }
-                else
-                {
-                    var eski = new List<KeyValuePair<string, string[]>>();
-                    foreach (var d in s.Degisiklikler) eski.Add(new KeyValuePair<string, string[]>(d.Alan, new[] { d.EskiDeger, d.YeniDeger }));
-                    if (s.Govde.ContainsKey("priceData"))
-                    {
-                        string para = (string)((Dictionary<string, object>)s.Govde["priceData"])["currency"];
-                        eski.Add(new KeyValuePair<string, string[]>("currency", new[] { para, para }));
-                    }
-                    kuyruk.Ekle(grupId, "urun_guncelle", s.UrunId, s.Govde, eski);
-                }
-            }
-            var sonuc = Servis(oturum).UygulaAsync(grupId, null, CancellationToken.None).Result;
-            return new KeyValuePair<string, KuyrukSonucu>(grupId, sonuc);
         }
 
         /// <summary>Dolar fiyatlı bir ürün açar (para birimi yalnız oluştururken seçilir).</summary>
@@ -213,9 +165,9 @@ namespace ShopierPanel.Tests
                     new[] { "41027732", "", "139,90", "", "" },
                     new[] { "", "Bambu Kaşık", "45", "10", "https://gorsel.example/kasik.jpg" })))
                 {
-                    var uygula = IceAktarmaUygula(s.Oturum, f);
-                    Assert.Equal(2, uygula.Value.Basarili);
-                    Assert.Equal(0, uygula.Value.Hatali);
+                    var grup = Grup(s.Oturum, FormlaUygula(f, "Toplu güncelleme"));
+                    Assert.Equal(2, grup.Basarili);
+                    Assert.Equal(0, grup.Hatali);
                 }
 
                 var sunucu = SunucudakiUrunler(s.Oturum);
@@ -246,17 +198,14 @@ namespace ShopierPanel.Tests
                     new[] { "41027736", "", "", "70", "", "", "", "" },
                     new[] { dolarli, "", "14", "", "", "", "", "" })))
                 {
-                    var uygula = IceAktarmaUygula(s.Oturum, f);
-                    Assert.Equal(3, uygula.Value.Basarili);
-                    grupId = uygula.Key;
-                }
-                Assert.Equal(3, new KuyrukDepo(s.Oturum.Db).GeriAlinabilirSayisi(grupId));
-                Assert.Equal("259.90", SunucudakiUrunler(s.Oturum)["41027735"].Fiyat.Fiyat);
+                    grupId = FormlaUygula(f, "Toplu güncelleme");
+                    Assert.Equal(3, Grup(s.Oturum, grupId).Basarili);
+                    Assert.Equal(3, new KuyrukDepo(s.Oturum.Db).GeriAlinabilirSayisi(grupId));
+                    Assert.Equal("259.90", SunucudakiUrunler(s.Oturum)["41027735"].Fiyat.Fiyat);
 
-                // "Bu işlemi geri al"
-                var geri = GeriAl(s.Oturum, grupId);
-                Assert.Equal(new string[0], geri.HataOrnekleri);
-                Assert.Equal(3, geri.Basarili);
+                    // "Bu işlemi geri al"
+                    FormlaGeriAl(f);
+                }
 
                 var sonra = SunucudakiUrunler(s.Oturum);
                 foreach (var id in new[] { "41027735", "41027736", dolarli })
@@ -333,10 +282,7 @@ namespace ShopierPanel.Tests
                 using (var f = KuralOnizle(s.Oturum, "yuzde_artir", "10", "tam_sayi", "gizle"))
                 {
                     var kuyruk = new KuyrukDepo(s.Oturum.Db);
-                    string grupId = KuralKuyrugaYaz(FormYardimi.Alan<KuralPlani>(f, "_plan"), kuyruk);
-                    var sonuc = Servis(s.Oturum).UygulaAsync(grupId, null, CancellationToken.None).Result;
-                    Assert.Equal(6, sonuc.Basarili);
-                    Assert.Equal(0, sonuc.Hatali);
+                    string grupId = FormlaUygula(f, "Toplu kural uygula");
                     Assert.Equal(6, kuyruk.Gruplar().Single(g => g.GrupId == grupId).Basarili);
                     Assert.Equal(6, kuyruk.GeriAlinabilirSayisi(grupId));
                 }
@@ -362,15 +308,13 @@ namespace ShopierPanel.Tests
                 string grupId;
                 using (var f = KuralOnizle(s.Oturum, "yuzde_artir", "10", "tam_sayi", "gizle"))
                 {
-                    grupId = KuralKuyrugaYaz(FormYardimi.Alan<KuralPlani>(f, "_plan"), new KuyrukDepo(s.Oturum.Db));
-                    Assert.Equal(7, Servis(s.Oturum).UygulaAsync(grupId, null, CancellationToken.None).Result.Basarili);
-                }
-                Assert.Equal("14.00", SunucudakiUrunler(s.Oturum)[dolarli].Fiyat.Fiyat);
+                    grupId = FormlaUygula(f, "Toplu kural uygula");
+                    Assert.Equal(7, Grup(s.Oturum, grupId).Basarili);
+                    Assert.Equal("14.00", SunucudakiUrunler(s.Oturum)[dolarli].Fiyat.Fiyat);
 
-                // "Bu işlemi geri al"; dolarlı ürün de kendi para birimiyle geri döner.
-                var geri = GeriAl(s.Oturum, grupId);
-                Assert.Equal(new string[0], geri.HataOrnekleri);
-                Assert.Equal(7, geri.Basarili);
+                    // "Bu işlemi geri al"; dolarlı ürün de kendi para birimiyle geri döner.
+                    FormlaGeriAl(f);
+                }
 
                 var sonra = SunucudakiUrunler(s.Oturum);
                 foreach (var id in once.Keys)
@@ -413,7 +357,7 @@ namespace ShopierPanel.Tests
                 }
                 Assert.Equal(0, kuyruk.GeriAlinabilirSayisi(iptalGrubu));
 
-                var geri = GeriAl(s.Oturum, grupId);
+                var geri = Servis(s.Oturum).GeriAlAsync(grupId, null, CancellationToken.None).Result;
                 Assert.Equal(1, geri.Basarili);
                 Assert.Equal(0, geri.Hatali);
                 Assert.Equal(65, FormYardimi.Sunucudan(s.Oturum, "41027736").StokAdedi);
