@@ -159,17 +159,19 @@ namespace ShopierPanel.Tests
             {
                 var oturum = s.Oturum;
                 panel.OturumTazele();
-                // IadeFormu onaylanınca panelin gönderdiği biçim (sipariş, "0.00" tutar, not), sonra
-                // panelin sırasıyla iadeler, bakiye ve kartlar.
-                var sonuc = oturum.Api.IadeOlusturAsync("90000105", "100.00", "Kupa kırık geldi.").Result;
-                Assert.True(sonuc.Basarili, sonuc.HataMetni);
-                oturum.Kullanim.Ekle(1, 0, 0, 0);
-                FormYardimi.CagirBekle(panel, "IadeleriYukleAsync");
-                FormYardimi.CagirBekle(panel, "BakiyeYukleAsync");
-                FormYardimi.CagirBekle(panel, "OzetiKur", FormYardimi.Alan<List<Bakiye>>(panel, "_bakiyeler"),
-                    FormYardimi.Alan<List<Odeme>>(panel, "_odemeler"), new AynaDepo(oturum.Db).IadeleriOku());
+                // "Yeni iade başlat": form doldurulur, kutu işaretlenir, "İadeyi onayla"ya Evet.
+                using (FormYardimi.PencereyiYanitla("İadeyi onayla", p => p.DialogResult = DialogResult.Yes))
+                using (FormYardimi.PencereyiYanitla("Yeni iade başlat", form =>
+                {
+                    FormYardimi.Alan<TextBox>(form, "_txtSiparis").Text = "90000105";
+                    FormYardimi.Alan<TextBox>(form, "_txtTutar").Text = "100";
+                    FormYardimi.Alan<TextBox>(form, "_txtNot").Text = "Kupa kırık geldi.";
+                    FormYardimi.Alan<CheckBox>(form, "_chkAnladim").Checked = true;
+                    FormYardimi.Cagir(form, "Gonder");
+                }))
+                    FormYardimi.CagirBekle(panel, "IadeOlusturAsync");
 
-                var yeni = new AynaDepo(oturum.Db).IadeleriOku("pending").Single(i => i.Id == sonuc.Veri.Id);
+                var yeni = new AynaDepo(oturum.Db).IadeleriOku("pending").Single(i => i.Not == "Kupa kırık geldi.");
                 Assert.Equal("90000105", yeni.SiparisId);
                 Assert.Equal("100.00", yeni.Toplam);
                 Assert.Equal("Kupa kırık geldi.", yeni.Not);
