@@ -142,13 +142,19 @@ namespace ShopierPanel.Tests
                 var mevcut = depo.Getir(id);
                 Assert.Empty(mevcut.Sevkiyatlar);
 
-                using (var form = new KargoFormu(id, "", "", false))
+                // "Kargo bilgisi gir": takip numarası yazılıp Gönder, onaya Evet.
+                using (var panel = new SiparislerPaneli())
                 {
-                    FormYardimi.Alan<TextBox>(form, "_txtTakip").Text = "YK555";
-                    var sonuc = oturum.Api.SiparisGuncelleAsync(id, form.Govde).Result;
-                    Assert.True(sonuc.Basarili, sonuc.HataMetni);
-                    depo.Kaydet(sonuc.Veri, DateTime.UtcNow.ToString("o"));
-                    oturum.Kullanim.Ekle(siparis: 1);
+                    panel.Tazele();
+                    FormYardimi.Alan<DataGridView>(panel, "_tablo").Rows.Cast<DataGridViewRow>()
+                        .First(r => (string)r.Cells["id"].Value == id).Selected = true;
+                    using (FormYardimi.PencereyiYanitla("Kargo bilgisi gönder", p => p.DialogResult = DialogResult.Yes))
+                    using (FormYardimi.PencereyiYanitla("Kargo bilgisi — sipariş", form =>
+                    {
+                        FormYardimi.Alan<TextBox>(form, "_txtTakip").Text = "YK555";
+                        FormYardimi.Cagir(form, "Gonder");
+                    }))
+                        FormYardimi.CagirBekle(panel, "KargoGirAsync");
                 }
 
                 var sunucuda = oturum.Api.SiparisGetirAsync(id).Result.Veri;
@@ -208,21 +214,27 @@ namespace ShopierPanel.Tests
         public void AnlasmaliKargoKoduSecilenFirmaVeTipleUretilir()
         {
             using (var s = new StubOturumu())
-            using (var form = new KargoKoduFormu("90000105"))
+            using (var panel = new SiparislerPaneli())
             {
-                FormYardimi.Alan<ComboBox>(form, "_cmbFirma").SelectedIndex = 1;
-                FormYardimi.Alan<ComboBox>(form, "_cmbTip").SelectedIndex = 2;
-                form.GetType().GetMethod("Uret", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-                Assert.Equal(DialogResult.OK, form.DialogResult);
+                HepsiniCek(s.Oturum);
+                panel.Tazele();
+                FormYardimi.Alan<DataGridView>(panel, "_tablo").Rows.Cast<DataGridViewRow>()
+                    .First(r => (string)r.Cells["id"].Value == "90000105").Selected = true;
+                // Menüden "Anlaşmalı kargo kodu üret": firma ve tip seçilip Üret; sonuç kutusu kapatılır.
+                using (FormYardimi.PencereyiYanitla("Kargo kodu", p => p.DialogResult = DialogResult.OK))
+                using (FormYardimi.PencereyiYanitla("Anlaşmalı kargo kodu — sipariş", form =>
+                {
+                    FormYardimi.Alan<ComboBox>(form, "_cmbFirma").SelectedIndex = 1;
+                    FormYardimi.Alan<ComboBox>(form, "_cmbTip").SelectedIndex = 2;
+                    FormYardimi.Cagir(form, "Uret");
+                }))
+                    FormYardimi.CagirBekle(panel, "KargoKoduAsync");
 
-                var sonuc = s.Oturum.Api.KargoKoduOlusturAsync("90000105", form.Firma, form.Tip).Result;
-                Assert.True(sonuc.Basarili, sonuc.HataMetni);
-                s.Oturum.Kullanim.Ekle(siparis: 1);
-
-                Assert.False(string.IsNullOrEmpty(sonuc.Veri.Kod));
-                Assert.Equal("mng", sonuc.Veri.Firma);
-                var liste = s.Oturum.Api.KargolariListeleAsync().Result.Veri;
-                Assert.Equal("returnShipment", (string)liste.Single(k => k.Kod == sonuc.Veri.Kod).Ek["type"]);
+                string durum = FormYardimi.Alan<Label>(panel, "_lblDurum").Text;
+                Assert.StartsWith("Kargo kodu üretildi: ", durum);
+                var kod = s.Oturum.Api.KargolariListeleAsync().Result.Veri.Single(k => k.Kod == durum.Substring(21));
+                Assert.Equal("mng", kod.Firma);
+                Assert.Equal("returnShipment", (string)kod.Ek["type"]);
                 Assert.Equal(1, s.Oturum.Kullanim.Bugunku().Yazma);
             }
         }
