@@ -163,21 +163,27 @@ namespace ShopierPanel.Tests
                     FormYardimi.Bekle(s.Oturum.LisansiYenileAsync());
                     Assert.StartsWith("Aydınlatma metni onaylanmadığı için", LisansKapisi.Durum.CevrimdisiSebep);
 
-                    using (var form = new SozlesmeFormu())
+                    // "Sözleşmeler": HakkindaPaneli.SozlesmeleriGoster formu açar; onaylanınca OnayYaz
+                    // yapar ve gönderimi açar. Mono'da tarayıcı bir şey göstermez; onay kutusu
+                    // zamanlayıcıyla açılır, pencere içinde onu bekleyip onaylanır.
+                    SozlesmeFormu form = null;
+                    bool onaylaAcikti = false;
+                    using (var panel = new HakkindaPaneli())
+                    using (FormYardimi.PencereyiYanitla("Sözleşmeler ve aydınlatma metni", f =>
                     {
-                        form.Show();
-                        // Mono'da tarayıcı bir şey göstermez; onay kutusu zamanlayıcıyla açılır.
-                        var kutu = FormYardimi.Alan<CheckBox>(form, "_chkOkudum");
+                        form = (SozlesmeFormu)f;
+                        var kutu = FormYardimi.Alan<CheckBox>(f, "_chkOkudum");
                         FormYardimi.Bekle(() => kutu.Enabled);
                         kutu.Checked = true;
-                        var onayla = FormYardimi.Alan<Button>(form, "_btnOnayla");
-                        Assert.True(onayla.Enabled);
+                        var onayla = FormYardimi.Alan<Button>(f, "_btnOnayla");
+                        onaylaAcikti = onayla.Enabled;
                         onayla.PerformClick();
-                        Assert.True(form.Onaylandi);
-                    }
-                    // HakkindaPaneli.SozlesmeleriGoster: onaylandıysa OnayYaz + gönderim açılır.
-                    SozlesmeFormu.OnayYaz(db);
-                    LisansServisi.VeriGonderimiKapali = false;
+                    }))
+                        FormYardimi.Cagir(panel, "SozlesmeleriGoster");
+                    Assert.NotNull(form);
+                    Assert.True(onaylaAcikti);
+                    Assert.True(form.Onaylandi);
+                    Assert.False(LisansServisi.VeriGonderimiKapali);
 
                     Assert.False(SozlesmeFormu.OnayGerekli(db));
                     Assert.Equal("1", db.AyarOku("kvkk_onay_surum"));

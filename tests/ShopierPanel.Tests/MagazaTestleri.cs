@@ -1,7 +1,7 @@
 /*
  * İndirimler, Dükkan ve Varyasyonlar bölümleri stub üzerinde. Paneller kendi özel yöntemleriyle
- * (YenileAsync, GovdeKur, GonderAsync, EkleAsync...) sürülür; bir MessageBox ya da giriş
- * penceresi açan adımda panelin o pencereden sonra yaptığı çağrı aynı sırayla yapılır.
+ * (YenileAsync, KodEkleAsync, KaydetAsync, SilAsync...) sürülür; bir MessageBox ya da giriş
+ * penceresi açan adımda pencere FormYardimi.PencereyiYanitla ile yanıtlanır.
  * Panel görevleri UI iş parçacığına geri döndüğü için Bekle mesaj kuyruğunu işleterek bekler.
  */
 using System;
@@ -39,6 +39,30 @@ namespace ShopierPanel.Tests
             return tablo.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[sutun].Value)).ToList();
         }
 
+        /// <summary>Tabloda yalnız verilen satırı seçer (panel seçimi SelectedRows[0]'dan okur).</summary>
+        private static void Sec(DataGridView tablo, int satir)
+        {
+            tablo.ClearSelection();
+            tablo.Rows[satir].Selected = true;
+        }
+
+        /// <summary>Tablo satırlarının Tag'indeki modeller (panel satırı modeliyle doldurur).</summary>
+        private static List<T> Modeller<T>(DataGridView tablo)
+        {
+            return tablo.Rows.Cast<DataGridViewRow>().Select(r => (T)r.Tag).ToList();
+        }
+
+        /// <summary>Panelin açtığı "Yeni indirim kodu" penceresini doldurup "Oluştur"a basar.</summary>
+        private static IDisposable KodFormunuYanitla(Action<Form> doldur, Action<IndirimKoduFormu> yakala)
+        {
+            return FormYardimi.PencereyiYanitla("Yeni indirim kodu", form =>
+            {
+                yakala((IndirimKoduFormu)form);
+                doldur(form);
+                FormYardimi.Cagir(form, "Olustur");
+            });
+        }
+
         // ------------------------------------------------------------------ İndirimler
 
         [Fact]
@@ -69,26 +93,30 @@ namespace ShopierPanel.Tests
             using (var s = new StubOturumu())
             using (var panel = new IndirimlerPaneli())
             {
-                // Panelin KodEkleAsync'i: form OK → IndirimKoduOlusturAsync(form.Govde) → sayaç → Yenile.
-                var form = new IndirimKoduFormu();
-                FormYardimi.Alan<TextBox>(form, "_txtKod").Text = "YAZ20";
-                FormYardimi.Alan<ComboBox>(form, "_cmbTip").SelectedIndex = 1;
-                FormYardimi.Alan<TextBox>(form, "_txtDeger").Text = "12,5";
-                FormYardimi.Alan<TextBox>(form, "_txtAdet").Text = "20";
-                FormYardimi.Cagir(form, "Olustur");
+                var postlar = new List<int>();
+                s.Oturum.Istemci.IstekTamamlandi += (y, c) => { if (y.StartsWith("POST", StringComparison.Ordinal)) lock (postlar) postlar.Add(c.HttpKod); };
+
+                // "Yeni kod": panelin KodEkleAsync'i formu açar; form doldurulup "Oluştur"a basılır.
+                IndirimKoduFormu form = null;
+                using (KodFormunuYanitla(f =>
+                {
+                    FormYardimi.Alan<TextBox>(f, "_txtKod").Text = "YAZ20";
+                    FormYardimi.Alan<ComboBox>(f, "_cmbTip").SelectedIndex = 1;
+                    FormYardimi.Alan<TextBox>(f, "_txtDeger").Text = "12,5";
+                    FormYardimi.Alan<TextBox>(f, "_txtAdet").Text = "20";
+                }, f => form = f))
+                    FormYardimi.CagirBekle(panel, "KodEkleAsync");
+                Assert.NotNull(form);
                 Assert.Equal(DialogResult.OK, form.DialogResult);
                 Assert.Equal("12.5", form.Govde["percentOff"]);
                 Assert.False(form.Govde.ContainsKey("amountOff"));
 
-                var sonuc = FormYardimi.Bekle(s.Oturum.Api.IndirimKoduOlusturAsync(form.Govde));
-                Assert.True(sonuc.Basarili, sonuc.HataMetni);
-                Assert.Equal(201, sonuc.HttpKod);
-                Assert.Equal("12.5%", sonuc.Veri.IndirimMetni);
-                Assert.Equal(DateTime.Today.AddMonths(1), sonuc.Veri.BitisTarihi.Value.Date);
-                s.Oturum.Kullanim.Ekle(1);
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
-
-                Assert.Contains("YAZ20", Sutun(FormYardimi.Alan<DataGridView>(panel, "_tabloKod"), 0));
+                Assert.Equal(new[] { 201 }, postlar);
+                var kodlar = FormYardimi.Alan<DataGridView>(panel, "_tabloKod");
+                Assert.Contains("YAZ20", Sutun(kodlar, 0));
+                var yeni = Modeller<IndirimKodu>(kodlar).Single(k => k.Kod == "YAZ20");
+                Assert.Equal("12.5%", yeni.IndirimMetni);
+                Assert.Equal(DateTime.Today.AddMonths(1), yeni.BitisTarihi.Value.Date);
                 Assert.Equal(1, s.Oturum.Kullanim.Bugunku().Yazma);
             }
         }
@@ -97,23 +125,26 @@ namespace ShopierPanel.Tests
         public void TutarKodundaYalnizAmountOffIkiOndalikliGider()
         {
             using (var s = new StubOturumu())
+            using (var panel = new IndirimlerPaneli())
             {
-                var form = new IndirimKoduFormu();
-                FormYardimi.Alan<TextBox>(form, "_txtKod").Text = "KIS25";
-                FormYardimi.Alan<TextBox>(form, "_txtDeger").Text = "25";
-                FormYardimi.Alan<TextBox>(form, "_txtEnAz").Text = "199,9";
-                FormYardimi.Alan<ComboBox>(form, "_cmbParaBirimi").SelectedIndex = 1;
-                FormYardimi.Cagir(form, "Olustur");
+                IndirimKoduFormu form = null;
+                using (KodFormunuYanitla(f =>
+                {
+                    FormYardimi.Alan<TextBox>(f, "_txtKod").Text = "KIS25";
+                    FormYardimi.Alan<TextBox>(f, "_txtDeger").Text = "25";
+                    FormYardimi.Alan<TextBox>(f, "_txtEnAz").Text = "199,9";
+                    FormYardimi.Alan<ComboBox>(f, "_cmbParaBirimi").SelectedIndex = 1;
+                }, f => form = f))
+                    FormYardimi.CagirBekle(panel, "KodEkleAsync");
                 Assert.Equal("25.00", form.Govde["amountOff"]);
                 Assert.False(form.Govde.ContainsKey("percentOff"));
                 Assert.Equal("199.90", form.Govde["amountMinimum"]);
                 Assert.Equal(100, form.Govde["numAvailable"]);
 
-                var sonuc = FormYardimi.Bekle(s.Oturum.Api.IndirimKoduOlusturAsync(form.Govde));
-                Assert.True(sonuc.Basarili, sonuc.HataMetni);
-                Assert.Equal("25.00 USD", sonuc.Veri.IndirimMetni);
-                Assert.Equal(100, sonuc.Veri.KalanAdet);
-                Assert.Equal(0, sonuc.Veri.KullanilanAdet);
+                var yeni = Modeller<IndirimKodu>(FormYardimi.Alan<DataGridView>(panel, "_tabloKod")).Single(k => k.Kod == "KIS25");
+                Assert.Equal("25.00 USD", yeni.IndirimMetni);
+                Assert.Equal(100, yeni.KalanAdet);
+                Assert.Equal(0, yeni.KullanilanAdet);
             }
         }
 
@@ -128,35 +159,43 @@ namespace ShopierPanel.Tests
                 Assert.True(senkron.Basarili, senkron.Hata);
                 FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
 
+                var tablo = FormYardimi.Alan<DataGridView>(panel, "_tabloOtomatik");
                 var sonuclar = new List<OtomatikIndirim>();
                 for (int kapsam = 0; kapsam < 3; kapsam++)
                 {
-                    // Panelin OtomatikEkleAsync'i: form(_kategoriler) OK → OtomatikIndirimOlusturAsync(form.Govde).
-                    var form = new OtomatikIndirimFormu(FormYardimi.Alan<List<Kategori>>(panel, "_kategoriler"));
-                    FormYardimi.Alan<TextBox>(form, "_txtBaslik").Text = "Kış indirimi " + kapsam;
-                    FormYardimi.Alan<TextBox>(form, "_txtDeger").Text = "15";
-                    FormYardimi.Alan<ComboBox>(form, "_cmbKapsam").SelectedIndex = kapsam;
-                    var liste = FormYardimi.Alan<CheckedListBox>(form, "_liste");
-                    if (kapsam > 0)
+                    // "Yeni otomatik indirim": panelin OtomatikEkleAsync'i formu (_kategoriler ile) açar;
+                    // form doldurulup "Oluştur"a basılır, panel gövdeyi gönderip listeyi tazeler.
+                    Form form = null;
+                    int secenekSayisi = -1;
+                    using (FormYardimi.PencereyiYanitla("Yeni otomatik indirim", f =>
                     {
-                        Assert.True(liste.Items.Count >= 3);
-                        liste.SetItemChecked(0, true);
-                        liste.SetItemChecked(1, true);
-                    }
-                    FormYardimi.Cagir(form, "Olustur");
+                        form = f;
+                        FormYardimi.Alan<TextBox>(f, "_txtBaslik").Text = "Kış indirimi " + kapsam;
+                        FormYardimi.Alan<TextBox>(f, "_txtDeger").Text = "15";
+                        FormYardimi.Alan<ComboBox>(f, "_cmbKapsam").SelectedIndex = kapsam;
+                        var liste = FormYardimi.Alan<CheckedListBox>(f, "_liste");
+                        secenekSayisi = liste.Items.Count;
+                        if (kapsam > 0 && secenekSayisi >= 3)
+                        {
+                            liste.SetItemChecked(0, true);
+                            liste.SetItemChecked(1, true);
+                        }
+                        FormYardimi.Cagir(f, "Olustur");
+                    }))
+                        FormYardimi.CagirBekle(panel, "OtomatikEkleAsync");
+                    Assert.NotNull(form);
+                    if (kapsam > 0) Assert.True(secenekSayisi >= 3);
                     Assert.Equal(DialogResult.OK, form.DialogResult);
 
-                    var sonuc = FormYardimi.Bekle(s.Oturum.Api.OtomatikIndirimOlusturAsync(form.Govde));
-                    Assert.True(sonuc.Basarili, sonuc.HataMetni);
-                    sonuclar.Add(sonuc.Veri);
+                    sonuclar.Add(Modeller<OtomatikIndirim>(tablo).Single(o => o.Baslik == "Kış indirimi " + kapsam));
                 }
 
                 Assert.Equal(new[] { "tüm ürünler", "2 kategori", "2 ürün" }, sonuclar.Select(o => o.KapsamMetni));
                 Assert.Equal("15%", sonuclar[0].IndirimMetni);
                 Assert.Equal("en az 0.00 TRY", sonuclar[0].KosulMetni);
                 Assert.Equal(new[] { "3001", "3002" }, sonuclar[1].KategoriIdleri);
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
-                Assert.Equal(4, FormYardimi.Alan<DataGridView>(panel, "_tabloOtomatik").Rows.Count);
+                Assert.Equal(4, tablo.Rows.Count);
+                Assert.Equal(3, s.Oturum.Kullanim.Bugunku().Yazma);
             }
         }
 
@@ -170,17 +209,18 @@ namespace ShopierPanel.Tests
                 var kodlar = FormYardimi.Alan<DataGridView>(panel, "_tabloKod");
                 var oto = FormYardimi.Alan<DataGridView>(panel, "_tabloOtomatik");
 
-                // Panelin KodSilAsync / OtomatikSilAsync'i: seçili satırın Tag'i → onay → Sil → Yenile.
-                kodlar.Rows[1].Selected = true;
+                // "Sil": panelin KodSilAsync / OtomatikSilAsync'i seçili satırı onay kutusu "Evet"lenince siler.
+                Sec(kodlar, 1);
                 var kod = (IndirimKodu)kodlar.SelectedRows[0].Tag;
-                oto.Rows[0].Selected = true;
-                var otomatik = (OtomatikIndirim)oto.SelectedRows[0].Tag;
-                Assert.True(FormYardimi.Bekle(s.Oturum.Api.IndirimKoduSilAsync(kod.Id)).Veri);
-                Assert.True(FormYardimi.Bekle(s.Oturum.Api.OtomatikIndirimSilAsync(otomatik.Id)).Veri);
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
-
+                using (FormYardimi.PencereyiYanitla("İndirim kodunu sil", p => p.DialogResult = DialogResult.Yes))
+                    FormYardimi.CagirBekle(panel, "KodSilAsync");
                 Assert.Equal(new[] { "YILBASI10" }, Sutun(kodlar, 0));
+
+                Sec(oto, 0);
+                using (FormYardimi.PencereyiYanitla("Otomatik indirimi sil", p => p.DialogResult = DialogResult.Yes))
+                    FormYardimi.CagirBekle(panel, "OtomatikSilAsync");
                 Assert.Equal(0, oto.Rows.Count);
+                Assert.Equal(2, s.Oturum.Kullanim.Bugunku().Yazma);
                 // Zaten silinmiş kayıt: 404 hedefe uyar.
                 var tekrar = FormYardimi.Bekle(s.Oturum.Api.IndirimKoduSilAsync(kod.Id));
                 Assert.True(tekrar.Basarili && tekrar.Veri);
@@ -234,11 +274,14 @@ namespace ShopierPanel.Tests
                 FormYardimi.Alan<CheckBox>(panel, "_chkSepet").Checked = false;
                 Assert.True(FormYardimi.Alan<Button>(panel, "_btnKaydet").Enabled);
 
-                // Panelin KaydetAsync'i: GovdeKur → onay → GonderAsync(govde, istekJson, "ayar").
+                // Gönderilmesi beklenen istek; dosyaya yazılanla karşılaştırılır.
                 var govde = (DukkanAyariGuncelleme)FormYardimi.Cagir(panel, "GovdeKur");
                 string istek = JsonConvert.SerializeObject(govde, Formatting.Indented);
                 Assert.Equal(new[] { "slogan", "cart" }, JObject.Parse(istek).Properties().Select(p => p.Name));
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "GonderAsync", govde, istek, "ayar"));
+
+                // "Kaydet": panelin KaydetAsync'i, onay kutusu "Evet"lenir.
+                using (FormYardimi.PencereyiYanitla("Dükkan ayarlarını güncelle", p => p.DialogResult = DialogResult.Yes))
+                    FormYardimi.CagirBekle(panel, "KaydetAsync");
 
                 var sunucuda = FormYardimi.Bekle(s.Oturum.Api.DukkanAyariGetirAsync()).Veri;
                 Assert.Equal("Yeni slogan", sunucuda.Slogan);
@@ -284,10 +327,10 @@ namespace ShopierPanel.Tests
                 panel.OturumTazele();
                 foreach (bool beklenen in new[] { true, false })
                 {
-                    // Panelin TatilAsync'i: yüklenen değerin tersi → onay → SadeceTatilModu → GonderAsync(..., "tatil").
-                    var govde = DukkanAyariGuncelleme.SadeceTatilModu(!FormYardimi.Alan<DukkanAyari>(panel, "_yuklenen").TatilModu);
-                    string json = JsonConvert.SerializeObject(govde, Formatting.Indented);
-                    FormYardimi.Bekle(FormYardimi.Cagir(panel, "GonderAsync", govde, json, "tatil"));
+                    // "Tatil modu": panelin TatilAsync'i yüklenen değerin tersini sorar; onay "Evet"lenir.
+                    Assert.Equal(!beklenen, FormYardimi.Alan<DukkanAyari>(panel, "_yuklenen").TatilModu);
+                    using (FormYardimi.PencereyiYanitla("Tatil modu", p => p.DialogResult = DialogResult.Yes))
+                        FormYardimi.CagirBekle(panel, "TatilAsync");
 
                     Assert.Equal(beklenen, FormYardimi.Bekle(s.Oturum.Api.DukkanAyariGetirAsync()).Veri.TatilModu);
                     Assert.Equal(beklenen, FormYardimi.Alan<CheckBox>(panel, "_chkTatil").Checked);
@@ -374,15 +417,18 @@ namespace ShopierPanel.Tests
                 Assert.Equal("", FormYardimi.Alan<TextBox>(panel, "_txtYeniAd").Text);
                 Assert.StartsWith("Dükkanda 3 varyasyon var", FormYardimi.Alan<Label>(panel, "_lblSinir").Text);
 
-                // AdDegistirAsync / SilAsync: pencereden sonra Guncelle / Sil → YenileAsync.
-                izgara.Rows[2].Selected = true;
-                var secili = (Varyasyon)FormYardimi.Cagir(panel, "SeciliKayit");
-                Assert.True(FormYardimi.Bekle(s.Oturum.Api.VaryasyonGuncelleAsync(secili.Id, "Ölçü")).Basarili);
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
+                // "Adını değiştir": AdDegistirAsync'in ad sorusuna yeni ad yazılır.
+                Sec(izgara, 2);
+                Assert.Equal("Beden", ((Varyasyon)FormYardimi.Cagir(panel, "SeciliKayit")).Baslik);
+                using (FormYardimi.MetinYanitla("Varyasyon adını değiştir", "Ölçü"))
+                    FormYardimi.CagirBekle(panel, "AdDegistirAsync");
                 Assert.Equal("Ölçü", Sutun(izgara, 1)[2]);
 
-                Assert.True(FormYardimi.Bekle(s.Oturum.Api.VaryasyonSilAsync(secili.Id)).Veri);
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "YenileAsync"));
+                // "Sil": SilAsync'in onay kutusu "Evet"lenir, ad sorusuna varyasyonun adı yazılır.
+                Sec(izgara, 2);
+                using (FormYardimi.PencereyiYanitla("Varyasyon sil", p => p.DialogResult = DialogResult.Yes))
+                using (FormYardimi.MetinYanitla("Silmeyi onayla", "Ölçü"))
+                    FormYardimi.CagirBekle(panel, "SilAsync");
                 Assert.Equal(new[] { "Renk", "Boy" }, Sutun(izgara, 1));
                 Assert.Equal(new[] { "Renk", "Boy" }, new AynaDepo(s.Oturum.Db).VaryasyonlariOku().Select(v => v.Baslik));
                 Assert.Equal("", FormYardimi.Alan<Label>(panel, "_lblSinir").Text);
@@ -404,16 +450,19 @@ namespace ShopierPanel.Tests
                 FormYardimi.Bekle(FormYardimi.Cagir(panel, "SecimEkleAsync"));
                 Assert.Equal(new[] { "Beyaz", "Lacivert", "Yeşil", "Kırmızı" }, Sutun(secimler, 1));
 
-                // SecimAdDegistirAsync / SecimSilAsync: pencereden sonra Guncelle / Sil → SecimleriYukleAsync.
-                secimler.Rows[3].Selected = true;
+                // "Adını değiştir": SecimAdDegistirAsync'in ad sorusuna yeni ad yazılır.
+                Sec(secimler, 3);
                 var secim = (VaryasyonSecimi)FormYardimi.Cagir(panel, "SeciliSecim");
                 Assert.Equal("5001", secim.VaryasyonId);
-                Assert.True(FormYardimi.Bekle(s.Oturum.Api.SecimGuncelleAsync(secim.Id, "Bordo")).Basarili);
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "SecimleriYukleAsync"));
+                using (FormYardimi.MetinYanitla("Seçenek adını değiştir", "Bordo"))
+                    FormYardimi.CagirBekle(panel, "SecimAdDegistirAsync");
                 Assert.Equal("Bordo", Sutun(secimler, 1)[3]);
 
-                Assert.True(FormYardimi.Bekle(s.Oturum.Api.SecimSilAsync(secim.Id)).Veri);
-                FormYardimi.Bekle(FormYardimi.Cagir(panel, "SecimleriYukleAsync"));
+                // "Sil": SecimSilAsync'in onay kutusu "Evet"lenir.
+                Sec(secimler, 3);
+                using (FormYardimi.PencereyiYanitla("Seçenek sil", p => p.DialogResult = DialogResult.Yes))
+                    FormYardimi.CagirBekle(panel, "SecimSilAsync");
+                Assert.Equal(new[] { "Beyaz", "Lacivert", "Yeşil" }, Sutun(secimler, 1));
                 Assert.Equal("3 seçenek", FormYardimi.Alan<Label>(panel, "_lblSecimNot").Text);
             }
         }

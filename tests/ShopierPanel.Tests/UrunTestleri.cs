@@ -1,8 +1,8 @@
 /*
  * Ürünler bölümünün işleri: ayna listesi, senkron, ürün formu (oluşturma, düzenleme, görseller,
- * kategoriler), varyant formu ve silme. Formlar Xvfb altında kurulur; onay kutusu (MessageBox)
- * olan adımlarda formun çağırdıkları aynı sırayla çağrılır. Formların özel üyelerine FormYardimi
- * ile yansımayla erişilir.
+ * kategoriler), varyant formu ve silme. Formlar Xvfb altında kurulur; formun ya da panelin gerçek
+ * metodu çağrılır, açtığı onay kutusu (MessageBox) ve giriş pencereleri FormYardimi.PencereyiYanitla
+ * ile yanıtlanır. Formların özel üyelerine FormYardimi ile yansımayla erişilir.
  */
 using System;
 using System.Collections.Generic;
@@ -33,10 +33,15 @@ namespace ShopierPanel.Tests
             return servis.UrunleriSenkronlaAsync(etagKullan, ilerleme, iptal).Result;
         }
 
-        /// <summary>Panelin AynayaYaz'ı: formun döndürdüğü ürün aynaya yazılır.</summary>
-        public static void AynayaYaz(Oturum oturum, Urun urun)
+        /// <summary>
+        /// Panel formu OK ile kapanınca kendi AynayaYaz'ını çağırır; formun döndürdüğü ürün gerçek
+        /// panelin bu metoduyla aynaya yazılır.
+        /// </summary>
+        public static void AynayaYaz(Urun urun)
         {
-            new UrunDepo(oturum.Db).Kaydet(urun, DateTime.UtcNow.ToString("o"), null);
+            Assert.NotNull(urun);
+            using (var panel = new UrunlerPaneli())
+                Cagir(panel, "AynayaYaz", urun);
         }
 
         public static Urun Sunucudan(Oturum oturum, string id)
@@ -183,22 +188,19 @@ namespace ShopierPanel.Tests
                 FormYardimi.Alan<List<string>>(f, "_gorseller").Add("https://gorsel.example/kasik.jpg");
                 FormYardimi.Alan<CheckedListBox>(f, "_kategoriListe").SetItemChecked(0, true);
 
-                // KaydetAsync'in adımları (onay penceresi dışında).
-                Assert.True(Lisans.LisansKapisi.YeniUrunIzni(1).Izinli);
-                string hata;
-                var govde = GovdeKur(f, out hata);
-                Assert.Null(hata);
-                var yanit = s.Oturum.Api.UrunOlusturAsync(govde).Result;
-                Assert.True(yanit.Basarili, yanit.HataMetni);
-                s.Oturum.Kullanim.Ekle(1, 1, 0, 0);
-                FormYardimi.AynayaYaz(s.Oturum, yanit.Veri);
+                // "Kaydet": KaydetAsync onay penceresi "Evet"lenerek çalışır; panel sonucu aynaya yazar.
+                using (FormYardimi.PencereyiYanitla("Ürün oluştur", p => p.DialogResult = DialogResult.Yes))
+                    FormYardimi.CagirBekle(f, "KaydetAsync");
+                Assert.Equal(DialogResult.OK, f.DialogResult);
+                var yeni = f.Sonuc;
+                FormYardimi.AynayaYaz(yeni);
 
-                var ayna = new UrunDepo(s.Oturum.Db).Getir(yanit.Veri.Id);
+                var ayna = new UrunDepo(s.Oturum.Db).Getir(yeni.Id);
                 Assert.Equal("Zeytin Ağacı Kaşık", ayna.Baslik);
                 Assert.Equal("149.50", ayna.Fiyat.Fiyat);
                 Assert.Equal(7, ayna.StokAdedi);
                 Assert.Equal("3001", ayna.Kategoriler.Single().Id);
-                Assert.Equal("https://gorsel.example/kasik.jpg", FormYardimi.Sunucudan(s.Oturum, yanit.Veri.Id).Medyalar.Single().Url);
+                Assert.Equal("https://gorsel.example/kasik.jpg", FormYardimi.Sunucudan(s.Oturum, yeni.Id).Medyalar.Single().Url);
                 Assert.Equal(1, s.Oturum.Kullanim.Bugunku().YeniUrun);
             }
         }
@@ -242,13 +244,13 @@ namespace ShopierPanel.Tests
                     FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "134,5";
                     FormYardimi.Alan<TextBox>(f, "_txtStok").Text = "35";
 
-                    Assert.True(Lisans.LisansKapisi.YazmaIzni().Izinli);
                     string hata;
                     var govde = GovdeKur(f, out hata);
                     Assert.Equal(new[] { "priceData", "stockQuantity" }, govde.Keys.OrderBy(k => k, StringComparer.Ordinal));
-                    var yanit = s.Oturum.Api.UrunGuncelleAsync("41027732", govde).Result;
-                    Assert.True(yanit.Basarili, yanit.HataMetni);
-                    FormYardimi.AynayaYaz(s.Oturum, yanit.Veri);
+                    using (FormYardimi.PencereyiYanitla("Ürünü güncelle", p => p.DialogResult = DialogResult.Yes))
+                        FormYardimi.CagirBekle(f, "KaydetAsync");
+                    Assert.Equal(DialogResult.OK, f.DialogResult);
+                    FormYardimi.AynayaYaz(f.Sonuc);
                 }
 
                 var ayna = depo.Getir("41027732");
@@ -305,9 +307,11 @@ namespace ShopierPanel.Tests
                     string hata;
                     var govde = GovdeKur(f, out hata);
                     Assert.Equal("media", govde.Keys.Single());
-                    var yanit = s.Oturum.Api.UrunGuncelleAsync("41027731", govde).Result;
-                    Assert.True(yanit.Basarili, yanit.HataMetni);
-                    Assert.Equal(gorseller, yanit.Veri.Medyalar.Select(m => m.Url));
+                    using (FormYardimi.PencereyiYanitla("Ürünü güncelle", p => p.DialogResult = DialogResult.Yes))
+                        FormYardimi.CagirBekle(f, "KaydetAsync");
+                    Assert.NotNull(f.Sonuc);
+                    Assert.Equal(gorseller, f.Sonuc.Medyalar.Select(m => m.Url));
+                    Assert.Equal(gorseller, FormYardimi.Sunucudan(s.Oturum, "41027731").Medyalar.Select(m => m.Url));
 
                     // "Dosyadan yükle" yükleme yapılandırılmadan bu iletide durur.
                     Assert.True(Lisans.LisansKapisi.OzellikIzni("gorsel_yukleme", "Görsel yükleme").Izinli);
@@ -362,11 +366,14 @@ namespace ShopierPanel.Tests
                         FormYardimi.CagirBekle(f, "KategoriAdDegistirAsync");
                     FormYardimi.Bekle(() => KategoriAdlari(f)[3] == "Hediye");
 
-                    // KategoriSilAsync'in onaydan sonraki adımları.
-                    Assert.True(Lisans.LisansKapisi.OzellikIzni("kategori_yonetimi", "Kategori yönetimi").Izinli);
-                    Assert.True(s.Oturum.Api.KategoriSilAsync(((FiltreSecenek)liste.Items[3]).Deger).Result.Basarili);
-                    FormYardimi.Cagir(f, "KategorileriYukleAsync");
+                    // "Sil": KategoriSilAsync onay penceresi "Evet"lenerek çalışır, listeyi kendisi yeniden yükler.
+                    liste.SelectedIndex = 3;
+                    Assert.Equal("Hediye", ((FiltreSecenek)liste.SelectedItem).Etiket);
+                    using (FormYardimi.PencereyiYanitla("Kategoriyi sil", p => p.DialogResult = DialogResult.Yes))
+                        FormYardimi.CagirBekle(f, "KategoriSilAsync");
                     FormYardimi.Bekle(() => KategoriAdlari(f).Count == 3);
+                    Assert.DoesNotContain("Hediye", KategoriAdlari(f));
+                    Assert.Equal(3, s.Oturum.Api.KategorileriListeleAsync().Result.Veri.Count);
                 }
             }
         }
@@ -385,12 +392,16 @@ namespace ShopierPanel.Tests
                     string hata;
                     var govde = GovdeKur(f, out hata);
                     Assert.Equal("categories", govde.Keys.Single());
-                    var yanit = s.Oturum.Api.UrunGuncelleAsync("41027731", govde).Result;
-                    Assert.True(yanit.Basarili, yanit.HataMetni);
-                    Assert.Equal(new[] { "3001", "3002" }, yanit.Veri.Kategoriler.Select(k => k.Id));
 
+                    // İşaret geri alınınca gövde boşalır (kayıt formu kapattığı için önce bakılır).
                     liste.SetItemChecked(1, false);
                     Assert.Empty(GovdeKur(f, out hata));
+
+                    liste.SetItemChecked(1, true);
+                    using (FormYardimi.PencereyiYanitla("Ürünü güncelle", p => p.DialogResult = DialogResult.Yes))
+                        FormYardimi.CagirBekle(f, "KaydetAsync");
+                    Assert.NotNull(f.Sonuc);
+                    Assert.Equal(new[] { "3001", "3002" }, f.Sonuc.Kategoriler.Select(k => k.Id));
                 }
             }
         }
@@ -411,14 +422,15 @@ namespace ShopierPanel.Tests
                     izgara.Rows[1].Cells["fiyat"].Value = "279,90";
                     izgara.Rows[2].Cells["stok"].Value = "6";
 
-                    // GonderAsync'in adımları (onay penceresi dışında).
-                    Assert.True(Lisans.LisansKapisi.OzellikIzni("varyant_yazma", "Varyant düzenleme").Izinli);
                     var argumanlar = new object[] { null, null };
-                    var govde = FormYardimi.Cagir(f, "GovdeKur", argumanlar);
+                    FormYardimi.Cagir(f, "GovdeKur", argumanlar);
                     Assert.Equal(2, ((List<string>)argumanlar[1]).Count);
-                    var yanit = s.Oturum.Api.UrunGuncelleAsync(urun.Id, govde).Result;
-                    Assert.True(yanit.Basarili, yanit.HataMetni);
-                    FormYardimi.AynayaYaz(s.Oturum, yanit.Veri);
+
+                    // "Gönder": GonderAsync onay penceresi "Evet"lenerek çalışır; panel sonucu aynaya yazar.
+                    using (FormYardimi.PencereyiYanitla("Varyantları güncelle", p => p.DialogResult = DialogResult.Yes))
+                        FormYardimi.CagirBekle(f, "GonderAsync");
+                    Assert.Equal(DialogResult.OK, f.DialogResult);
+                    FormYardimi.AynayaYaz(f.Sonuc);
                 }
 
                 var varyantlar = FormYardimi.Sunucudan(s.Oturum, "41027731").Varyantlar;
@@ -435,16 +447,20 @@ namespace ShopierPanel.Tests
         public void SilinenUrunSunucudanVeAynadanKalkar()
         {
             using (var s = new StubOturumu())
+            using (var panel = new UrunlerPaneli())
             {
                 FormYardimi.Aynala(s.Oturum);
                 var depo = new UrunDepo(s.Oturum.Db);
+                panel.OturumTazele();
+                var tablo = FormYardimi.Alan<DataGridView>(panel, "_tablo");
+                tablo.ClearSelection();
+                tablo.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells["id"].Value) == "41027733").Selected = true;
 
-                // SilAsync'in adımları (onay pencereleri dışında).
-                Assert.True(Lisans.LisansKapisi.YazmaIzni().Izinli);
-                var sonuc = s.Oturum.Api.UrunSilAsync("41027733").Result;
-                Assert.True(sonuc.Basarili, sonuc.HataMetni);
-                s.Oturum.Kullanim.Ekle(1, 0, 0, 0);
-                Assert.True(depo.Sil("41027733"));
+                // "Sil": SilAsync'in onay kutusu "Evet"lenir, kimlik sorusuna ürün kimliği yazılır.
+                using (FormYardimi.PencereyiYanitla("Ürünü sil", p => p.DialogResult = DialogResult.Yes))
+                using (FormYardimi.MetinYanitla("Silmeyi onayla", " 41027733 "))
+                    FormYardimi.CagirBekle(panel, "SilAsync");
+                Assert.Equal(1, s.Oturum.Kullanim.Bugunku().Yazma);
 
                 Assert.Equal(404, s.Oturum.Api.UrunGetirAsync("41027733").Result.HttpKod);
                 Assert.Null(depo.Getir("41027733"));
