@@ -81,6 +81,21 @@ namespace ShopierPanel.Yukleme
             return null;
         }
 
+        /// <summary>Yükleme sunucusuna giden istemci; bakım ve GorselYukleyici aynı kurulumu kullanır.</summary>
+        internal static HttpClient Istemci(YuklemeAyari ayar, string anahtar)
+        {
+            var istemci = new HttpClient();
+            // The timeout is never below 30 seconds, even when the setting is zero or smaller.
+            istemci.Timeout = TimeSpan.FromSeconds(Math.Max(30, ayar.ZamanAsimiSaniye));
+            string belirtec = ayar.Belirtec;
+            // Each header is added only when its value is non-empty; YapilandirmaSorunu already
+            // ensured at least one exists.
+            if (!string.IsNullOrEmpty(belirtec)) istemci.DefaultRequestHeaders.Add("X-Upload-Token", belirtec);
+            if (!string.IsNullOrEmpty(anahtar)) istemci.DefaultRequestHeaders.Add("X-Upload-Key", anahtar);
+            istemci.DefaultRequestHeaders.UserAgent.ParseAdd("ShopierPanel/0.1");
+            return istemci;
+        }
+
         /// <summary>Veritabanındaki ürün ve varyantların kullandığı tüm görsel adresleri.</summary>
         public static List<string> KullanimdakiAdresler(UrunDepo depo)
         {
@@ -143,17 +158,8 @@ namespace ShopierPanel.Yukleme
 
             try
             {
-                using (var istemci = new HttpClient())
+                using (var istemci = Istemci(_ayar, _anahtar))
                 {
-                    // The timeout is never below 30 seconds, even when the setting is zero or
-                    // smaller.
-                    istemci.Timeout = TimeSpan.FromSeconds(Math.Max(30, _ayar.ZamanAsimiSaniye));
-                    string belirtec = _ayar.Belirtec;
-                    // Each header is added only when its value is non-empty; YapilandirmaSorunu
-                    // already ensured at least one exists.
-                    if (!string.IsNullOrEmpty(belirtec)) istemci.DefaultRequestHeaders.Add("X-Upload-Token", belirtec);
-                    if (!string.IsNullOrEmpty(_anahtar)) istemci.DefaultRequestHeaders.Add("X-Upload-Key", _anahtar);
-                    istemci.DefaultRequestHeaders.UserAgent.ParseAdd("ShopierPanel/0.1");
 
                     string govde = JsonConvert.SerializeObject(gonderilen);
                     // UTF8Encoding(false) sends the body without a byte-order mark.
@@ -219,13 +225,8 @@ namespace ShopierPanel.Yukleme
             try
             {
                 // Client setup matches DosyalariSilAsync; only the body differs.
-                using (var istemci = new HttpClient())
+                using (var istemci = Istemci(_ayar, _anahtar))
                 {
-                    istemci.Timeout = TimeSpan.FromSeconds(Math.Max(30, _ayar.ZamanAsimiSaniye));
-                    string belirtec = _ayar.Belirtec;
-                    if (!string.IsNullOrEmpty(belirtec)) istemci.DefaultRequestHeaders.Add("X-Upload-Token", belirtec);
-                    if (!string.IsNullOrEmpty(_anahtar)) istemci.DefaultRequestHeaders.Add("X-Upload-Key", _anahtar);
-                    istemci.DefaultRequestHeaders.UserAgent.ParseAdd("ShopierPanel/0.1");
 
                     string govde = JsonConvert.SerializeObject(gonderilen);
                     using (var icerik = new StringContent(govde, new UTF8Encoding(false), "application/json"))

@@ -85,15 +85,8 @@ namespace ShopierPanel.Yukleme
             var sonuclar = new List<YuklemeSonucu>();
             string sorun = YapilandirmaSorunu();
 
-            using (var istemci = new HttpClient())
+            using (var istemci = BakimServisi.Istemci(_ayar, _anahtar))
             {
-                // Same client setup as BakimServisi.
-                istemci.Timeout = TimeSpan.FromSeconds(Math.Max(30, _ayar.ZamanAsimiSaniye));
-                string belirtec = _ayar.Belirtec;
-                if (!string.IsNullOrEmpty(belirtec)) istemci.DefaultRequestHeaders.Add("X-Upload-Token", belirtec);
-                if (!string.IsNullOrEmpty(_anahtar)) istemci.DefaultRequestHeaders.Add("X-Upload-Key", _anahtar);
-                istemci.DefaultRequestHeaders.UserAgent.ParseAdd("ShopierPanel/0.1");
-
                 foreach (string dosya in liste)
                 {
                     var sonuc = new YuklemeSonucu { YerelDosya = dosya, Hata = sorun };
