@@ -26,6 +26,23 @@ namespace ShopierStub
             "id", "dateCreated", "numUsed"
         };
 
+        /// <summary>İndirim kodu ve otomatik indirim POST'u: gövde yeni kimlik ve tarihle saklanır.</summary>
+        private JObject IndirimEkle(JArray liste, string tur, JObject govde)
+        {
+            JObject kayit = new JObject { { "id", _depo.YeniKimlik(tur, liste) } };
+            foreach (JProperty p in govde.Properties())
+                if (!KayitSaltOkunur.Contains(p.Name)) kayit[p.Name] = p.Value.DeepClone();
+            kayit["dateCreated"] = Depo.Simdi();
+            liste.Add(kayit);
+            return kayit;
+        }
+
+        private static Yanit IndirimGuncelle(JObject kayit, JObject govde)
+        {
+            Birlestir(kayit, govde, KayitSaltOkunur);
+            return Yanit.Tamam(kayit.DeepClone());
+        }
+
         // ------------------------------------------------------------------ indirim kodları
 
         public Yanit IndirimKodlariListele(Istek istek)
@@ -37,12 +54,8 @@ namespace ShopierStub
         {
             JObject govde = istek.GovdeNesnesi();
             IndirimKoduDenetle(govde, null);
-            JObject kod = new JObject { { "id", _depo.YeniKimlik("indirimKodlari", _depo.IndirimKodlari) } };
-            foreach (JProperty p in govde.Properties())
-                if (!KayitSaltOkunur.Contains(p.Name)) kod[p.Name] = p.Value.DeepClone();
+            JObject kod = IndirimEkle(_depo.IndirimKodlari, "indirimKodlari", govde);
             kod["numUsed"] = 0;
-            kod["dateCreated"] = Depo.Simdi();
-            _depo.IndirimKodlari.Add(kod);
             return Yanit.Tamam(kod.DeepClone(), 201);
         }
 
@@ -51,8 +64,7 @@ namespace ShopierStub
             JObject kod = Gerekli(_depo.IndirimKodlari, istek.Degisken("id"), "İndirim kodu");
             JObject govde = istek.GovdeNesnesi();
             IndirimKoduDenetle(govde, kod);
-            Birlestir(kod, govde, KayitSaltOkunur);
-            return Yanit.Tamam(kod.DeepClone());
+            return IndirimGuncelle(kod, govde);
         }
 
         public Yanit IndirimKoduSil(Istek istek)
@@ -91,12 +103,7 @@ namespace ShopierStub
         {
             JObject govde = istek.GovdeNesnesi();
             OtomatikIndirimDenetle(govde, null);
-            JObject indirim = new JObject { { "id", _depo.YeniKimlik("otomatikIndirimler", _depo.OtomatikIndirimler) } };
-            foreach (JProperty p in govde.Properties())
-                if (!KayitSaltOkunur.Contains(p.Name)) indirim[p.Name] = p.Value.DeepClone();
-            indirim["dateCreated"] = Depo.Simdi();
-            _depo.OtomatikIndirimler.Add(indirim);
-            return Yanit.Tamam(indirim.DeepClone(), 201);
+            return Yanit.Tamam(IndirimEkle(_depo.OtomatikIndirimler, "otomatikIndirimler", govde).DeepClone(), 201);
         }
 
         public Yanit OtomatikIndirimGuncelle(Istek istek)
@@ -104,8 +111,7 @@ namespace ShopierStub
             JObject indirim = Gerekli(_depo.OtomatikIndirimler, istek.Degisken("id"), "Otomatik indirim");
             JObject govde = istek.GovdeNesnesi();
             OtomatikIndirimDenetle(govde, indirim);
-            Birlestir(indirim, govde, KayitSaltOkunur);
-            return Yanit.Tamam(indirim.DeepClone());
+            return IndirimGuncelle(indirim, govde);
         }
 
         public Yanit OtomatikIndirimSil(Istek istek)
@@ -169,22 +175,12 @@ namespace ShopierStub
 
         public Yanit VaryasyonOlustur(Istek istek)
         {
-            string baslik = GerekliMetin(istek.GovdeNesnesi(), "title", "bosBaslik").Trim();
-            JObject varyasyon = new JObject
-            {
-                { "id", _depo.YeniKimlik("varyasyonlar", _depo.Varyasyonlar) },
-                { "title", baslik },
-                { "placement", SonrakiYerlesim(_depo.Varyasyonlar) }
-            };
-            _depo.Varyasyonlar.Add(varyasyon);
-            return Yanit.Tamam(varyasyon.DeepClone(), 201);
+            return BaslikliEkle(istek, _depo.Varyasyonlar, "varyasyonlar");
         }
 
         public Yanit VaryasyonGuncelle(Istek istek)
         {
-            JObject varyasyon = Gerekli(_depo.Varyasyonlar, istek.Degisken("id"), "Varyasyon");
-            varyasyon["title"] = GerekliMetin(istek.GovdeNesnesi(), "title", "bosBaslik").Trim();
-            return Yanit.Tamam(varyasyon.DeepClone());
+            return BaslikGuncelle(istek, _depo.Varyasyonlar, "Varyasyon");
         }
 
         public Yanit VaryasyonSil(Istek istek)

@@ -399,22 +399,12 @@ namespace ShopierStub
 
         public Yanit KategoriOlustur(Istek istek)
         {
-            string baslik = GerekliMetin(istek.GovdeNesnesi(), "title", "bosBaslik").Trim();
-            JObject kategori = new JObject
-            {
-                { "id", _depo.YeniKimlik("kategoriler", _depo.Kategoriler) },
-                { "title", baslik },
-                { "placement", SonrakiYerlesim(_depo.Kategoriler) }
-            };
-            _depo.Kategoriler.Add(kategori);
-            return Yanit.Tamam(kategori.DeepClone(), 201);
+            return BaslikliEkle(istek, _depo.Kategoriler, "kategoriler");
         }
 
         public Yanit KategoriGuncelle(Istek istek)
         {
-            JObject kategori = Gerekli(_depo.Kategoriler, istek.Degisken("id"), "Kategori");
-            kategori["title"] = GerekliMetin(istek.GovdeNesnesi(), "title", "bosBaslik").Trim();
-            return Yanit.Tamam(kategori.DeepClone());
+            return BaslikGuncelle(istek, _depo.Kategoriler, "Kategori");
         }
 
         public Yanit KategoriSil(Istek istek)

@@ -181,6 +181,28 @@ namespace ShopierStub
             return dizi.Select(Depo.Metin).ToList();
         }
 
+        /// <summary>Kategori ve varyasyon POST'u: {title} → kimlik, başlık ve sıradaki yerleşim.</summary>
+        private Yanit BaslikliEkle(Istek istek, JArray liste, string tur)
+        {
+            string baslik = GerekliMetin(istek.GovdeNesnesi(), "title", "bosBaslik").Trim();
+            JObject kayit = new JObject
+            {
+                { "id", _depo.YeniKimlik(tur, liste) },
+                { "title", baslik },
+                { "placement", SonrakiYerlesim(liste) }
+            };
+            liste.Add(kayit);
+            return Yanit.Tamam(kayit.DeepClone(), 201);
+        }
+
+        /// <summary>Kategori ve varyasyon PUT'u: yalnız başlık değişir.</summary>
+        private static Yanit BaslikGuncelle(Istek istek, JArray liste, string ad)
+        {
+            JObject kayit = Gerekli(liste, istek.Degisken("id"), ad);
+            kayit["title"] = GerekliMetin(istek.GovdeNesnesi(), "title", "bosBaslik").Trim();
+            return Yanit.Tamam(kayit.DeepClone());
+        }
+
         /// <summary>Dizideki en büyük placement'ın bir fazlası.</summary>
         private static int SonrakiYerlesim(JArray dizi, Func<JObject, bool> kosul = null)
         {
