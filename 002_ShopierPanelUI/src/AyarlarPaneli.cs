@@ -174,9 +174,9 @@ namespace ShopierPanel.UI
             _chkGoster.CheckedChanged += (s, e) => _txtPat.UseSystemPasswordChar = !_chkGoster.Checked;
             g.Controls.Add(_chkGoster);
 
-            // Its state is read only at a successful connect: checked stores the typed key for the
-            // profile, unchecked deletes any stored key. ProfilDegisti sets it to match whether a
-            // key is stored.
+            // Its state is read when Bağlan is pressed and applied only at a successful connect:
+            // checked stores the typed key for the profile, unchecked deletes any stored key.
+            // ProfilDegisti sets it to match whether a key is stored.
             _chkSakla = new CheckBox { Text = "Bu bilgisayarda şifreli sakla", AutoSize = true,
                                         Location = new Point(96, y), Font = Tema.Normal };
             g.Controls.Add(_chkSakla);
@@ -617,6 +617,8 @@ namespace ShopierPanel.UI
                 return;
             }
             string profil = SeciliProfil();
+            // Read before AcAsync: closing an open session refills the box from the stored key.
+            bool sakla = _chkSakla.Checked;
 
             _btnBaglan.Enabled = false;
             Durum("Bağlanılıyor...", "");
@@ -636,7 +638,8 @@ namespace ShopierPanel.UI
                 // Storing or deleting happens only after authentication succeeded, so a rejected
                 // key is never saved, and a successful connect with saving unchecked removes any
                 // previously stored key.
-                if (_chkSakla.Checked) TokenDepo.Kaydet(pat, profil);
+                _chkSakla.Checked = sakla;
+                if (sakla) TokenDepo.Kaydet(pat, profil);
                 else TokenDepo.Sil(profil);
 
                 // Profil, kimlik doğrulanınca (yani çalıştığı biliniyorken) saklanır.

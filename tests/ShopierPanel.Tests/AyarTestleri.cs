@@ -119,6 +119,33 @@ namespace ShopierPanel.Tests
         }
 
         [Fact]
+        public void YenidenBaglanSaklaKutusundakiSecimiUygular()
+        {
+            using (new StubOturumu())
+            {
+                Oturum.Kapat();
+                string profil = Ortak.YeniProfil();
+                AyarServisi.Ornek.Ayar.SonProfil = profil;
+                AyarServisi.Ornek.Ayar.Profiller.Add(profil);
+                using (var form = new AnaForm())
+                {
+                    // Panel, programdaki gibi AnaForm'un oturum olayına bağlı.
+                    var panel = FormYardimi.Alan<AyarlarPaneli>(form, "_ayarlar");
+                    var sakla = Kontrol<CheckBox>(panel, "_chkSakla");
+                    foreach (bool secim in new[] { false, true, false })
+                    {
+                        Kontrol<TextBox>(panel, "_txtPat").Text = Ortak.Token;
+                        sakla.Checked = secim;
+                        FormYardimi.CagirBekle(panel, "BaglanAsync", true);
+                        Assert.True(Oturum.Etkin.Acik);
+                        Assert.Equal(secim, TokenDepo.Oku(profil) == Ortak.Token);
+                        Assert.Equal(secim, sakla.Checked);
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void EklenenProfilKaydedilirSeciliProfilinAnahtariGosterilir()
         {
             string profil = Ortak.YeniProfil(), yeni = Ortak.YeniProfil();
