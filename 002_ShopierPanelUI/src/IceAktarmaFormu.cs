@@ -294,9 +294,9 @@ namespace ShopierPanel.UI
             bool sadeceDegisen = _chkSadeceDegisen.Checked;
             foreach (var s in _plan.Satirlar)
             {
-                // A row counts as worth showing if it has an error or at least one change, so a
-                // faulty new row still appears when the filter is on.
-                bool degisken = s.Hata != null || s.Degisiklikler.Count > 0;
+                // A row counts as worth showing if it has an error, is a new product or has at
+                // least one change, so new rows appear when the filter is on.
+                bool degisken = s.Hata != null || s.YeniMi || s.Degisiklikler.Count > 0;
                 if (sadeceDegisen && !degisken) continue;
 
                 // Values follow the column order set in KurYerlesim; a null warning is shown as an
@@ -306,14 +306,14 @@ namespace ShopierPanel.UI
                 DataGridViewRow row = _tablo.Rows[i];
                 row.Tag = s;
                 // Colours follow a fixed priority and the first matching branch wins: error red,
-                // no change grey, warning yellow, otherwise green. A row with both an error and
-                // changes is therefore red.
+                // existing row with no change grey, warning yellow, otherwise green. A row with
+                // both an error and changes is therefore red.
                 if (s.Hata != null)
                 {
                     row.DefaultCellStyle.BackColor = Color.FromArgb(253, 240, 240);
                     row.DefaultCellStyle.ForeColor = Tema.Hata;
                 }
-                else if (s.Degisiklikler.Count == 0)
+                else if (!degisken)
                 {
                     row.DefaultCellStyle.ForeColor = Color.FromArgb(150, 156, 166);
                 }

@@ -107,6 +107,30 @@ namespace ShopierPanel.Tests
             return yanit.Veri.ToDictionary(u => u.Id);
         }
 
+        // ------------------------------------------------------------------ 21. önizleme
+
+        [Fact]
+        public void OnizlemeYeniUrunuDegisecekSatirSayar()
+        {
+            using (var s = new StubOturumu())
+            {
+                FormYardimi.Aynala(s.Oturum);
+                using (var f = IceAktarmaOnizle(Dosya(
+                    new[] { "Kimlik", "Başlık", "Fiyat", "Stok", "Görsel" },
+                    new[] { "41027732", "", "139,90", "", "" },
+                    new[] { "41027733", "", "", "", "" },
+                    new[] { "", "Bambu Kaşık", "45", "10", "https://gorsel.example/kasik.jpg" })))
+                {
+                    Assert.Contains("2 uygulanacak  ·  1 yeni ürün  ·  1 değişiklik yok", FormYardimi.Alan<Label>(f, "_lblOzet").Text);
+                    // "Yalnızca değişecek ve hatalı satırları göster" işaretliyken yeni ürün yeşil görünür.
+                    var satirlar = FormYardimi.Alan<DataGridView>(f, "_tablo").Rows.Cast<DataGridViewRow>().ToList();
+                    Assert.Equal(2, satirlar.Count);
+                    var yeni = satirlar.Single(r => ((IceAktarmaSatiri)r.Tag).YeniMi);
+                    Assert.Equal(System.Drawing.Color.FromArgb(240, 249, 243), yeni.DefaultCellStyle.BackColor);
+                }
+            }
+        }
+
         // ------------------------------------------------------------------ 22. görsel atama
 
         [Fact]

@@ -135,8 +135,8 @@ namespace ShopierPanel.Excel
         }
 
         /// <summary>
-        /// Counts any error-free row with no recorded changes, including new rows whose
-        /// Degisiklikler is empty.
+        /// Counts any error-free existing row with no recorded changes; new rows carry their
+        /// fields in Govde and are not counted.
         /// </summary>
         public int DegisiklikYokSayisi
         {
@@ -144,7 +144,7 @@ namespace ShopierPanel.Excel
             {
                 int sayac = 0;
                 foreach (var s in Satirlar)
-                    if (s.Hata == null && s.Degisiklikler.Count == 0)
+                    if (s.Hata == null && !s.YeniMi && s.Degisiklikler.Count == 0)
                         sayac++;
                 return sayac;
             }
