@@ -95,5 +95,20 @@ namespace ShopierPanel.Tests
                 Assert.True(Directory.Exists(urun.Klasor));
             }
         }
+
+        [Fact]
+        public void KesifPaylasimDosyalarindaAliciVeSahipAdlariMaskelenir()
+        {
+            using (var s = new StubOturumu())
+            {
+                var genel = new KesifServisi(s.Oturum.Istemci).CalistirAsync().Result;
+                // Paylaşım paketine giden dosyalar: maskeli yanıtlar ve özet.
+                var dosyalar = Directory.GetFiles(genel.Klasor, "*.maskeli.json").Concat(new[] { genel.OzetDosyasi });
+                string paylasim = string.Concat(dosyalar.Select(File.ReadAllText));
+                Assert.Contains("\"accountHolder\": \"(maskeli)\"", paylasim);
+                foreach (string ad in new[] { "Ayşe Demir", "Mehmet Kaya", "Zeynep Arslan", "Can Öztürk", "Selin Aydın", "Elif" })
+                    Assert.DoesNotContain(ad, paylasim);
+            }
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace ShopierPanel.Api.Modeller
         [JsonProperty("membershipType")]
         public string UyelikTipi { get; set; }
 
-        [JsonProperty("name")]
+        [JsonProperty("firstName")]
         public string Ad { get; set; }
 
         [JsonProperty("surname")]
@@ -74,7 +74,7 @@ namespace ShopierPanel.Api.Modeller
 
     public class SahipBankaHesabi
     {
-        [JsonProperty("holder")]
+        [JsonProperty("accountHolder")]
         public string HesapSahibi { get; set; }
 
         [JsonProperty("iban")]

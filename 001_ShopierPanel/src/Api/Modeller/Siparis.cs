@@ -103,7 +103,7 @@ namespace ShopierPanel.Api.Modeller
 
     public class TeslimatBilgisi
     {
-        [JsonProperty("name")]
+        [JsonProperty("fullName")]
         public string AdSoyad { get; set; }
 
         [JsonProperty("phone")]
