@@ -16,7 +16,7 @@ namespace ShopierPanel.Api.Modeller
             // Each tag becomes a space so the words on either side stay apart, and the whitespace
             // pass that follows folds the extra spaces into one.
             var sonuc = System.Text.RegularExpressions.Regex.Replace(metin, @"<[^>]*>", " ");
-            sonuc = sonuc.Replace("&", "ve");
+            sonuc = System.Net.WebUtility.HtmlDecode(sonuc).Replace("&", "ve");
             sonuc = sonuc.Replace("<", "").Replace(">", "").Replace("\"", "").Replace("'", "");
             sonuc = System.Text.RegularExpressions.Regex.Replace(sonuc, @"\s+", " ").Trim();
 
