@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -138,8 +139,8 @@ namespace ShopierPanel.Api
             // ToUniversalTime shifts a Local value to UTC and treats an Unspecified one as local
             // time. The trailing Z is a literal, so the string always describes UTC, and the
             // colons are escaped as %3A.
-            if (baslangic.HasValue) yol += "&dateStart=" + Uri.EscapeDataString(baslangic.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
-            if (bitis.HasValue) yol += "&dateEnd=" + Uri.EscapeDataString(bitis.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            if (baslangic.HasValue) yol += "&dateStart=" + Uri.EscapeDataString(baslangic.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
+            if (bitis.HasValue) yol += "&dateEnd=" + Uri.EscapeDataString(bitis.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
             return Coz<List<Siparis>>(await _istemci.KosulluGetAsync(yol, etag, iptal).ConfigureAwait(false));
         }
 
