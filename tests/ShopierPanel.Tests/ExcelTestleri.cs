@@ -52,8 +52,14 @@ namespace ShopierPanel.Tests
                 using (var r = new StreamReader(girdi.Open())) xml = r.ReadToEnd();
                 Assert.Contains(">249.90<", xml);
                 girdi.Delete();
+                // Excel'in yazdığı gibi: başlık paylaşılan metinde, hemen ardından okunuşu (rPh).
+                string baslik = "t=\"inlineStr\"><is><t xml:space=\"preserve\">Ürün 2 &lt;&amp;&gt;</t></is>";
+                Assert.Contains(baslik, xml);
                 using (var w = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
-                    w.Write(xml.Replace(">249.90<", ">259.90<"));
+                    w.Write(xml.Replace(">249.90<", ">259.90<").Replace(baslik, "t=\"s\"><v>0</v>"));
+                using (var w = new StreamWriter(zip.CreateEntry("xl/sharedStrings.xml").Open()))
+                    w.Write("<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><si><t>Ürün 2 &lt;&amp;&gt;</t>"
+                        + "<rPh sb=\"0\" eb=\"1\"><t>ウ</t></rPh></si></sst>");
             }
 
             var plan = new UrunIceAktarma(depo).PlanCikar(yol);

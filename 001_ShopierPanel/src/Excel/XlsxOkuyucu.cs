@@ -217,19 +217,24 @@ namespace ShopierPanel.Excel
                     {
                         // Okunuş (rPh) içindeki metin alınmaz.
                         bool okunusta = false;
-                        while (alt.Read())
+                        while (!alt.EOF)
                         {
                             if (alt.NodeType == XmlNodeType.Element)
                             {
                                 if (alt.LocalName == "rPh")
                                     okunusta = true;
                                 else if (alt.LocalName == "t" && !okunusta)
+                                {
+                                    // The read already leaves the reader on the next node.
                                     sb.Append(alt.ReadElementContentAsString());
+                                    continue;
+                                }
                             }
                             else if (alt.NodeType == XmlNodeType.EndElement && alt.LocalName == "rPh")
                             {
                                 okunusta = false;
                             }
+                            alt.Read();
                         }
                     }
                     liste.Add(sb.ToString());
