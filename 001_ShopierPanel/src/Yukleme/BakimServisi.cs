@@ -274,7 +274,7 @@ namespace ShopierPanel.Yukleme
             sonuc.Silinen = Sayi(o["silinen"]);
             sonuc.BeklemeGun = Sayi(o["beklemeGun"]);
             // Freed bytes are read as long because byte totals can exceed the int range.
-            sonuc.BosalanBayt = (o["bosalanBayt"] != null) ? (long)o["bosalanBayt"] : 0;
+            sonuc.BosalanBayt = (o["bosalanBayt"] != null && o["bosalanBayt"].Type != JTokenType.Null) ? (long)o["bosalanBayt"] : 0;
             sonuc.Not = (string)o["not"];
             sonuc.Uyari = (string)o["uyari"];
 
