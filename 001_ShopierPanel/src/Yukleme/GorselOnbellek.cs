@@ -146,13 +146,24 @@ namespace ShopierPanel.Yukleme
             lock (_kilit)
             {
                 // Aynı adres için süren indirme varsa ona katıl.
-                if (_surenler.TryGetValue(url, out devam)) return devam;
-                devam = IndirAsync(url, yol, iptal);
+                if (_surenler.TryGetValue(url, out devam)) return Bekle(devam, iptal);
+                devam = IndirAsync(url, yol, CancellationToken.None);
                 // A task that already finished has run its finally block, so registering it would
                 // leave an entry nobody removes.
                 if (!devam.IsCompleted) _surenler[url] = devam;
             }
-            return devam;
+            return Bekle(devam, iptal);
+        }
+
+        private static async Task<string> Bekle(Task<string> indirme, CancellationToken iptal)
+        {
+            if (!iptal.CanBeCanceled) return await indirme.ConfigureAwait(false);
+            var tcs = new TaskCompletionSource<bool>();
+            using (iptal.Register(() => tcs.TrySetResult(true)))
+            {
+                if (await Task.WhenAny(indirme, tcs.Task).ConfigureAwait(false) != indirme) return null;
+            }
+            return await indirme.ConfigureAwait(false);
         }
 
         private static async Task<string> IndirAsync(string url, string yol, CancellationToken iptal)
@@ -264,7 +275,7 @@ namespace ShopierPanel.Yukleme
                 // Includes any leftover ".tmp" files; files that cannot be deleted are skipped.
                 foreach (string f in Directory.GetFiles(Klasor()))
                 {
-                    try { bos += new FileInfo(f).Length; File.Delete(f); } catch (Exception) { }
+                    try { long boy = new FileInfo(f).Length; File.Delete(f); bos += boy; } catch (Exception) { }
                 }
             }
             catch (Exception) { }
