@@ -606,9 +606,9 @@ namespace ShopierPanel.UI
             // An empty selection, which comes from an unknown or missing server value, is never
             // sent.
             string mobil = SeciliDeger(_cmbMobil);
-            if (!string.IsNullOrEmpty(mobil) && mobil != _yuklenen.MobilGorunum) g.MobilGorunum = mobil;
+            if (!string.IsNullOrEmpty(mobil) && !string.Equals(mobil, _yuklenen.MobilGorunum, StringComparison.OrdinalIgnoreCase)) g.MobilGorunum = mobil;
             string dil = SeciliDeger(_cmbDil);
-            if (!string.IsNullOrEmpty(dil) && dil != _yuklenen.Dil) g.Dil = dil;
+            if (!string.IsNullOrEmpty(dil) && !string.Equals(dil, _yuklenen.Dil, StringComparison.OrdinalIgnoreCase)) g.Dil = dil;
             return g;
         }
 
@@ -700,10 +700,11 @@ namespace ShopierPanel.UI
         {
             var o = Oturum.Etkin;
             if (o == null || !o.Acik) { Durum("Bağlantı yok."); return; }
-            // Both action buttons stay disabled during the request, so a second update cannot
-            // start in the meantime.
+            // Both action buttons and the editable fields stay disabled during the request, so a
+            // second update cannot start in the meantime.
             _btnKaydet.Enabled = false;
             _btnTatil.Enabled = false;
+            AlanlariAcKapat(false);
             Durum("Gönderiliyor...");
             try
             {
@@ -715,6 +716,7 @@ namespace ShopierPanel.UI
                 {
                     Durum("Güncelleme başarısız: " + sonuc.HataMetni, "hata");
                     MessageBox.Show(sonuc.HataMetni ?? "Bilinmeyen hata", "Dükkan ayarları", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    _btnKaydet.Enabled = _yuklenen != null && GovdeKur().DoluAlanSayisi() > 0;
                     return;
                 }
                 // On success the server's reply becomes the new baseline and the form is refilled
@@ -730,9 +732,10 @@ namespace ShopierPanel.UI
             }
             finally
             {
-                // Holiday stays available whenever a baseline exists; Save stays off until
-                // Kirlendi sees a new change.
+                // Holiday stays available whenever a baseline exists; Save stays off unless a
+                // rejected update left edits on the form or Kirlendi sees a new change.
                 _btnTatil.Enabled = _yuklenen != null;
+                AlanlariAcKapat(_yuklenen != null);
             }
         }
 
