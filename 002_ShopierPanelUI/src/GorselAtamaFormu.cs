@@ -32,6 +32,8 @@ namespace ShopierPanel.UI
 		private CheckBox _chkYerTutucu;
 		private Label _lblOzet, _lblDurum;
 		private TextBox _txtKlasor;
+		private int _kapakNesli;
+		private readonly HashSet<Image> _yerelResimler = new HashSet<Image>();
 
 		public GorselAtamaFormu(List<IceAktarmaSatiri> yeniSatirlar)
 		{
@@ -152,7 +154,14 @@ namespace ShopierPanel.UI
 		{
 			// Rows are rebuilt from scratch, which also drops thumbnails; KapaklariYukle at the
 			// end fills them again.
+			var eskiResimler = new List<Image>();
+			foreach (DataGridViewRow eski in _tablo.Rows)
+			{
+				var eskiResim = eski.Cells["kapak"].Value as Image;
+				if (eskiResim != null && _yerelResimler.Remove(eskiResim)) eskiResimler.Add(eskiResim);
+			}
 			_tablo.Rows.Clear();
+			foreach (var eskiResim in eskiResimler) eskiResim.Dispose();
 			for (var i = 0; i < _satirlar.Count; i++)
 			{
 				var satir = _satirlar[i];
@@ -211,12 +220,14 @@ namespace ShopierPanel.UI
 		/// </summary>
 		private async void KapaklariYukle()
 		{
+			var nesil = ++_kapakNesli;
 			for (var i = 0; i < _tablo.Rows.Count; i++)
 			{
 				var satir = _tablo.Rows[i].Tag as IceAktarmaSatiri;
 				if (satir == null || satir.Gorseller.Count == 0) continue;
 				var kapak = satir.Gorseller[0];
 				Image resim = null;
+				var yerel = false;
 				try
 				{
 					if (kapak.StartsWith("http", StringComparison.OrdinalIgnoreCase))
@@ -232,10 +243,16 @@ namespace ShopierPanel.UI
 						using (var orijinal = Image.FromStream(akim))
 						{
 							resim = Kucult(orijinal, 64);
+							yerel = true;
 						}
 					}
 				}
 				catch (Exception) { resim = null; }
+				if (nesil != _kapakNesli)
+				{
+					if (yerel && resim != null) resim.Dispose();
+					break;
+				}
 				// Each await lets the UI run, so the form may have closed or Doldur may have
 				// rebuilt the grid in the meantime. These checks stop writes into a disposed form
 				// or past the last row.
@@ -246,6 +263,7 @@ namespace ShopierPanel.UI
 						break;
 					}
 					_tablo.Rows[i].Cells["kapak"].Value = resim;
+					if (yerel) _yerelResimler.Add(resim);
 				}
 			}
 		}
