@@ -315,8 +315,15 @@ namespace ShopierPanel.UI
             {
                 // Written through YazIc so that encoded content is decoded and the baseline is
                 // taken from the result.
+                bool kaynaktaydi = _kaynakKipi;
+                string kaynakMetni = _kaynak.Text;
                 YazIc(_bekleyenHtml);
                 _bekleyenHtml = null;
+                if (kaynaktaydi)
+                {
+                    _programAtiyor = true;
+                    try { _kaynak.Text = kaynakMetni; } finally { _programAtiyor = false; }
+                }
             }
         }
 
@@ -348,6 +355,11 @@ namespace ShopierPanel.UI
                 {
                     // Belge henüz hazır değil; yazmayı hazır olunca yapacağız.
                     _bekleyenHtml = html;
+                    if (_kaynakKipi)
+                    {
+                        _programAtiyor = true;
+                        try { _kaynak.Text = html; } finally { _programAtiyor = false; }
+                    }
                     // The count is not reset. If the timer already gave up once, its next tick is
                     // past 40 and sends the new HTML straight to the source view.
                     if (_bekci != null && !_bekci.Enabled)
@@ -392,7 +404,7 @@ namespace ShopierPanel.UI
                     // For example, the html "A &amp;amp; B" gives the text "A &amp; B", which
                     // matches. Decoding rewrites it as "A &amp; B", shown as "A & B". Only one
                     // level of encoding is removed.
-                    string cozulmus = System.Net.WebUtility.HtmlDecode(html);
+                    string cozulmus = html.Replace("&amp;", "&");
                     if (cozulmus != html)
                     {
                         _tarayici.Document.Body.InnerHtml = cozulmus;
@@ -506,6 +518,10 @@ namespace ShopierPanel.UI
                     if (_hazir && _tarayici.Document != null && _tarayici.Document.Body != null)
                     {
                         _tarayici.Document.Body.InnerHtml = kod;
+                    }
+                    else if (!_hazir)
+                    {
+                        _bekleyenHtml = kod;
                     }
                 }
                 catch (Exception) { }
