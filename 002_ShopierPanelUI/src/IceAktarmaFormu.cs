@@ -366,7 +366,16 @@ namespace ShopierPanel.UI
                 // Images are uploaded before any job is queued so that each new row's body already
                 // carries its media when it is queued. A false result (no permission, bad setup,
                 // cancellation or no session) stops the apply before any job is added.
-                bool tamam = await GorselleriYukleAsync();
+                _iptalKaynak = new CancellationTokenSource();
+                _btnIptal.Enabled = true;
+                bool tamam = false;
+                try { tamam = await GorselleriYukleAsync(); }
+                catch (OperationCanceledException) { Durum("İptal edildi; hiçbir ürün oluşturulmadı.", "uyari"); }
+                finally
+                {
+                    _btnIptal.Enabled = false;
+                    if (!tamam) { _iptalKaynak.Dispose(); _iptalKaynak = null; }
+                }
                 if (!tamam) return;
             }
 
@@ -400,7 +409,7 @@ namespace ShopierPanel.UI
             // Global flag for the main form while the run lasts; it is reset in finally whatever
             // the outcome.
             AnaForm.IslemSuruyor = true;
-            _iptalKaynak = new CancellationTokenSource();
+            if (_iptalKaynak == null) _iptalKaynak = new CancellationTokenSource();
             KipDegistir(true);
             _cubuk.Value = 0;
             // Math.Max keeps the maximum at least 1, and the Min clamp in the callback keeps Value
@@ -420,7 +429,7 @@ namespace ShopierPanel.UI
                 var servis = new KuyrukServisi(oturum.Api, kuyruk, depo, oturum.Kullanim);
                 KuyrukSonucu sonuc = await servis.UygulaAsync(_grupId, ilerleme, _iptalKaynak.Token);
                 // The caller refreshes its list only if at least one job succeeded.
-                DegisiklikYapildi = sonuc.Basarili > 0;
+                if (sonuc.Basarili > 0) DegisiklikYapildi = true;
                 oturum.GerekirseYenile(TimeSpan.Zero);
 
                 string ozet = string.Format("{0} başarılı, {1} hata{2}.", sonuc.Basarili, sonuc.Hatali, sonuc.IptalEdildi ? " (iptal edildi)" : "");
@@ -444,6 +453,7 @@ namespace ShopierPanel.UI
             {
                 AnaForm.IslemSuruyor = false;
                 KipDegistir(false);
+                _btnGorsel.Enabled = false;
                 if (_iptalKaynak != null) { _iptalKaynak.Dispose(); _iptalKaynak = null; }
             }
         }
@@ -569,7 +579,7 @@ namespace ShopierPanel.UI
 
                 // Every result, successful or not, advances the file counter, so the bar reaches
                 // toplamDosya even when uploads fail.
-                foreach (var sonuc in await yukleyici.YukleAsync(is1.Value, null, default(CancellationToken)))
+                foreach (var sonuc in await yukleyici.YukleAsync(is1.Value, null, _iptalKaynak != null ? _iptalKaynak.Token : default(CancellationToken)))
                 {
                     _cubuk.Value = Math.Min(_cubuk.Maximum, ++yuklenen);
                     if (sonuc.Basarili)
@@ -708,9 +718,10 @@ namespace ShopierPanel.UI
             _cubuk.Visible = calisiyor;
             _btnSec.Enabled = !calisiyor;
             _btnOnizle.Enabled = !calisiyor;
-            // Apply comes back only if the plan still has applicable rows. Undo is switched off
-            // while running, and the caller sets it afterwards.
-            _btnUygula.Enabled = !calisiyor && _plan != null && _plan.UygulanabilirSayisi > 0;
+            // Apply stays off after a run too, so the same preview is not queued twice; a new
+            // preview turns it on again. Undo is switched off while running, and the caller sets
+            // it afterwards.
+            _btnUygula.Enabled = false;
             _btnIptal.Enabled = calisiyor;
             _btnKapat.Enabled = !calisiyor;
             if (calisiyor) _btnGeriAl.Enabled = false;

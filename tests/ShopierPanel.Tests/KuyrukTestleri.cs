@@ -192,6 +192,8 @@ namespace ShopierPanel.Tests
                     var grup = Grup(s.Oturum, FormlaUygula(f, "Toplu güncelleme"));
                     Assert.Equal(2, grup.Basarili);
                     Assert.Equal(0, grup.Hatali);
+                    // Aynı önizleme ikinci kez uygulanamaz; yeni ürün iki kez açılmasın.
+                    Assert.False(FormYardimi.Alan<Button>(f, "_btnUygula").Enabled);
                 }
 
                 var sunucu = SunucudakiUrunler(s.Oturum);
@@ -229,6 +231,7 @@ namespace ShopierPanel.Tests
 
                     // "Bu işlemi geri al"
                     FormlaGeriAl(f);
+                    Assert.False(FormYardimi.Alan<Button>(f, "_btnUygula").Enabled);
                 }
 
                 var sonra = SunucudakiUrunler(s.Oturum);
