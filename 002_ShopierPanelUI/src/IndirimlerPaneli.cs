@@ -219,6 +219,7 @@ namespace ShopierPanel.UI
                 _tabloOtomatik.Rows.Clear();
                 _kodlar.Clear();
                 _otomatikler.Clear();
+                _kategoriler.Clear();
                 _yuklendi = false;
             }
         }
