@@ -69,7 +69,7 @@ namespace ShopierPanel.UI
 
             var lblUrun = new Label { Text = "Tek ürün incele (kimlik)", AutoSize = true, Location = new Point(14, 64) };
             _txtUrunId = new TextBox { Location = new Point(170, 61), Width = 130, Font = new Font("Consolas", 9.5f) };
-            _txtUrunId.TextChanged += (s, e) => DugmeDurumu();
+            _txtUrunId.TextChanged += (s, e) => { if (_iptalKaynak == null) DugmeDurumu(); };
             _btnUrun = new Button { Text = "Ürünü incele", Location = new Point(310, 60), Size = new Size(120, 24), Enabled = false };
             _btnUrun.Click += async (s, e) => await UrunIncelemeAsync();
 
@@ -307,10 +307,11 @@ namespace ShopierPanel.UI
         private void PaketOlustur()
         {
             if (_sonSonuc == null) return;
+            string gecici = null;
             try
             {
                 // Paylaşıma YALNIZ maskeli dosyalar ve özet gider; ham içerik eklenmez.
-                var gecici = Path.Combine(Path.GetTempPath(), "shopier-kesif-" + Guid.NewGuid().ToString("N"));
+                gecici = Path.Combine(Path.GetTempPath(), "shopier-kesif-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(gecici);
 
                 var eklenen = new List<string>();
@@ -345,6 +346,8 @@ namespace ShopierPanel.UI
             {
                 // Errors only update the status label, with no dialog as the run methods show.
                 _lblDurum.Text = "Paketleme hatası: " + ex.Message;
+                try { if (gecici != null && Directory.Exists(gecici)) Directory.Delete(gecici, true); }
+                catch { }
             }
         }
     }
