@@ -334,9 +334,9 @@ namespace ShopierPanel.UI
                 _icerik.Visible = true;
                 HesapBilgisiYaz();
                 Durum("Yetkilendirildi.", "basarili");
-                // The sales tab is index 0 and selected by default, so its data is loaded right
-                // after login because no tab-change event will fire for it.
-                await SatislariYukleAsync();
+                // The selected tab (sales by default) has its data loaded right after login
+                // because no tab-change event will fire for it.
+                await SekmeAcildiAsync();
             }
             catch (Exception ex)
             {
