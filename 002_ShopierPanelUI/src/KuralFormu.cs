@@ -588,7 +588,7 @@ namespace ShopierPanel.UI
                 KuyrukSonucu sonuc = await servis.UygulaAsync(_grupId, ilet, _iptalKaynak.Token);
 
                 // A partial success still counts as a change.
-                DegisiklikYapildi = sonuc.Basarili > 0;
+                if (sonuc.Basarili > 0) DegisiklikYapildi = true;
                 o.GerekirseYenile(TimeSpan.Zero);
 
                 string ozet = string.Format("{0} başarılı, {1} hata{2}.",
