@@ -166,6 +166,7 @@ namespace ShopierPanel.UI
             {
                 _lblPlan.Text = "Lisans bilgisi yok";
                 _lblDurum.Text = durum != null ? (durum.CevrimdisiSebep ?? "Sunucuya ulaşılamadı.") : "Bağlantı kurulduğunda alınır.";
+                _lblDurum.ForeColor = Tema.YaziSolgun;
                 _lblSure.Text = "";
                 _lblUyari.Text = "";
                 _lblSonKontrol.Text = "";
