@@ -145,7 +145,10 @@ namespace ShopierPanel.UI
         {
             // Clearing both collections first lets this method be called again after a licence
             // refresh without duplicating cards or rows.
+            var eskiKontroller = new List<Control>();
+            foreach (Control c in _liste.Controls) eskiKontroller.Add(c);
             _liste.Controls.Clear();
+            foreach (var c in eskiKontroller) c.Dispose();
             _planlar.Clear();
 
             // Either the status or its Paket may be null when no licence information is present;
@@ -272,11 +275,13 @@ namespace ShopierPanel.UI
                 var yerelEtiket = lblDurum;
                 // When the list is resized, the row is stretched again and the status label is
                 // moved again with the same 28 and 214 offsets used above.
-                _liste.ClientSizeChanged += (s, e) =>
+                EventHandler satirBoyut = (s, e) =>
                 {
                     yerelSatir.Width = _liste.ClientSize.Width - 28;
                     yerelEtiket.Location = new Point(yerelSatir.Width - 214, 14);
                 };
+                _liste.ClientSizeChanged += satirBoyut;
+                yerelSatir.Disposed += (s, e) => _liste.ClientSizeChanged -= satirBoyut;
 
                 _liste.Controls.Add(satir);
             }
@@ -367,6 +372,7 @@ namespace ShopierPanel.UI
                 TextAlign = ContentAlignment.MiddleRight,
             };
             kart.Controls.Add(lblFiyat);
+            lblFiyat.Disposed += (s, e) => lblFiyat.Font.Dispose();
 
             var btnAl = Tema.BirincilDugme("Satın al", 150, 32);
             btnAl.Location = new Point(kart.Width - 166, 60);
@@ -376,12 +382,14 @@ namespace ShopierPanel.UI
 
             // Repeats the width and right-anchored positions whenever the list is resized, so the
             // price and the button follow the card's right edge.
-            _liste.ClientSizeChanged += (s, e) =>
+            EventHandler kartBoyut = (s, e) =>
             {
                 kart.Width = _liste.ClientSize.Width - 28;
                 lblFiyat.Location = new Point(kart.Width - 330, 14);
                 btnAl.Location = new Point(kart.Width - 166, 60);
             };
+            _liste.ClientSizeChanged += kartBoyut;
+            kart.Disposed += (s, e) => _liste.ClientSizeChanged -= kartBoyut;
 
             return kart;
         }
