@@ -117,7 +117,7 @@ namespace ShopierPanel.UI
         {
             Color yazi = d.ForeColor;
             // Runs on every change of Enabled. The text colour it restores is the one the button
-            // had when this handler was attached.
+            // had just before it was last disabled.
             d.EnabledChanged += delegate
             {
                 if (d.Enabled)
@@ -128,6 +128,7 @@ namespace ShopierPanel.UI
                 }
                 else
                 {
+                    yazi = d.ForeColor;
                     d.BackColor = Color.FromArgb(238, 240, 244);
                     d.ForeColor = Color.FromArgb(158, 165, 176);
                     d.Cursor = Cursors.Default;
@@ -388,12 +389,11 @@ namespace ShopierPanel.UI
             // The cursor reflects the Enabled state at the moment of theming.
             d.Cursor = d.Enabled ? Cursors.Hand : Cursors.Default;
             d.UseVisualStyleBackColor = false;
+            // A button filled with Vurgu keeps its colours, font, border and hover settings.
+            if (d.BackColor == Vurgu) return;
             d.FlatAppearance.BorderSize = 1;
             d.FlatAppearance.BorderColor = Cizgi;
             d.FlatAppearance.MouseOverBackColor = Color.FromArgb(240, 244, 249);
-            // A button filled with Vurgu keeps its colours and font, but the border and hover
-            // settings above still apply to it.
-            if (d.BackColor == Vurgu) return;
             d.BackColor = Kart;
             d.ForeColor = Yazi;
             d.Font = Normal;
