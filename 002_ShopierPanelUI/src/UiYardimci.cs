@@ -20,6 +20,7 @@ namespace ShopierPanel.UI
         public static void Guvenli(this Control kontrol, Action is_)
         {
             if (kontrol == null || is_ == null) return;
+            bool dogrudan = false;
             try
             {
                 // A disposed control has no usable handle, so the action is dropped rather than
@@ -27,6 +28,7 @@ namespace ShopierPanel.UI
                 if (kontrol.IsDisposed || kontrol.Disposing) return;
                 if (!kontrol.InvokeRequired)
                 {
+                    dogrudan = true;
                     is_();
                     return;
                 }
@@ -37,8 +39,8 @@ namespace ShopierPanel.UI
                 // exceptions caught below, and both are swallowed.
                 kontrol.BeginInvoke((Delegate)is_);
             }
-            catch (ObjectDisposedException) { }
-            catch (InvalidOperationException) { }
+            catch (ObjectDisposedException) when (!dogrudan) { }
+            catch (InvalidOperationException) when (!dogrudan) { }
         }
 
         /// <summary>
