@@ -1122,6 +1122,7 @@ namespace ShopierPanel.UI
             // non-empty text that does not parse is an error.
             if (fiyatGecerli)
             {
+                if (fiyat < 0) { hataMesaji = "Fiyat geçerli bir sayı olmalı."; return null; }
                 string yeniFiyat = fiyat.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                 if (yeniFiyat != mevcutFiyat)
                 {
@@ -1144,6 +1145,7 @@ namespace ShopierPanel.UI
             // sent, and text that does not parse is an error.
             if (stokGecerli)
             {
+                if (stok < 0) { hataMesaji = "Stok adedi geçerli bir sayı olmalı."; return null; }
                 if (stok != _mevcut.StokAdedi) govde["stockQuantity"] = stok;
             }
             else if (_txtStok.Text.Trim().Length > 0)

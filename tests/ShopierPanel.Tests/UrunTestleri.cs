@@ -241,10 +241,13 @@ namespace ShopierPanel.Tests
                 using (var f = new UrunFormu(depo.Getir("41027732")))
                 {
                     KategorileriBekle(f);
+                    string hata;
+                    FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "-5";
+                    Assert.Null(GovdeKur(f, out hata));
+                    Assert.Equal("Fiyat geçerli bir sayı olmalı.", hata);
+
                     FormYardimi.Alan<TextBox>(f, "_txtFiyat").Text = "134,5";
                     FormYardimi.Alan<TextBox>(f, "_txtStok").Text = "35";
-
-                    string hata;
                     var govde = GovdeKur(f, out hata);
                     Assert.Equal(new[] { "priceData", "stockQuantity" }, govde.Keys.OrderBy(k => k, StringComparer.Ordinal));
                     using (FormYardimi.PencereyiYanitla("Ürünü güncelle", p => p.DialogResult = DialogResult.Yes))
