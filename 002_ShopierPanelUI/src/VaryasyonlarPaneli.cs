@@ -44,6 +44,10 @@ namespace ShopierPanel.UI
         /// load, so it never mixes options of two variations.
         /// </summary>
         private readonly List<VaryasyonSecimi> _secimler = new List<VaryasyonSecimi>();
+        /// <summary>
+        /// Counts option loads; a load whose number is no longer current drops its response.
+        /// </summary>
+        private int _secimIstek;
         private DataGridView _secimIzgara;
         private Button _btnSecimEkle;
         private Button _btnSecimAd;
@@ -301,6 +305,7 @@ namespace ShopierPanel.UI
         {
             Oturum o = Oturum.Etkin;
             Varyasyon secili = SeciliKayit();
+            int istek = ++_secimIstek;
             // Both lists are emptied before any check, so a closed session or missing selection
             // leaves the right side blank instead of showing the previous variation's options.
             _secimler.Clear();
@@ -324,6 +329,7 @@ namespace ShopierPanel.UI
                 // Requests page 1 with 50 items per page; options beyond the first 50 are not
                 // fetched.
                 Sonuc<List<VaryasyonSecimi>> sonuc = await o.Api.SecimleriListeleAsync(secili.Id, 1, 50);
+                if (istek != _secimIstek) return;
                 if (!sonuc.Basarili)
                 {
                     _lblSecimNot.Text = "Alınamadı: " + sonuc.HataMetni;
@@ -350,6 +356,7 @@ namespace ShopierPanel.UI
             {
                 // Errors go to the card's note label, not the bottom status bar, so they stay next
                 // to the list they concern.
+                if (istek != _secimIstek) return;
                 _lblSecimNot.Text = "Hata: " + ex.Message;
                 _lblSecimNot.ForeColor = Tema.Hata;
             }
@@ -695,7 +702,9 @@ namespace ShopierPanel.UI
             {
                 // Clearing and re-adding rows can leave nothing selected, so the first row is
                 // selected to give the options card a variation to show.
-                if (_izgara.SelectedRows.Count == 0) _izgara.Rows[0].Selected = true;
+                _doldurulyor = true;
+                try { if (_izgara.SelectedRows.Count == 0) _izgara.Rows[0].Selected = true; }
+                finally { _doldurulyor = false; }
                 // The load is started here because the selection events raised during the rebuild
                 // were skipped.
                 SecimleriYukleBaslat();
