@@ -107,7 +107,7 @@ namespace ShopierPanel.Tests
             return yanit.Veri.ToDictionary(u => u.Id);
         }
 
-        // ------------------------------------------------------------------ 21. önizleme
+        // ------------------------------------------------------------------ önizleme
 
         [Fact]
         public void OnizlemeYeniUrunuDegisecekSatirSayar()
@@ -131,7 +131,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 22. görsel atama
+        // ------------------------------------------------------------------ görsel atama
 
         [Fact]
         public void YeniSatirlaraAdresVeYerTutucuGorselAtanir()
@@ -176,7 +176,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 23-24. içe aktarma
+        // ------------------------------------------------------------------ içe aktarma
 
         [Fact]
         public void IceAktarmaGuncellerOlustururYeniUrunuSayar()
@@ -250,7 +250,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 25-27. toplu kural
+        // ------------------------------------------------------------------ toplu kural
 
         [Fact]
         public void TopluKuralOnizlemesiYeniFiyatVeListelemeyiGosterir()

@@ -72,7 +72,7 @@ namespace ShopierPanel.Tests
             return FormYardimi.Alan<CheckedListBox>(f, "_kategoriListe").Items.Cast<FiltreSecenek>().Select(k => k.Etiket).ToList();
         }
 
-        // ------------------------------------------------------------------ 10. liste
+        // ------------------------------------------------------------------ liste
 
         [Fact]
         public void AynaListesiAranirSuzulurSayfalanir()
@@ -111,7 +111,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 11. senkron
+        // ------------------------------------------------------------------ senkron
 
         [Fact]
         public void TamSenkronHepsiniYazarHizliSenkronDegismeyenSayfayiAtlar()
@@ -173,7 +173,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 13. yeni ürün
+        // ------------------------------------------------------------------ yeni ürün
 
         [Fact]
         public void YeniUrunFormdanOlusturulurAynayaVeGunlukSayacaYazilir()
@@ -229,7 +229,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 14. düzenleme
+        // ------------------------------------------------------------------ düzenleme
 
         [Fact]
         public void DuzenlemeYalnizDegisenAlanlariGonderirAynayaYazar()
@@ -284,7 +284,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 15. görseller
+        // ------------------------------------------------------------------ görseller
 
         [Fact]
         public void GorselAdresleriEklenirOneAlinirKaldirilir()
@@ -343,7 +343,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 16. kategoriler
+        // ------------------------------------------------------------------ kategoriler
 
         [Fact]
         public void UrunFormundaKategoriEklenirAdiDegisirSilinir()
@@ -409,7 +409,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 17. varyantlar
+        // ------------------------------------------------------------------ varyantlar
 
         [Fact]
         public void VaryantFiyatVeStokuGuncellenir()
@@ -444,7 +444,7 @@ namespace ShopierPanel.Tests
             }
         }
 
-        // ------------------------------------------------------------------ 18. silme
+        // ------------------------------------------------------------------ silme
 
         [Fact]
         public void SilinenUrunSunucudanVeAynadanKalkar()
