@@ -84,11 +84,11 @@ namespace ShopierPanel.UI
             // KeyPreview lets the form see the key before the focused control does. Handled and
             // SuppressKeyPress then stop the matched key from also reaching that control, for
             // example typing a character into a text box.
-            KeyDown += (s2, e2) =>
+            KeyDown += (s, e) =>
             {
-                if (!KonsolKisayoluMu(e2)) return;
-                e2.Handled = true;
-                e2.SuppressKeyPress = true;
+                if (!KonsolKisayoluMu(e)) return;
+                e.Handled = true;
+                e.SuppressKeyPress = true;
                 KonsoluAc();
             };
             MaximizeBox = false;
@@ -559,8 +559,8 @@ namespace ShopierPanel.UI
             // disposed after each paint.
             serit.Paint += (s, e) =>
             {
-                using (Pen ic = new Pen(Tema.Cizgi))
-                    e.Graphics.DrawLine(ic, 0, serit.Height - 1, serit.Width, serit.Height - 1);
+                using (Pen kalem = new Pen(Tema.Cizgi))
+                    e.Graphics.DrawLine(kalem, 0, serit.Height - 1, serit.Width, serit.Height - 1);
             };
 
             _lblBolumBasligi = new Label
@@ -632,8 +632,8 @@ namespace ShopierPanel.UI
             // Draws the separator along the status bar's top edge.
             alt.Paint += (s, e) =>
             {
-                using (Pen ic = new Pen(Tema.Cizgi))
-                    e.Graphics.DrawLine(ic, 0, 0, alt.Width, 0);
+                using (Pen kalem = new Pen(Tema.Cizgi))
+                    e.Graphics.DrawLine(kalem, 0, 0, alt.Width, 0);
             };
 
             _lblDurum = new Label

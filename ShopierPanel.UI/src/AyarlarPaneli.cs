@@ -5,7 +5,7 @@
  * them from AyarServisi.Ornek.Ayar, and then reflects the state of Oturum.Etkin. Profile changes,
  * key storage and connecting all go through the selected profile name, so TokenDepo, the profile
  * list in the settings and the profile folder stay keyed by the same string. The
- * _profilDoldurulyor flag stops programmatic combo and checkbox changes from re-entering
+ * _profilDolduruluyor flag stops programmatic combo and checkbox changes from re-entering
  * ProfilDegisti or writing settings back while they are being filled. Long-running work
  * (connecting, image maintenance) is async and disables its buttons until it finishes.
  */
@@ -50,7 +50,7 @@ namespace ShopierPanel.UI
         /// set, their change handlers return early, so loading values neither triggers
         /// ProfilDegisti repeatedly nor saves OtomatikBaglan back to disk.
         /// </summary>
-        bool _profilDoldurulyor;
+        bool _profilDolduruluyor;
 
         Label _lblDurum;
 
@@ -141,7 +141,7 @@ namespace ShopierPanel.UI
             {
                 // Ignores selection changes made while the list is being filled; user selections
                 // reload the key for the newly chosen profile.
-                if (_profilDoldurulyor) return;
+                if (_profilDolduruluyor) return;
                 ProfilDegisti();
             };
             g.Controls.Add(_cmbProfil);
@@ -189,7 +189,7 @@ namespace ShopierPanel.UI
             {
                 // Prevents the load in AyarlariDoldur from saving the value it has just read; a
                 // user click saves OtomatikBaglan at once, without the save button.
-                if (_profilDoldurulyor) return;
+                if (_profilDolduruluyor) return;
                 OtomatikKaydet();
             };
             g.Controls.Add(_chkOtomatik);
@@ -366,7 +366,7 @@ namespace ShopierPanel.UI
             if (!profiller.Contains("varsayilan"))
                 profiller.Insert(0, "varsayilan");
 
-            _profilDoldurulyor = true;
+            _profilDolduruluyor = true;
             try
             {
                 _cmbProfil.Items.Clear();
@@ -379,12 +379,12 @@ namespace ShopierPanel.UI
                 int dizin = _cmbProfil.Items.IndexOf(secim);
                 _cmbProfil.SelectedIndex = dizin >= 0 ? dizin : 0;
             }
-            finally { _profilDoldurulyor = false; }
+            finally { _profilDolduruluyor = false; }
 
-            _profilDoldurulyor = true;
+            _profilDolduruluyor = true;
             // Guarded as well, so setting the checkbox from settings does not call OtomatikKaydet.
             try { _chkOtomatik.Checked = ayar.OtomatikBaglan; }
-            finally { _profilDoldurulyor = false; }
+            finally { _profilDolduruluyor = false; }
 
             _txtBekleme.Text = ayar.Api.IsteklerArasiMs.ToString();
             _txtYenileme.Text = ayar.AynaYenilemeDakika.ToString();
@@ -514,14 +514,14 @@ namespace ShopierPanel.UI
 
             // The combo is rebuilt under the guard, then ProfilDegisti is called once for the new
             // selection at index 0.
-            _profilDoldurulyor = true;
+            _profilDolduruluyor = true;
             try
             {
                 _cmbProfil.Items.Remove(profil);
                 if (_cmbProfil.Items.Count == 0) _cmbProfil.Items.Add("varsayilan");
                 _cmbProfil.SelectedIndex = 0;
             }
-            finally { _profilDoldurulyor = false; }
+            finally { _profilDolduruluyor = false; }
 
             ProfilDegisti();
             Durum("Profil silindi: " + profil, "basarili");

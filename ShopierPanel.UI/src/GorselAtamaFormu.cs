@@ -175,26 +175,26 @@ namespace ShopierPanel.UI
 				else if (satir.YerTutucuKullan) durum = "gizli yüklenecek";
 				else durum = "görsel gerekli";
 				var satirIndex = _tablo.Rows.Add(satir.ExcelSatirNo, satir.Baslik, null, ozet, durum);
-				var satirGorsel = _tablo.Rows[satirIndex];
+				var tabloSatiri = _tablo.Rows[satirIndex];
 				// Tag links each grid row to its data item; the selection, drop and thumbnail code
 				// all reach the data through it.
-				satirGorsel.Tag = satir;
+				tabloSatiri.Tag = satir;
 				if (satir.Gorseller.Count > 5)
 				{
-					satirGorsel.DefaultCellStyle.BackColor = Color.FromArgb(253, 240, 240);
-					satirGorsel.DefaultCellStyle.ForeColor = Tema.Hata;
+					tabloSatiri.DefaultCellStyle.BackColor = Color.FromArgb(253, 240, 240);
+					tabloSatiri.DefaultCellStyle.ForeColor = Tema.Hata;
 				}
 				else if (satir.Gorseller.Count > 0)
 				{
-					satirGorsel.DefaultCellStyle.BackColor = Color.FromArgb(240, 249, 243);
+					tabloSatiri.DefaultCellStyle.BackColor = Color.FromArgb(240, 249, 243);
 				}
 				else if (satir.YerTutucuKullan)
 				{
-					satirGorsel.DefaultCellStyle.BackColor = Color.FromArgb(255, 250, 232);
+					tabloSatiri.DefaultCellStyle.BackColor = Color.FromArgb(255, 250, 232);
 				}
 				else
 				{
-					satirGorsel.DefaultCellStyle.BackColor = Color.FromArgb(253, 240, 240);
+					tabloSatiri.DefaultCellStyle.BackColor = Color.FromArgb(253, 240, 240);
 				}
 			}
 			OzetiGuncelle();

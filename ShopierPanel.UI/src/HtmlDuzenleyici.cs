@@ -480,11 +480,11 @@ namespace ShopierPanel.UI
             string deger = null;
             // The string is split at the first colon. "formatBlock:<h3>" gives the command
             // formatBlock and the value <h3>, while "bold" has no colon and passes a null value.
-            int iki = komut.IndexOf(':');
-            if (iki > 0)
+            int ikiNokta = komut.IndexOf(':');
+            if (ikiNokta > 0)
             {
-                deger = komut.Substring(iki + 1);
-                komut = komut.Substring(0, iki);
+                deger = komut.Substring(ikiNokta + 1);
+                komut = komut.Substring(0, ikiNokta);
             }
 
             try

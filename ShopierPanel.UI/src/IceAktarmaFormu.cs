@@ -251,11 +251,11 @@ namespace ShopierPanel.UI
                     Durum(_plan.UygulanabilirSayisi == 0 ? "Uygulanacak değişiklik yok." : _plan.UygulanabilirSayisi + " ürün işlenecek.",
                           _plan.UygulanabilirSayisi == 0 ? "uyari" : "");
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
                 // Any exception while reading or planning ends up in the status line; the finally
                 // block still runs after the early return on a failed plan.
-                Durum("Önizleme hatası: " + x.Message, "hata");
+                Durum("Önizleme hatası: " + ex.Message, "hata");
             }
             finally { Cursor = Cursors.Default; DugmeDurumu(); }
         }
@@ -445,9 +445,9 @@ namespace ShopierPanel.UI
                 if (_yuklenenAdresler.Count > 0 && sonuc.Basarili > 0)
                     await KopyalananlariSilAsync();
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Durum("Hata: " + x.Message, "hata");
+                Durum("Hata: " + ex.Message, "hata");
             }
             finally
             {
@@ -500,9 +500,9 @@ namespace ShopierPanel.UI
                 // 1048576 is 1024 × 1024, so for example 3145728 freed bytes are shown as 3 MB.
                 Durum(_lblDurum.Text + "  ·  " + r.Silinen + " geçici görsel sunucudan silindi (" + Math.Round(r.BosalanBayt / 1048576.0, 2) + " MB).", "basarili");
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Durum(_lblDurum.Text + "  ·  Geçici görsel temizliği yapılamadı: " + x.Message, "uyari");
+                Durum(_lblDurum.Text + "  ·  Geçici görsel temizliği yapılamadı: " + ex.Message, "uyari");
             }
         }
 
@@ -564,14 +564,14 @@ namespace ShopierPanel.UI
             _cubuk.Maximum = Math.Max(1, toplamDosya);
             int yuklenen = 0, basarisiz = 0;
 
-            foreach (var is1 in isler)
+            foreach (var satirIsi in isler)
             {
                 if (_iptalKaynak != null && _iptalKaynak.IsCancellationRequested)
                 {
                     Durum("İptal edildi; hiçbir ürün oluşturulmadı.", "uyari");
                     return false; // iptal: yeni ürün açmayalım
                 }
-                var satir = is1.Key;
+                var satir = satirIsi.Key;
 
                 // Satırdaki adresler aynen alınır; yüklenen yerel dosyaların adresleri arkasına eklenir.
                 var adresler = new List<string>();
@@ -579,7 +579,7 @@ namespace ShopierPanel.UI
 
                 // Every result, successful or not, advances the file counter, so the bar reaches
                 // toplamDosya even when uploads fail.
-                foreach (var sonuc in await yukleyici.YukleAsync(is1.Value, null, _iptalKaynak != null ? _iptalKaynak.Token : default(CancellationToken)))
+                foreach (var sonuc in await yukleyici.YukleAsync(satirIsi.Value, null, _iptalKaynak != null ? _iptalKaynak.Token : default(CancellationToken)))
                 {
                     _cubuk.Value = Math.Min(_cubuk.Maximum, ++yuklenen);
                     if (sonuc.Basarili)
@@ -607,14 +607,14 @@ namespace ShopierPanel.UI
             }
 
             // Gövdesine henüz media yazılmamış yeni satırlara da aynı media alanını yaz.
-            foreach (var x in _plan.Satirlar)
+            foreach (var s in _plan.Satirlar)
             {
                 // Rows processed above already have a "media" key and are not rewritten. URL-only
                 // rows get their media here, and image-less rows that asked for a placeholder get
                 // the placeholder.
-                if (!x.YeniMi || x.Hata != null) continue;
-                if (x.Gorseller.Count == 0 && x.YerTutucuKullan) { YerTutucuKoy(x); continue; }
-                if (x.Gorseller.Count > 0 && !x.Govde.ContainsKey("media")) MedyaYaz(x);
+                if (!s.YeniMi || s.Hata != null) continue;
+                if (s.Gorseller.Count == 0 && s.YerTutucuKullan) { YerTutucuKoy(s); continue; }
+                if (s.Gorseller.Count > 0 && !s.Govde.ContainsKey("media")) MedyaYaz(s);
             }
 
             // yuklenen counts processed files including failures, so the difference is the number
@@ -701,9 +701,9 @@ namespace ShopierPanel.UI
                 // example after some entries failed.
                 _btnGeriAl.Enabled = kuyruk.GeriAlinabilirSayisi(_grupId) > 0;
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Durum("Geri alma hatası: " + x.Message, "hata");
+                Durum("Geri alma hatası: " + ex.Message, "hata");
             }
             finally
             {

@@ -478,7 +478,7 @@ namespace ShopierPanel.UI
                     // Switches to the automatic discounts tab, index 1, so the new entry is in
                     // view.
                     _sekmeler.SelectedIndex = 1;
-                    Durum("Otomatik indirim oluşturuldu: " + form.Baslik2, "basarili");
+                    Durum("Otomatik indirim oluşturuldu: " + form.Baslik, "basarili");
                 }
                 catch (Exception ex)
                 {

@@ -398,12 +398,12 @@ public class KontrolPaneli : UserControl
 
     private static string ToplamMetni(List<ShopierPanel.Api.Modeller.Bakiye> liste)
     {
-        List<string> ler = new List<string>();
+        List<string> parcalar = new List<string>();
         // A null list is treated as empty, an unparsable amount is kept as raw text by Bicim, and
         // an empty result shows "—".
         foreach (ShopierPanel.Api.Modeller.Bakiye b in liste ?? new List<ShopierPanel.Api.Modeller.Bakiye>())
-            ler.Add(Bicim(b.Tutar) + " " + b.ParaBirimi);
-        return ler.Count == 0 ? "—" : string.Join("  ·  ", ler.ToArray());
+            parcalar.Add(Bicim(b.Tutar) + " " + b.ParaBirimi);
+        return parcalar.Count == 0 ? "—" : string.Join("  ·  ", parcalar.ToArray());
     }
 
     private static string OdemeToplami(List<ShopierPanel.Api.Modeller.Odeme> liste, string durum, DateTimeOffset? sinir)
@@ -448,10 +448,10 @@ public class KontrolPaneli : UserControl
     {
         // With no matching records the card shows "0,00" without a currency code.
         if (toplam.Count == 0) return "0,00";
-        List<string> ler = new List<string>();
+        List<string> parcalar = new List<string>();
         foreach (KeyValuePair<string, decimal> k in toplam)
-            ler.Add(k.Value.ToString("N2", new System.Globalization.CultureInfo("tr-TR")) + " " + k.Key);
-        return string.Join("  ·  ", ler.ToArray());
+            parcalar.Add(k.Value.ToString("N2", new System.Globalization.CultureInfo("tr-TR")) + " " + k.Key);
+        return string.Join("  ·  ", parcalar.ToArray());
     }
 
     private static string Bicim(string ham)

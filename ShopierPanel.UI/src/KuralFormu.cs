@@ -352,16 +352,16 @@ namespace ShopierPanel.UI
             // Değer alanları: "dokunma" değilse zorunlu
             if (k.FiyatIslemi != "dokunma")
             {
-                decimal dec;
+                decimal fiyatDegeri;
                 // Every price operation other than dokunma needs a value, whether it is a percent
                 // or an amount.
-                if (!Sayi(_txtFiyatDeger.Text, out dec))
+                if (!Sayi(_txtFiyatDeger.Text, out fiyatDegeri))
                 { hata = "Fiyat değeri geçerli bir sayı olmalı."; return null; }
-                if (dec < 0) { hata = "Fiyat değeri negatif olamaz."; return null; }
+                if (fiyatDegeri < 0) { hata = "Fiyat değeri negatif olamaz."; return null; }
                 // A decrease of exactly 100 percent passes, while 100.5 is rejected.
-                if (k.FiyatIslemi == "yuzde_azalt" && dec > 100)
+                if (k.FiyatIslemi == "yuzde_azalt" && fiyatDegeri > 100)
                 { hata = "Yüzde azaltma 100'den büyük olamaz."; return null; }
-                k.FiyatDegeri = dec;
+                k.FiyatDegeri = fiyatDegeri;
             }
 
             // sifirla needs no value, so its text box is ignored along with dokunma.
@@ -375,10 +375,10 @@ namespace ShopierPanel.UI
                 k.StokDegeri = adet;
             }
 
-            decimal tmp;
+            decimal sinir;
             // Empty or unparseable limits are silently left unset rather than reported as errors.
-            if (Sayi(_txtEnAz.Text, out tmp))    k.EnAzFiyat    = tmp;
-            if (Sayi(_txtEnFazla.Text, out tmp)) k.EnFazlaFiyat = tmp;
+            if (Sayi(_txtEnAz.Text, out sinir))    k.EnAzFiyat    = sinir;
+            if (Sayi(_txtEnFazla.Text, out sinir)) k.EnFazlaFiyat = sinir;
 
             // The order is checked only when both limits are positive: 50 and 40 is an error, but
             // 0 and 40 is not, which matches the on-screen note that empty or zero limits are

@@ -1,6 +1,6 @@
 /*
  * Collects the settings for an automatic discount in a modal dialog and, on confirmation, turns
- * them into a key/value request body exposed through Govde, with the title copied into Baslik2.
+ * them into a key/value request body exposed through Govde, with the title copied into Baslik.
  * The constructor builds the layout, applies the theme, then runs the three change handlers once
  * so the unit labels and the selection list match the default choices. Changing type, currency,
  * scope or condition re-runs those handlers. The create button validates the fields in order,
@@ -45,7 +45,7 @@ namespace ShopierPanel.UI
         /// <summary>
         /// Trimmed title, identical to the "title" entry in Govde.
         /// </summary>
-        public string Baslik2 { get; private set; }
+        public string Baslik { get; private set; }
 
         public OtomatikIndirimFormu(List<Kategori> kategoriler)
         {
@@ -381,7 +381,7 @@ namespace ShopierPanel.UI
             // The public properties are set only here, after every check has passed and just
             // before the dialog closes with OK.
             Govde = govde;
-            Baslik2 = baslik;
+            Baslik = baslik;
             DialogResult = DialogResult.OK;
             Close();
         }

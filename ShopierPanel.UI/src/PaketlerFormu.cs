@@ -223,7 +223,7 @@ namespace ShopierPanel.UI
             });
 
             // Each row is 28 px narrower than the list's client width, matching the plan cards.
-            foreach (var SatinAlma in liste)
+            foreach (var satinAlma in liste)
             {
                 var satir = new Panel
                 {
@@ -236,7 +236,7 @@ namespace ShopierPanel.UI
 
                 satir.Controls.Add(new Label
                 {
-                    Text = "Sipariş " + (SatinAlma.SiparisNo ?? "-") + (string.IsNullOrEmpty(SatinAlma.Plan) ? "" : "  ·  " + SatinAlma.Plan),
+                    Text = "Sipariş " + (satinAlma.SiparisNo ?? "-") + (string.IsNullOrEmpty(satinAlma.Plan) ? "" : "  ·  " + satinAlma.Plan),
                     AutoSize = false,
                     Location = new Point(14, 6),
                     Size = new Size(330, 18),
@@ -245,7 +245,7 @@ namespace ShopierPanel.UI
                 });
                 satir.Controls.Add(new Label
                 {
-                    Text = Tarih(SatinAlma.Bildirim),
+                    Text = Tarih(satinAlma.Bildirim),
                     AutoSize = false,
                     Location = new Point(14, 24),
                     Size = new Size(330, 16),
@@ -256,18 +256,18 @@ namespace ShopierPanel.UI
                 // Only "onaylandi" is shown in the success colour, and "bekliyor" and "iade" use
                 // the warning colour; any other value, including null, falls through to the error
                 // colour.
-                var durum = SatinAlma.Durum == "onaylandi" ? Tema.Basarili
-                    : SatinAlma.Durum == "bekliyor" ? Tema.Uyari
-                    : SatinAlma.Durum == "iade" ? Tema.Uyari
+                var renk = satinAlma.Durum == "onaylandi" ? Tema.Basarili
+                    : satinAlma.Durum == "bekliyor" ? Tema.Uyari
+                    : satinAlma.Durum == "iade" ? Tema.Uyari
                     : Tema.Hata;
                 var lblDurum = new Label
                 {
-                    Text = SatinAlma.DurumMetni,
+                    Text = satinAlma.DurumMetni,
                     AutoSize = false,
                     Location = new Point(satir.Width - 214, 14),
                     Size = new Size(200, 18),
                     Font = Tema.Kalin,
-                    ForeColor = durum,
+                    ForeColor = renk,
                     TextAlign = ContentAlignment.MiddleRight,
                 };
                 satir.Controls.Add(lblDurum);
@@ -422,9 +422,9 @@ namespace ShopierPanel.UI
                 Process.Start(new ProcessStartInfo(adres.ToString()) { UseShellExecute = true });
                 Durum("Tarayıcıda açıldı. Ödemeden sonra sipariş numaranı gir.", "basarili");
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                Durum("Tarayıcı açılamadı: " + Ex.Message, "hata");
+                Durum("Tarayıcı açılamadı: " + ex.Message, "hata");
             }
         }
 
@@ -491,9 +491,9 @@ namespace ShopierPanel.UI
                         Durum("Siparişin kaydedildi ve onay bekliyor.", "uyari");
                     }
                 }
-                catch (Exception Ex)
+                catch (Exception ex)
                 {
-                    Durum("Hata: " + Ex.Message, "hata");
+                    Durum("Hata: " + ex.Message, "hata");
                 }
                 finally
                 {
@@ -519,7 +519,7 @@ namespace ShopierPanel.UI
                 // not report a changed licence.
                 LisansDegisti = true;
             }
-            catch (Exception Ex) { Durum("Lisans yenilenemedi: " + Ex.Message, "hata"); }
+            catch (Exception ex) { Durum("Lisans yenilenemedi: " + ex.Message, "hata"); }
             finally { _btnYenile.Enabled = true; }
         }
 

@@ -744,20 +744,20 @@ namespace ShopierPanel.UI
                 }
             }
 
-            var av = s.TeslimatBilgisi;
-            if (av != null)
+            var teslimat = s.TeslimatBilgisi;
+            if (teslimat != null)
             {
                 metin.AppendLine();
                 metin.AppendLine("TESLİMAT");
                 // Ham JSON yerine insanın okuyacağı parçalar.
-                metin.AppendLine("  " + av.AdSoyad);
-                if (!string.IsNullOrWhiteSpace(av.Telefon)) metin.AppendLine("  " + av.Telefon);
-                if (!string.IsNullOrWhiteSpace(av.Eposta)) metin.AppendLine("  " + av.Eposta);
-                if (!string.IsNullOrWhiteSpace(av.Adres)) metin.AppendLine("  " + av.Adres);
+                metin.AppendLine("  " + teslimat.AdSoyad);
+                if (!string.IsNullOrWhiteSpace(teslimat.Telefon)) metin.AppendLine("  " + teslimat.Telefon);
+                if (!string.IsNullOrWhiteSpace(teslimat.Eposta)) metin.AppendLine("  " + teslimat.Eposta);
+                if (!string.IsNullOrWhiteSpace(teslimat.Adres)) metin.AppendLine("  " + teslimat.Adres);
                 // Missing parts join as empty strings, and Trim strips separators left at either
                 // end, so when only Il is set just that value remains; a gap in the middle keeps
                 // its slashes.
-                metin.AppendLine("  " + string.Join(" / ", new[] { av.Ilce, av.Il, av.PostaKodu, av.Ulke }).Trim(' ', '/'));
+                metin.AppendLine("  " + string.Join(" / ", new[] { teslimat.Ilce, teslimat.Il, teslimat.PostaKodu, teslimat.Ulke }).Trim(' ', '/'));
             }
 
             if (s.Sevkiyatlar != null && s.Sevkiyatlar.Count > 0)

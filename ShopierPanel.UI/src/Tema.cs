@@ -242,13 +242,13 @@ namespace ShopierPanel.UI
                 _simgeArandi = true;
                 try
                 {
-                    using (System.IO.Stream x = typeof(Tema).Assembly.GetManifestResourceStream(
+                    using (System.IO.Stream akim = typeof(Tema).Assembly.GetManifestResourceStream(
                                "ShopierPanel.UI.Varliklar.shopierpanel.ico"))
                     {
-                        if (x != null)
+                        if (akim != null)
                         {
                             // This single cached Icon is given to every form.
-                            _simge = new Icon(x);
+                            _simge = new Icon(akim);
                         }
                     }
                 }

@@ -17,9 +17,9 @@ namespace ShopierPanel.UI
         /// <summary>
         /// Denetimin UI thread'inde güvenle çalışmasını sağlar.
         /// </summary>
-        public static void Guvenli(this Control kontrol, Action is_)
+        public static void Guvenli(this Control kontrol, Action eylem)
         {
-            if (kontrol == null || is_ == null) return;
+            if (kontrol == null || eylem == null) return;
             bool dogrudan = false;
             try
             {
@@ -29,7 +29,7 @@ namespace ShopierPanel.UI
                 if (!kontrol.InvokeRequired)
                 {
                     dogrudan = true;
-                    is_();
+                    eylem();
                     return;
                 }
                 // Henüz handle yoksa Invoke atar; burada beklemek uygulamayı kitlerdi
@@ -37,7 +37,7 @@ namespace ShopierPanel.UI
                 // BeginInvoke queues the action and returns at once, so the calling thread never
                 // waits for it. A control disposed in the meantime raises one of the two
                 // exceptions caught below, and both are swallowed.
-                kontrol.BeginInvoke((Delegate)is_);
+                kontrol.BeginInvoke((Delegate)eylem);
             }
             catch (ObjectDisposedException) when (!dogrudan) { }
             catch (InvalidOperationException) when (!dogrudan) { }

@@ -1095,10 +1095,10 @@ namespace ShopierPanel.UI
                     govde["dispatchDuration"] = Int32.Parse(sevk,
                         System.Globalization.CultureInfo.InvariantCulture);
                 }
-                List<string> ilk = SeciliKategoriler();
-                if (ilk.Count > 0)
+                List<string> kategoriIdleri = SeciliKategoriler();
+                if (kategoriIdleri.Count > 0)
                 {
-                    govde["categories"] = KategoriGovdesi(ilk);
+                    govde["categories"] = KategoriGovdesi(kategoriIdleri);
                 }
                 // The create body is returned as built, while the edit body is passed through
                 // Api.YazilabilirAlanlar.Temizle before returning.
@@ -1219,17 +1219,17 @@ namespace ShopierPanel.UI
             return new List<string>(_gorseller);
         }
 
-        private static List<object> MedyaGovdesi(List<string> urller)
+        private static List<object> MedyaGovdesi(List<string> adresler)
         {
             // Each address becomes an image entry with a 1-based placement taken from its list
             // position, so the cover at index 0 gets placement 1 and the fifth image gets 5.
             List<object> liste = new List<object>();
-            for (int i = 0; i < urller.Count; i++)
+            for (int i = 0; i < adresler.Count; i++)
             {
                 liste.Add(new Dictionary<string, object>
                 {
                     { "type", "image" },
-                    { "url", urller[i] },
+                    { "url", adresler[i] },
                     { "placement", i + 1 }
                 });
             }

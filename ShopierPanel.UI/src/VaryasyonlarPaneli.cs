@@ -32,7 +32,7 @@ namespace ShopierPanel.UI
         /// Set while Doldur rebuilds the left grid, so the SelectionChanged handler ignores the
         /// events that clearing and adding rows raise.
         /// </summary>
-        private bool _doldurulyor;
+        private bool _dolduruluyor;
 
         /// <summary>
         /// Holds the variations currently shown, in grid order; BolumAcildi treats an empty list as
@@ -161,12 +161,12 @@ namespace ShopierPanel.UI
             _izgara.Columns.Add(new DataGridViewTextBoxColumn { Name = "baslik", HeaderText = "Varyasyon adı", FillWeight = 50 });
             _izgara.Columns.Add(new DataGridViewTextBoxColumn { Name = "yerlesim", HeaderText = "Sıra", FillWeight = 24 });
             Tema.Izgara(_izgara);
-            // Selection changes on the left reload the options; the _doldurulyor guard skips the
+            // Selection changes on the left reload the options; the _dolduruluyor guard skips the
             // burst of events raised while Doldur clears and re-adds rows, and Doldur starts the
             // load itself afterwards.
             _izgara.SelectionChanged += async (s, e) =>
             {
-                if (_doldurulyor) return;
+                if (_dolduruluyor) return;
                 DugmeDurumu();
                 await SecimleriYukleAsync();
             };
@@ -340,12 +340,12 @@ namespace ShopierPanel.UI
                 // A successful result with null data is treated as no options.
                 if (sonuc.Veri != null) _secimler.AddRange(sonuc.Veri);
 
-                foreach (VaryasyonSecimi ss in _secimler)
+                foreach (VaryasyonSecimi secim in _secimler)
                 {
                     // Each row's Tag keeps the option object, so SeciliSecim can read it back
                     // without a lookup by id.
-                    int i = _secimIzgara.Rows.Add(ss.Id, ss.Baslik);
-                    _secimIzgara.Rows[i].Tag = ss;
+                    int i = _secimIzgara.Rows.Add(secim.Id, secim.Baslik);
+                    _secimIzgara.Rows[i].Tag = secim;
                 }
                 _lblSecimNot.Text = _secimler.Count == 0
                     ? "Seçenek yok. Aşağıdan ekleyebilirsin."
@@ -637,14 +637,14 @@ namespace ShopierPanel.UI
                 _kayitlar.Clear();
                 if (sonuc.Veri != null) _kayitlar.AddRange(sonuc.Veri);
 
-                AynaDepo aynaV = new AynaDepo(oturum.Db);
+                AynaDepo ayna = new AynaDepo(oturum.Db);
                 // A single round-trip ("o") UTC timestamp is passed to both VaryasyonlariYaz and
                 // VaryasyonTemizle, so both calls refer to the same marker.
-                string gorulduV = DateTime.UtcNow.ToString("o");
-                aynaV.VaryasyonlariYaz(_kayitlar, gorulduV);
-                aynaV.VaryasyonTemizle(gorulduV);
+                string goruldu = DateTime.UtcNow.ToString("o");
+                ayna.VaryasyonlariYaz(_kayitlar, goruldu);
+                ayna.VaryasyonTemizle(goruldu);
                 // Records the sync under the key "varyasyon", which AynadanYukle reads back.
-                aynaV.ZamanYaz("varyasyon", _kayitlar.Count, null);
+                ayna.ZamanYaz("varyasyon", _kayitlar.Count, null);
 
                 Doldur();
 
@@ -674,7 +674,7 @@ namespace ShopierPanel.UI
         /// </summary>
         private void Doldur()
         {
-            _doldurulyor = true;
+            _dolduruluyor = true;
             try
             {
                 _izgara.Rows.Clear();
@@ -688,7 +688,7 @@ namespace ShopierPanel.UI
             {
                 // Reset in finally; if it stayed true, later selection changes would never load
                 // options.
-                _doldurulyor = false;
+                _dolduruluyor = false;
             }
 
             // Shown only above two: 3 variations give "Dükkanda 3 varyasyon var; …", while 0 to 2
@@ -702,9 +702,9 @@ namespace ShopierPanel.UI
             {
                 // Clearing and re-adding rows can leave nothing selected, so the first row is
                 // selected to give the options card a variation to show.
-                _doldurulyor = true;
+                _dolduruluyor = true;
                 try { if (_izgara.SelectedRows.Count == 0) _izgara.Rows[0].Selected = true; }
-                finally { _doldurulyor = false; }
+                finally { _dolduruluyor = false; }
                 // The load is started here because the selection events raised during the rebuild
                 // were skipped.
                 SecimleriYukleBaslat();

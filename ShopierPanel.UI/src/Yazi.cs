@@ -559,7 +559,7 @@ namespace ShopierPanel.UI
                 string stokText = Convert.ToString(satir.Cells["stok"].Value ?? "").Trim();
                 bool birincil = Convert.ToBoolean(satir.Cells["birincil"].Value ?? false);
 
-                Dictionary<string, object> ad = new Dictionary<string, object>
+                Dictionary<string, object> varyantGovdesi = new Dictionary<string, object>
                 {
                     { "selectionId", new List<string>(kaynak.SecimIdleri) }
                 };
@@ -575,7 +575,7 @@ namespace ShopierPanel.UI
                     // sent as "1234.50". If the stored price string was "1234.5", the string
                     // comparison below still records this as a change.
                     string fiyatGonder = fiyatSayi.ToString("0.00", CultureInfo.InvariantCulture);
-                    ad["priceData"] = new Dictionary<string, object>
+                    varyantGovdesi["priceData"] = new Dictionary<string, object>
                     {
                         { "currency", ParaBirimi(kaynak) }, { "price", fiyatGonder }
                     };
@@ -594,7 +594,7 @@ namespace ShopierPanel.UI
                         hataMesaji = (i + 1) + ". satırdaki stok geçerli değil: \"" + stokText + "\"";
                         return null;
                     }
-                    ad["stockQuantity"] = stokSayi;
+                    varyantGovdesi["stockQuantity"] = stokSayi;
                     if (!kaynak.StokAdedi.HasValue || kaynak.StokAdedi.Value != stokSayi)
                         degisiklikler.Add(kaynak.KombinasyonAdi + " — stok: " +
                             (kaynak.StokAdedi.HasValue ? kaynak.StokAdedi.Value.ToString(CultureInfo.InvariantCulture) : "-")
@@ -603,7 +603,7 @@ namespace ShopierPanel.UI
                 // The primary key is written only as true; an unchecked row omits it entirely.
                 if (birincil)
                 {
-                    ad["primary"] = true;
+                    varyantGovdesi["primary"] = true;
                     birincilSayisi++;
                 }
                 // Unchecking a row that was primary is still listed as a change, even though
@@ -611,7 +611,7 @@ namespace ShopierPanel.UI
                 bool eskiBirincil = kaynak.Birincil.HasValue && kaynak.Birincil.Value;
                 if (birincil != eskiBirincil)
                     degisiklikler.Add(kaynak.KombinasyonAdi + (birincil ? " — ana varyant yapılıyor" : " — ana varyant işareti kalkıyor"));
-                liste.Add(ad);
+                liste.Add(varyantGovdesi);
             }
             // The grid handler normally keeps at most one box checked; this count still rejects
             // more than one before anything is built.
@@ -645,11 +645,11 @@ namespace ShopierPanel.UI
             // "1234,56".
             string s = ham.Trim().Replace(" ", "").Replace("\u00A0", "");
             // 1.234,56 ve 1234,56 de Türkiye; 1,234.56 yurtdışı — ikisi de desteklenir.
-            int son = s.LastIndexOf('.');
+            int nokta = s.LastIndexOf('.');
             int virgul = s.LastIndexOf(',');
-            if (son >= 0 && virgul >= 0)
+            if (nokta >= 0 && virgul >= 0)
             {
-                if (virgul > son) s = s.Replace(".", "").Replace(',', '.');
+                if (virgul > nokta) s = s.Replace(".", "").Replace(',', '.');
                 else s = s.Replace(",", "");
             }
             else if (virgul >= 0) s = s.Replace(',', '.');
@@ -665,8 +665,8 @@ namespace ShopierPanel.UI
         private void GovdeGoster()
         {
             string hata;
-            List<string> hareketler;
-            Dictionary<string, object> govde = GovdeKur(out hata, out hareketler);
+            List<string> degisiklikler;
+            Dictionary<string, object> govde = GovdeKur(out hata, out degisiklikler);
             if (govde == null)
             {
                 MessageBox.Show(hata, "Eksik veya hatalı bilgi", MessageBoxButtons.OK,
@@ -701,8 +701,8 @@ namespace ShopierPanel.UI
                 return;
             }
             string hata;
-            List<string> hareketler;
-            Dictionary<string, object> govde = GovdeKur(out hata, out hareketler);
+            List<string> degisiklikler;
+            Dictionary<string, object> govde = GovdeKur(out hata, out degisiklikler);
             if (govde == null)
             {
                 Durum(hata, "hata");
@@ -710,7 +710,7 @@ namespace ShopierPanel.UI
                 return;
             }
             // A valid body with no differences from the loaded values is not sent.
-            if (hareketler.Count == 0)
+            if (degisiklikler.Count == 0)
             {
                 Durum("Değişiklik yok.", "uyari"); return;
             }
@@ -719,11 +719,11 @@ namespace ShopierPanel.UI
             sb.AppendLine();
             // At most 12 changes are listed. Example: 15 changes show 12 lines plus "... ve 3
             // değişiklik daha".
-            int limit = Math.Min(hareketler.Count, 12);
+            int limit = Math.Min(degisiklikler.Count, 12);
             for (int i = 0; i < limit; i++)
-                sb.AppendLine("  • " + hareketler[i]);
-            if (hareketler.Count > limit)
-                sb.AppendLine("  ... ve " + (hareketler.Count - limit) + " değişiklik daha");
+                sb.AppendLine("  • " + degisiklikler[i]);
+            if (degisiklikler.Count > limit)
+                sb.AppendLine("  ... ve " + (degisiklikler.Count - limit) + " değişiklik daha");
             sb.AppendLine();
             sb.AppendLine("Not: varyant listesi bütün olarak yazılıyor, yani " + _varyantlar.Count +
                           " varyantın hepsi birlikte gönderilir. Değiştirmediklerin aynı değerle gider.");
@@ -758,7 +758,7 @@ namespace ShopierPanel.UI
                 DialogResult = DialogResult.OK;
                 Close();
             }
-            catch (Exception hata2) { Durum("Hata: " + hata2.Message, "hata"); }
+            catch (Exception ex) { Durum("Hata: " + ex.Message, "hata"); }
             finally { _btnGonder.Enabled = true; }
         }
 
