@@ -494,7 +494,7 @@ namespace ShopierPanel.UI
                     return;
                 }
 
-                var bakim = new ShopierPanel.Yukleme.BakimServisi((string)null);
+                var bakim = new ShopierPanel.Yukleme.BakimServisi(null);
                 ShopierPanel.Yukleme.BakimSonucu r = await bakim.DosyalariSilAsync(kullanilmayanlar, default(CancellationToken));
                 if (!r.Basarili) { Durum(_lblDurum.Text + "  ·  Geçici görseller silinemedi (" + r.Hata + "); 30 gün içinde otomatik temizlenir.", "uyari"); return; }
                 // 1048576 is 1024 × 1024, so for example 3145728 freed bytes are shown as 3 MB.
@@ -545,7 +545,7 @@ namespace ShopierPanel.UI
                 }
             }
 
-            var yukleyici = new ShopierPanel.Yukleme.GorselYukleyici((ShopierPanel.Ayarlar.YuklemeAyari)null, null, null);
+            var yukleyici = new ShopierPanel.Yukleme.GorselYukleyici(null, null, null);
             if (toplamDosya > 0)
             {
                 // Non-null means the upload setup is unusable; the text is shown to the user and

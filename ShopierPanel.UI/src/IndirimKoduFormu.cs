@@ -190,10 +190,9 @@ namespace ShopierPanel.UI
                 return;
             }
 
-            DateTime bitis = _dtBitis.Value;
             // Only the date part is compared, so today's date passes whatever time the picker
             // holds.
-            if (bitis.Date < DateTime.Today)
+            if (_dtBitis.Value.Date < DateTime.Today)
             {
                 MessageBox.Show("Son geçerlilik tarihi bugünden önce olamaz.", "Geçersiz tarih", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;

@@ -402,8 +402,7 @@ namespace ShopierPanel.UI
             sonuc = 0;
             // Blank input returns false and leaves sonuc at 0.
             if (string.IsNullOrWhiteSpace(ham)) return false;
-            string t = ham.Trim().Replace(',', '.');
-            return decimal.TryParse(t, System.Globalization.NumberStyles.Any,
+            return decimal.TryParse(ham.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any,
                                     System.Globalization.CultureInfo.InvariantCulture, out sonuc);
         }
 

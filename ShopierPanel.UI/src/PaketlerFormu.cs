@@ -271,17 +271,15 @@ namespace ShopierPanel.UI
                     TextAlign = ContentAlignment.MiddleRight,
                 };
                 satir.Controls.Add(lblDurum);
-                var yerelSatir = satir;
-                var yerelEtiket = lblDurum;
                 // When the list is resized, the row is stretched again and the status label is
                 // moved again with the same 28 and 214 offsets used above.
                 EventHandler satirBoyut = (s, e) =>
                 {
-                    yerelSatir.Width = _liste.ClientSize.Width - 28;
-                    yerelEtiket.Location = new Point(yerelSatir.Width - 214, 14);
+                    satir.Width = _liste.ClientSize.Width - 28;
+                    lblDurum.Location = new Point(satir.Width - 214, 14);
                 };
                 _liste.ClientSizeChanged += satirBoyut;
-                yerelSatir.Disposed += (s, e) => _liste.ClientSizeChanged -= satirBoyut;
+                satir.Disposed += (s, e) => _liste.ClientSizeChanged -= satirBoyut;
 
                 _liste.Controls.Add(satir);
             }

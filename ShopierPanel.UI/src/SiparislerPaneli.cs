@@ -629,8 +629,8 @@ namespace ShopierPanel.UI
                 Arama = _txtArama.Text,
                 Durum = FiltreSecenek.SeciliDeger(_cmbDurum),
                 OdemeDurumu = FiltreSecenek.SeciliDeger(_cmbOdeme),
-                TakipsizMi = ((string)FiltreSecenek.SeciliDeger(_cmbTakip)) == "yok" ? true
-                           : ((string)FiltreSecenek.SeciliDeger(_cmbTakip)) == "var" ? (bool?)false
+                TakipsizMi = FiltreSecenek.SeciliDeger(_cmbTakip) == "yok" ? true
+                           : FiltreSecenek.SeciliDeger(_cmbTakip) == "var" ? (bool?)false
                            : null
             };
         }
@@ -701,7 +701,7 @@ namespace ShopierPanel.UI
             if (s == null) { _lblOzet.Text = "Sipariş " + id; _txtAyrinti.Text = "Ayna kaydı okunamadı. Siparişleri yeniden çek."; return; }
 
             // The header shows the id and, when totals exist, the total followed by the currency.
-            _lblOzet.Text = "Sipariş " + s.Id + "\r\n" + ((object)s.Toplamlar != null ? s.Toplamlar.Toplam : "") + " " + s.ParaBirimi;
+            _lblOzet.Text = "Sipariş " + s.Id + "\r\n" + (s.Toplamlar != null ? s.Toplamlar.Toplam : "") + " " + s.ParaBirimi;
             _txtAyrinti.Text = AyrintiMetni(s);
         }
 
@@ -813,7 +813,7 @@ namespace ShopierPanel.UI
             foreach (var t in liste)
             {
                 var ad = t.Type == JTokenType.Object
-                    ? Convert.ToString(t["title"] ?? t["name"] ?? (t as JToken)?.ToString())
+                    ? Convert.ToString(t["title"] ?? t["name"] ?? t.ToString())
                     : t.ToString();
                 if (!string.IsNullOrWhiteSpace(ad)) parcalar.Add(ad.Trim());
             }

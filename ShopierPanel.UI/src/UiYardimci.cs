@@ -37,7 +37,7 @@ namespace ShopierPanel.UI
                 // BeginInvoke queues the action and returns at once, so the calling thread never
                 // waits for it. A control disposed in the meantime raises one of the two
                 // exceptions caught below, and both are swallowed.
-                kontrol.BeginInvoke((Delegate)eylem);
+                kontrol.BeginInvoke(eylem);
             }
             catch (ObjectDisposedException) when (!dogrudan) { }
             catch (InvalidOperationException) when (!dogrudan) { }

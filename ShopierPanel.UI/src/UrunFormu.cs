@@ -520,14 +520,13 @@ namespace ShopierPanel.UI
                 {
                     continue;
                 }
-                string key = url;
                 // Keyed by address, so the same image is stored once no matter how many refreshes
                 // request it.
-                if (!_gorselResimler.Images.ContainsKey(key))
+                if (!_gorselResimler.Images.ContainsKey(url))
                 {
-                    _gorselResimler.Images.Add(key, resim);
+                    _gorselResimler.Images.Add(url, resim);
                 }
-                _gorselListe.Items[konum].ImageKey = key;
+                _gorselListe.Items[konum].ImageKey = url;
             }
             if (IsDisposed || _lblYukleme == null)
             {
