@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -105,7 +104,7 @@ namespace ShopierPanel.Api
 
             // Redirects are not followed, so a 3xx comes back as the response and GonderAsync
             // retries it, because it is neither success, 304 nor a non-retryable 4xx.
-            HttpClientHandler onay = new HttpClientHandler()
+            HttpClientHandler isleyici = new HttpClientHandler()
             {
                 AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
                 AllowAutoRedirect = false
@@ -114,11 +113,11 @@ namespace ShopierPanel.Api
                 SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             if (_ayar.SslDogrulamasiniAtla)
             {
-                onay.ServerCertificateCustomValidationCallback = new Func<HttpRequestMessage, X509Certificate2, X509Chain, System.Net.Security.SslPolicyErrors, bool>((m, c, ch, e) => true);
+                isleyici.ServerCertificateCustomValidationCallback = (m, c, ch, e) => true;
             }
             // The timeout is at least 5 s, and BaseAddress always ends with a slash so relative
             // paths append to its path instead of replacing its last segment.
-            _http = new HttpClient(onay)
+            _http = new HttpClient(isleyici)
             {
                 Timeout = TimeSpan.FromSeconds(Math.Max(5, _ayar.ZamanAsimiSaniye)),
                 BaseAddress = new Uri(_ayar.TemelAdres.TrimEnd('/') + "/")

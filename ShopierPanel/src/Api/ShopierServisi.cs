@@ -91,14 +91,14 @@ namespace ShopierPanel.Api
         {
             // The caller's object is sent as-is, minus null members, so only properties with
             // values reach the PUT.
-            string gövde = JsonConvert.SerializeObject(govde, Ayar);
-            return Coz<Urun>(await _istemci.PutAsync("v1/products/" + Uri.EscapeDataString(urunId), gövde, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(govde, Ayar);
+            return Coz<Urun>(await _istemci.PutAsync("v1/products/" + Uri.EscapeDataString(urunId), json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<Urun>> UrunOlusturAsync(object govde, CancellationToken iptal = default(CancellationToken))
         {
-            string gövde = JsonConvert.SerializeObject(govde, Ayar);
-            return Coz<Urun>(await _istemci.PostAsync("v1/products", gövde, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(govde, Ayar);
+            return Coz<Urun>(await _istemci.PostAsync("v1/products", json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<bool>> UrunSilAsync(string urunId, CancellationToken iptal = default(CancellationToken))
@@ -159,8 +159,8 @@ namespace ShopierPanel.Api
         /// <summary>Kapatma/durum güncelleme: PUT /v1/orders/{id}.</summary>
         public async Task<Sonuc<Siparis>> SiparisGuncelleAsync(string siparisId, object govde, CancellationToken iptal = default(CancellationToken))
         {
-            string gövde = JsonConvert.SerializeObject(govde, Ayar);
-            return Coz<Siparis>(await _istemci.PutAsync("v1/orders/" + Uri.EscapeDataString(siparisId), gövde, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(govde, Ayar);
+            return Coz<Siparis>(await _istemci.PutAsync("v1/orders/" + Uri.EscapeDataString(siparisId), json, iptal).ConfigureAwait(false));
         }
 
         // ---------------------------------------------------------- Ürün & varyasyon yapısı
@@ -198,16 +198,16 @@ namespace ShopierPanel.Api
                 return new Sonuc<Varyasyon> { Hata = new ApiHata { Kod = "bosBaslik", Mesaj = "Varyasyon adı boş olamaz." } };
             // The title is trimmed before sending, so "  Size " goes out as "Size". The creation
             // body is built by VaryasyonGovdesi from that title alone.
-            string g = JsonConvert.SerializeObject(new VaryasyonGovdesi(baslik.Trim()), Ayar);
-            return Coz<Varyasyon>(await _istemci.PostAsync("v1/variations", g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(new VaryasyonGovdesi(baslik.Trim()), Ayar);
+            return Coz<Varyasyon>(await _istemci.PostAsync("v1/variations", json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<Varyasyon>> VaryasyonGuncelleAsync(string varyasyonId, string yeniBaslik, CancellationToken iptal = default(CancellationToken))
         {
             if (string.IsNullOrWhiteSpace(yeniBaslik))
                 return new Sonuc<Varyasyon> { Hata = new ApiHata { Kod = "bosBaslik", Mesaj = "Varyasyon adı boş olamaz." } };
-            string g = JsonConvert.SerializeObject(new VaryasyonGovdesi(yeniBaslik.Trim()), Ayar);
-            return Coz<Varyasyon>(await _istemci.PutAsync("v1/variations/" + Uri.EscapeDataString(varyasyonId), g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(new VaryasyonGovdesi(yeniBaslik.Trim()), Ayar);
+            return Coz<Varyasyon>(await _istemci.PutAsync("v1/variations/" + Uri.EscapeDataString(varyasyonId), json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<bool>> VaryasyonSilAsync(string varyasyonId, CancellationToken iptal = default(CancellationToken))
@@ -250,8 +250,8 @@ namespace ShopierPanel.Api
             if (string.IsNullOrWhiteSpace(baslik))
                 return new Sonuc<VaryasyonSecimi> { Hata = new ApiHata { Kod = "bosBaslik", Mesaj = "Seçenek adı boş olamaz." } };
             // The new option carries both its parent variation ID and the trimmed title.
-            string g = JsonConvert.SerializeObject(new SecimOlusturmaGovdesi(varyasyonId, baslik.Trim()), Ayar);
-            return Coz<VaryasyonSecimi>(await _istemci.PostAsync("v1/selections", g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(new SecimOlusturmaGovdesi(varyasyonId, baslik.Trim()), Ayar);
+            return Coz<VaryasyonSecimi>(await _istemci.PostAsync("v1/selections", json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<VaryasyonSecimi>> SecimGuncelleAsync(string secimId, string yeniBaslik,
@@ -261,8 +261,8 @@ namespace ShopierPanel.Api
                 return new Sonuc<VaryasyonSecimi> { Hata = new ApiHata { Kod = "bosBaslik", Mesaj = "Seçenek adı boş olamaz." } };
             // The update body comes from SecimGovdesi with the title only; the parent variation is
             // not sent on update.
-            string g = JsonConvert.SerializeObject(new SecimGovdesi(yeniBaslik.Trim()), Ayar);
-            return Coz<VaryasyonSecimi>(await _istemci.PutAsync("v1/selections/" + Uri.EscapeDataString(secimId), g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(new SecimGovdesi(yeniBaslik.Trim()), Ayar);
+            return Coz<VaryasyonSecimi>(await _istemci.PutAsync("v1/selections/" + Uri.EscapeDataString(secimId), json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<bool>> SecimSilAsync(string secimId, CancellationToken iptal = default(CancellationToken))
@@ -392,8 +392,8 @@ namespace ShopierPanel.Api
             // "type" is added only for a non-empty value. Whitespace alone still counts as a value
             // here, while the refund note below uses the whitespace check.
             if (!string.IsNullOrEmpty(tip)) d["type"] = tip;
-            string g = JsonConvert.SerializeObject(d, Ayar);
-            return Coz<Kargo>(await _istemci.PostAsync("v1/shippings", g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(d, Ayar);
+            return Coz<Kargo>(await _istemci.PostAsync("v1/shippings", json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<bool>> KargoKoduSilAsync(string kod, CancellationToken iptal = default(CancellationToken))
@@ -424,22 +424,22 @@ namespace ShopierPanel.Api
             var d = new Dictionary<string, object> { { "orderId", siparisId }, { "amount", tutar } };
             // Note is omitted for null, empty or whitespace-only text.
             if (!string.IsNullOrWhiteSpace(not)) d["note"] = not;
-            string g = JsonConvert.SerializeObject(d, Ayar);
-            return Coz<Iade>(await _istemci.PostAsync("v1/refunds", g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(d, Ayar);
+            return Coz<Iade>(await _istemci.PostAsync("v1/refunds", json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<Kategori>> KategoriOlusturAsync(string baslik, CancellationToken iptal = default(CancellationToken))
         {
             // Unlike variations and options, the category title is neither trimmed nor checked for
             // blank here, so it is sent exactly as given.
-            string g = JsonConvert.SerializeObject(new Dictionary<string, object> { { "title", baslik } }, Ayar);
-            return Coz<Kategori>(await _istemci.PostAsync("v1/categories", g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(new Dictionary<string, object> { { "title", baslik } }, Ayar);
+            return Coz<Kategori>(await _istemci.PostAsync("v1/categories", json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<Kategori>> KategoriGuncelleAsync(string kategoriId, string baslik, CancellationToken iptal = default(CancellationToken))
         {
-            string g = JsonConvert.SerializeObject(new Dictionary<string, object> { { "title", baslik } }, Ayar);
-            return Coz<Kategori>(await _istemci.PutAsync("v1/categories/" + Uri.EscapeDataString(kategoriId), g, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(new Dictionary<string, object> { { "title", baslik } }, Ayar);
+            return Coz<Kategori>(await _istemci.PutAsync("v1/categories/" + Uri.EscapeDataString(kategoriId), json, iptal).ConfigureAwait(false));
         }
 
         public async Task<Sonuc<bool>> KategoriSilAsync(string kategoriId, CancellationToken iptal = default(CancellationToken))
@@ -481,8 +481,8 @@ namespace ShopierPanel.Api
             }
             // Unset members are dropped by Ayar's null handling, so only the filled fields reach
             // the server.
-            string gövde = JsonConvert.SerializeObject(govde, Ayar);
-            return Coz<DukkanAyari>(await _istemci.PutAsync("v1/shop/settings", gövde, iptal).ConfigureAwait(false));
+            string json = JsonConvert.SerializeObject(govde, Ayar);
+            return Coz<DukkanAyari>(await _istemci.PutAsync("v1/shop/settings", json, iptal).ConfigureAwait(false));
         }
 
         /// <summary>

@@ -236,59 +236,59 @@ namespace ShopierPanel.Excel
 
         private static void KilavuzSayfasi(XlsxYazici kitap, AktarimSonucu sonuc)
         {
-            // Rows are written as two text cells through Sat, and a row of two empty strings acts
-            // as a spacer between sections.
+            // Rows are written as two text cells through KilavuzSatiri, and a row of two empty
+            // strings acts as a spacer between sections.
             var sayfa = kitap.Sayfa("OKUBENI");
             sayfa.BaslikSatiri("Konu", "Açıklama");
             sayfa.Genislik(30, 96);
 
             // Only the creation time stamp uses tr-TR; the counts use the invariant culture so
             // they print as plain digits.
-            Sat(sayfa, "Oluşturma tarihi", DateTime.Now.ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("tr-TR")));
-            Sat(sayfa, "Ürün sayısı", sonuc.UrunSayisi.ToString(CultureInfo.InvariantCulture));
-            Sat(sayfa, "Varyant satırı", sonuc.VaryantSayisi.ToString(CultureInfo.InvariantCulture));
-            Sat(sayfa, "Opsiyon satırı", sonuc.OpsiyonSayisi.ToString(CultureInfo.InvariantCulture));
-            Sat(sayfa, "", "");
+            KilavuzSatiri(sayfa, "Oluşturma tarihi", DateTime.Now.ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("tr-TR")));
+            KilavuzSatiri(sayfa, "Ürün sayısı", sonuc.UrunSayisi.ToString(CultureInfo.InvariantCulture));
+            KilavuzSatiri(sayfa, "Varyant satırı", sonuc.VaryantSayisi.ToString(CultureInfo.InvariantCulture));
+            KilavuzSatiri(sayfa, "Opsiyon satırı", sonuc.OpsiyonSayisi.ToString(CultureInfo.InvariantCulture));
+            KilavuzSatiri(sayfa, "", "");
 
             // ---------------- Ürünler
-            Sat(sayfa, "DEĞİŞTİRİLEBİLİR", "Ürünler sayfasında: Başlık, Fiyat, Para birimi, Stok, Kargo ödeyen, Listeleme, Özel not, Açıklama");
-            Sat(sayfa, "Listeleme değerleri", "Gizli veya Açık");
-            Sat(sayfa, "Kargo ödeyen değerleri", "Satıcı öder veya Alıcı öder (sellerPays / buyerPays da kabul edilir)");
-            Sat(sayfa, "Tip ve Stok durumu", "Bilgi amaçlı, değiştirilemez. Türkçe gösterilir.");
-            Sat(sayfa, "Para birimi", "Bilgi amaçlı. Ürün oluşturulurken sabitlenir, güncellemede değiştirilemez.");
-            Sat(sayfa, "", "");
+            KilavuzSatiri(sayfa, "DEĞİŞTİRİLEBİLİR", "Ürünler sayfasında: Başlık, Fiyat, Para birimi, Stok, Kargo ödeyen, Listeleme, Özel not, Açıklama");
+            KilavuzSatiri(sayfa, "Listeleme değerleri", "Gizli veya Açık");
+            KilavuzSatiri(sayfa, "Kargo ödeyen değerleri", "Satıcı öder veya Alıcı öder (sellerPays / buyerPays da kabul edilir)");
+            KilavuzSatiri(sayfa, "Tip ve Stok durumu", "Bilgi amaçlı, değiştirilemez. Türkçe gösterilir.");
+            KilavuzSatiri(sayfa, "Para birimi", "Bilgi amaçlı. Ürün oluşturulurken sabitlenir, güncellemede değiştirilemez.");
+            KilavuzSatiri(sayfa, "", "");
 
             // Yeni ürün
-            Sat(sayfa, "YENİ ÜRÜN EKLEME", "Kimlik kolonunu BOŞ bırak; o satır yeni ürün olarak oluşturulur.");
-            Sat(sayfa, "Yeni ürün zorunlu alanları", "Başlık ve Fiyat. Tip boşsa Dijital, Stok boşsa 1, Kargo ödeyen boşsa Satıcı öder kabul edilir.");
-            Sat(sayfa, "Yeni ürün görseli", "Görsel kolonuna adres yazabilirsin; birden çoksa noktalı virgülle ayır. Adres yoksa uygulamadaki Görselleri ata ekranından dosya seçilir veya klasörden eşleştirilir.");
-            Sat(sayfa, "Görsel sınırı", "Ürün başına en fazla 5 görsel.");
-            Sat(sayfa, "", "");
+            KilavuzSatiri(sayfa, "YENİ ÜRÜN EKLEME", "Kimlik kolonunu BOŞ bırak; o satır yeni ürün olarak oluşturulur.");
+            KilavuzSatiri(sayfa, "Yeni ürün zorunlu alanları", "Başlık ve Fiyat. Tip boşsa Dijital, Stok boşsa 1, Kargo ödeyen boşsa Satıcı öder kabul edilir.");
+            KilavuzSatiri(sayfa, "Yeni ürün görseli", "Görsel kolonuna adres yazabilirsin; birden çoksa noktalı virgülle ayır. Adres yoksa uygulamadaki Görselleri ata ekranından dosya seçilir veya klasörden eşleştirilir.");
+            KilavuzSatiri(sayfa, "Görsel sınırı", "Ürün başına en fazla 5 görsel.");
+            KilavuzSatiri(sayfa, "", "");
 
             // Değiştirilemez + dikkat
-            Sat(sayfa, "DEĞİŞTİRME — kimlik", "Kimlik kolonu eşleştirme anahtarıdır. Değiştirirsen içe aktarım o satırı bulamaz.");
-            Sat(sayfa, "DEĞİŞTİRME — salt okunur", "Stok durumu, İndirimli fiyat, Görsel sayısı, Oluşturma, Güncelleme, Adres. Bunlar sunucu tarafında üretilir, gönderilse de dikkate alınmaz.");
-            Sat(sayfa, "SEVK SÜRESİ", "Okurken 0 dönebilir ama yazarken yalnızca 1, 2 veya 3 kabul edilir. Değiştirmeyeceksen boş bırak.");
-            Sat(sayfa, "", "");
+            KilavuzSatiri(sayfa, "DEĞİŞTİRME — kimlik", "Kimlik kolonu eşleştirme anahtarıdır. Değiştirirsen içe aktarım o satırı bulamaz.");
+            KilavuzSatiri(sayfa, "DEĞİŞTİRME — salt okunur", "Stok durumu, İndirimli fiyat, Görsel sayısı, Oluşturma, Güncelleme, Adres. Bunlar sunucu tarafında üretilir, gönderilse de dikkate alınmaz.");
+            KilavuzSatiri(sayfa, "SEVK SÜRESİ", "Okurken 0 dönebilir ama yazarken yalnızca 1, 2 veya 3 kabul edilir. Değiştirmeyeceksen boş bırak.");
+            KilavuzSatiri(sayfa, "", "");
 
             // ---------------- Varyantlar
-            Sat(sayfa, "VARYANTLAR", "Kombinasyon anahtarı eşleştirme içindir, değiştirme. Fiyat ve Stok kolonları değiştirilebilir.");
-            Sat(sayfa, "Varyasyon ve Seçim", "Bu kolonlar şu an bilgi amaçlıdır. Yeni varyasyon veya seçim eklemek için gereken yazma biçimi henüz ölçülmedi, içe aktarımda dikkate alınmaz.");
-            Sat(sayfa, "", "");
+            KilavuzSatiri(sayfa, "VARYANTLAR", "Kombinasyon anahtarı eşleştirme içindir, değiştirme. Fiyat ve Stok kolonları değiştirilebilir.");
+            KilavuzSatiri(sayfa, "Varyasyon ve Seçim", "Bu kolonlar şu an bilgi amaçlıdır. Yeni varyasyon veya seçim eklemek için gereken yazma biçimi henüz ölçülmedi, içe aktarımda dikkate alınmaz.");
+            KilavuzSatiri(sayfa, "", "");
 
             // ---------------- Opsiyonlar
-            Sat(sayfa, "OPSİYONLAR", "Varyasyondan farklı bir kavramdır: ürüne eklenen ek seçenekler. Şu an yalnızca okunur.");
-            Sat(sayfa, "", "");
+            KilavuzSatiri(sayfa, "OPSİYONLAR", "Varyasyondan farklı bir kavramdır: ürüne eklenen ek seçenekler. Şu an yalnızca okunur.");
+            KilavuzSatiri(sayfa, "", "");
 
             // Genel
-            Sat(sayfa, "Fiyat biçimi", "Fiyatlar sayı hücresidir. Excel'de ondalık ayracı olarak sistem ayarını kullan; gönderim sırasında noktaya çevrilir.");
-            Sat(sayfa, "Boş hücre", "Boş bırakılan hücre \"değiştirmedim\" anlamına gelir, alanı silmez.");
+            KilavuzSatiri(sayfa, "Fiyat biçimi", "Fiyatlar sayı hücresidir. Excel'de ondalık ayracı olarak sistem ayarını kullan; gönderim sırasında noktaya çevrilir.");
+            KilavuzSatiri(sayfa, "Boş hücre", "Boş bırakılan hücre \"değiştirmedim\" anlamına gelir, alanı silmez.");
         }
 
         /// <summary>
         /// Always adds a new row, so the order of calls is the order of rows on the sheet.
         /// </summary>
-        private static void Sat(XlsxSayfa sayfa, string konu, string aciklama)
+        private static void KilavuzSatiri(XlsxSayfa sayfa, string konu, string aciklama)
         {
             sayfa.Satir().Metin(konu).Metin(aciklama);
         }

@@ -267,9 +267,9 @@ namespace ShopierPanel.Hakkinda
         {
             // Walks down the InnerException chain to the deepest exception; with no inner one, the
             // exception's own message is returned.
-            Exception k = ex;
-            while (k.InnerException != null) k = k.InnerException;
-            return k.Message;
+            Exception kok = ex;
+            while (kok.InnerException != null) kok = kok.InnerException;
+            return kok.Message;
         }
 
         /// <summary>Kod içindeki varsayılan metin. İnternet yoksa bu gösterilir.</summary>

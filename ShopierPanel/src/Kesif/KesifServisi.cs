@@ -267,7 +267,7 @@ namespace ShopierPanel.Kesif
 
         /// <summary>
         /// Performs one request and records it; when cancellation was already requested it returns
-        /// null with no request, row or file, otherwise it returns c.Govde unchanged for id
+        /// null with no request, row or file, otherwise it returns yanit.Govde unchanged for id
         /// extraction.
         /// </summary>
         private async Task<string> Yokla(ShopierIstemci istemci, string metot, string yol, string dosyaAdi,
@@ -276,13 +276,13 @@ namespace ShopierPanel.Kesif
             if (iptal.IsCancellationRequested) { return null; }
 
             // Any method string other than exactly OPTIONS is sent as GET.
-            ApiYanit c = metot == "OPTIONS" ? await istemci.OptionsAsync(yol, iptal).ConfigureAwait(false) : await istemci.GetAsync(yol, iptal).ConfigureAwait(false);
+            ApiYanit yanit = metot == "OPTIONS" ? await istemci.OptionsAsync(yol, iptal).ConfigureAwait(false) : await istemci.GetAsync(yol, iptal).ConfigureAwait(false);
 
             // The note prefers the allowed-methods header, then the error text, then a shape
             // summary of the body, so a response carrying allowed methods shows them even if it
             // also has an error.
-            string kisa = c.IzinliMetotlar != null ? "Allow: " + c.IzinliMetotlar : (c.Hata != null ? c.Hata : KisaOzet(c.Govde));
-            var satir = new KesifSatiri { Metot = metot, Yol = yol, HttpKod = c.HttpKod, SureMs = c.SureMs, Not = kisa, DosyaAdi = dosyaAdi };
+            string kisa = yanit.IzinliMetotlar != null ? "Allow: " + yanit.IzinliMetotlar : (yanit.Hata != null ? yanit.Hata : KisaOzet(yanit.Govde));
+            var satir = new KesifSatiri { Metot = metot, Yol = yol, HttpKod = yanit.HttpKod, SureMs = yanit.SureMs, Not = kisa, DosyaAdi = dosyaAdi };
             sonuc.Satirlar.Add(satir);
             // Reported after the row is stored, once per completed request, so a progress bar
             // sized from the step estimates advances one step here.
@@ -292,11 +292,11 @@ namespace ShopierPanel.Kesif
             string ham = JsonConvert.SerializeObject(new
             {
                 istek = metot + " " + yol,
-                http = c.HttpKod,
-                sureMs = c.SureMs,
-                hata = c.Hata,
-                basliklar = c.Basliklar,
-                govde = GovdeyiAyristir(c.Govde)
+                http = yanit.HttpKod,
+                sureMs = yanit.SureMs,
+                hata = yanit.Hata,
+                basliklar = yanit.Basliklar,
+                govde = GovdeyiAyristir(yanit.Govde)
             }, Formatting.Indented);
 
             // The true flag writes a UTF-8 byte order mark at the start of each file.
@@ -306,7 +306,7 @@ namespace ShopierPanel.Kesif
             // differs from the raw one only where Maskele's patterns match.
             File.WriteAllText(Path.Combine(_klasor, dosyaAdi + ".maskeli.json"), Maskele(ham), utf8);
 
-            return c.Govde;
+            return yanit.Govde;
         }
 
         /// <summary>Yanitin ne oldugunu bir bakista anlatan kisa ozet.</summary>
@@ -334,8 +334,8 @@ namespace ShopierPanel.Kesif
             {
                 // Non-JSON text is flattened to one line and cut to 90 characters plus ..., so a
                 // long HTML page stays a short note.
-                string q = govde.Replace("\r", " ").Replace("\n", " ").Trim();
-                return q.Length > 90 ? q.Substring(0, 90) + "..." : q;
+                string tekSatir = govde.Replace("\r", " ").Replace("\n", " ").Trim();
+                return tekSatir.Length > 90 ? tekSatir.Substring(0, 90) + "..." : tekSatir;
             }
         }
 

@@ -169,7 +169,7 @@ namespace ShopierPanel.Senkron
             AynaSonucu sonuc = new AynaSonucu { Tur = "odeme" };
             string damga = DateTime.UtcNow.ToString("o");
             // The kind name is held once here and reused for every sync record this method writes.
-            string uc = "odeme";
+            string tur = "odeme";
             try
             {
                 List<Odeme> toplu = new List<Odeme>();
@@ -186,7 +186,7 @@ namespace ShopierPanel.Senkron
                     if (!oSonuc.Basarili)
                     {
                         sonuc.Hata = oSonuc.HataMetni ?? "Ödemeler alınamadı.";
-                        _depo.ZamanYaz(uc, 0, sonuc.Hata);
+                        _depo.ZamanYaz(tur, 0, sonuc.Hata);
                         return sonuc;
                     }
                     List<Odeme> parca = oSonuc.Veri ?? new List<Odeme>();
@@ -200,13 +200,13 @@ namespace ShopierPanel.Senkron
                 // unlike variations.
                 _depo.OdemeleriYaz(toplu, damga);
                 sonuc.Cekilen = toplu.Count;
-                _depo.ZamanYaz(uc, sonuc.Cekilen, null);
+                _depo.ZamanYaz(tur, sonuc.Cekilen, null);
                 return sonuc;
             }
             catch (Exception ex)
             {
                 sonuc.Hata = ex.Message;
-                _depo.ZamanYaz(uc, 0, sonuc.Hata);
+                _depo.ZamanYaz(tur, 0, sonuc.Hata);
                 return sonuc;
             }
         }

@@ -138,30 +138,30 @@ namespace ShopierPanel.Senkron
                     // same page number at the same page size.
                     string etag = etagKullan ? _db.ETagOku(yol) : null;
 
-                    var sonuc_ = await _api.UrunleriListeleAsync(sayfa, limit, etag, iptal).ConfigureAwait(false);
+                    var yanit = await _api.UrunleriListeleAsync(sayfa, limit, etag, iptal).ConfigureAwait(false);
 
                     // One failed page ends the whole run. Pages committed earlier stay in the
                     // database.
-                    if (!sonuc_.Basarili)
+                    if (!yanit.Basarili)
                     {
-                        sonuc.Hata = sonuc_.HataMetni;
+                        sonuc.Hata = yanit.HataMetni;
                         _db.Logla("hata", "Ürün senkronu başarısız (sayfa " + sayfa + ")", sonuc.Hata);
                         break;
                     }
 
                     // When the response has no page data, toplamSayfa stays 1 and the loop ends
                     // after the first page.
-                    if (sonuc_.Sayfa != null)
+                    if (yanit.Sayfa != null)
                     {
                         // Math.Max keeps a reported count of zero from ending the loop before page
                         // 1 has been handled.
-                        toplamSayfa = Math.Max(1, sonuc_.Sayfa.ToplamSayfa);
-                        sonuc.ToplamKayit = sonuc_.Sayfa.ToplamKayit;
+                        toplamSayfa = Math.Max(1, yanit.Sayfa.ToplamSayfa);
+                        sonuc.ToplamKayit = yanit.Sayfa.ToplamKayit;
                     }
 
                     // Nothing is written for an unchanged page. The products on it keep their
                     // older timestamp.
-                    if (sonuc_.Degismedi)
+                    if (yanit.Degismedi)
                     {
                         // Sayfa değişmemiş — yerel kayıt zaten güncel.
                         sonuc.AtlananSayfa++;
@@ -170,7 +170,7 @@ namespace ShopierPanel.Senkron
                     }
                     else
                     {
-                        var urunler = sonuc_.Veri ?? new System.Collections.Generic.List<Urun>();
+                        var urunler = yanit.Veri ?? new System.Collections.Generic.List<Urun>();
 
                         // Bir sayfa = tek transaction. Binlerce INSERT'i tek tek yazmak
                         // hem yavaş hem de yarım kalınca temiz geri dönüşü yok.
@@ -188,8 +188,8 @@ namespace ShopierPanel.Senkron
 
                         // The new tag is stored only after the commit, so a page whose write
                         // failed is not skipped on the next run.
-                        if (etagKullan && sonuc_.ETag != null)
-                            _db.ETagYaz(yol, sonuc_.ETag);
+                        if (etagKullan && yanit.ETag != null)
+                            _db.ETagYaz(yol, yanit.ETag);
 
                         // An empty page ends the loop even when more pages were announced.
                         if (urunler.Count == 0) break;
@@ -311,7 +311,7 @@ namespace ShopierPanel.Senkron
                 {
                     // No ETag is sent for orders, so every page is downloaded and written again on
                     // each run.
-                    var sonuc_ = await _api.SiparisleriListeleAsync(
+                    var yanit = await _api.SiparisleriListeleAsync(
                         sayfa,
                         limit,
                         null,
@@ -320,19 +320,19 @@ namespace ShopierPanel.Senkron
                         baslangic,
                         bitis).ConfigureAwait(false);
 
-                    if (!sonuc_.Basarili)
+                    if (!yanit.Basarili)
                     {
-                        sonuc.Hata = sonuc_.HataMetni;
+                        sonuc.Hata = yanit.HataMetni;
                         break;
                     }
 
                     // A page count of zero is treated like no page data, so the loop falls back to
                     // checking whether the page came back short.
-                    bool sayfaBilgisiVar = sonuc_.Sayfa != null && sonuc_.Sayfa.ToplamSayfa > 0;
+                    bool sayfaBilgisiVar = yanit.Sayfa != null && yanit.Sayfa.ToplamSayfa > 0;
                     if (sayfaBilgisiVar)
                     {
-                        toplamSayfa = Math.Max(1, sonuc_.Sayfa.ToplamSayfa);
-                        sonuc.ToplamKayit = sonuc_.Sayfa.ToplamKayit;
+                        toplamSayfa = Math.Max(1, yanit.Sayfa.ToplamSayfa);
+                        sonuc.ToplamKayit = yanit.Sayfa.ToplamKayit;
                         sonuc.SayfaBilgisiVar = true;
                     }
 
@@ -342,7 +342,7 @@ namespace ShopierPanel.Senkron
 
                     // A missing list is handled as an empty page. It still opens and commits an
                     // empty transaction before the loop ends.
-                    var siparisler = sonuc_.Veri ?? new System.Collections.Generic.List<Siparis>();
+                    var siparisler = yanit.Veri ?? new System.Collections.Generic.List<Siparis>();
 
                     using (var islem = _db.IslemBaslat())
                     {

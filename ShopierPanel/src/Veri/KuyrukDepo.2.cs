@@ -53,8 +53,8 @@ namespace ShopierPanel.Veri
                     cmd.Parameters.AddWithValue("@t", tarih);
                     cmd.ExecuteNonQuery();
                 }
-                using (var id2 = _db.Komut("SELECT last_insert_rowid()", tx))
-                    id = Convert.ToInt64(id2.ExecuteScalar());
+                using (var idKomutu = _db.Komut("SELECT last_insert_rowid()", tx))
+                    id = Convert.ToInt64(idKomutu.ExecuteScalar());
 
                 if (anlikAlanlar != null)
                 {
@@ -101,15 +101,15 @@ namespace ShopierPanel.Veri
             return liste;
         }
 
-        private static KuyrukIsi Oku(SQLiteDataReader o)
+        private static KuyrukIsi Oku(SQLiteDataReader rd)
         {
             return new KuyrukIsi
             {
-                Id = o.GetInt64(0), GrupId = o.IsDBNull(1) ? null : o.GetString(1),
-                Islem = o.IsDBNull(2) ? null : o.GetString(2), HedefId = o.IsDBNull(3) ? null : o.GetString(3),
-                GovdeJson = o.IsDBNull(4) ? null : o.GetString(4), Durum = o.IsDBNull(5) ? null : o.GetString(5),
-                Deneme = o.IsDBNull(6) ? 0 : o.GetInt32(6), HttpKod = o.IsDBNull(7) ? 0 : o.GetInt32(7),
-                Yanit = o.IsDBNull(8) ? null : o.GetString(8)
+                Id = rd.GetInt64(0), GrupId = rd.IsDBNull(1) ? null : rd.GetString(1),
+                Islem = rd.IsDBNull(2) ? null : rd.GetString(2), HedefId = rd.IsDBNull(3) ? null : rd.GetString(3),
+                GovdeJson = rd.IsDBNull(4) ? null : rd.GetString(4), Durum = rd.IsDBNull(5) ? null : rd.GetString(5),
+                Deneme = rd.IsDBNull(6) ? 0 : rd.GetInt32(6), HttpKod = rd.IsDBNull(7) ? 0 : rd.GetInt32(7),
+                Yanit = rd.IsDBNull(8) ? null : rd.GetString(8)
             };
         }
 
@@ -241,10 +241,10 @@ namespace ShopierPanel.Veri
             if (stok != null && int.TryParse(stok, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out s))
                 g["stockQuantity"] = s;
             string baslik = Al(alanlar, "başlık"); if (baslik != null) g["title"] = baslik;
-            string kim = Al(alanlar, "kargo ödeyen"); if (kim != null) g["shippingPayer"] = kim;
-            string gorun = Al(alanlar, "listeleme"); if (gorun != null) g["customListing"] = gorun == "Gizli";
+            string kargoOdeyen = Al(alanlar, "kargo ödeyen"); if (kargoOdeyen != null) g["shippingPayer"] = kargoOdeyen;
+            string listeleme = Al(alanlar, "listeleme"); if (listeleme != null) g["customListing"] = listeleme == "Gizli";
             string not = Al(alanlar, "özel not"); if (not != null) g["customNote"] = not;
-            string desc = Al(alanlar, "açıklama"); if (desc != null) g["description"] = desc;
+            string aciklama = Al(alanlar, "açıklama"); if (aciklama != null) g["description"] = aciklama;
             // Geri alma yaması da doğrudan yazılabilir olmayan bir anahtar taşımasın.
             return Api.YazilabilirAlanlar.Temizle(g);
         }

@@ -179,14 +179,14 @@ namespace ShopierPanel.Yukleme
                     // A missing Content-Length passes here and is checked after reading.
                     if (uzunluk.HasValue && uzunluk.Value > EnFazlaBayt) return null;
 
-                    byte[] sunucu = await yanit.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                    byte[] indirilen = await yanit.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     // Empty bodies are rejected as well as oversized ones.
-                    if (sunucu.Length == 0 || sunucu.Length > EnFazlaBayt) return null;
+                    if (indirilen.Length == 0 || indirilen.Length > EnFazlaBayt) return null;
 
                     // Writing to ".tmp" and then moving means the cache path only ever holds a
                     // complete file, which matters because File.Exists alone decides reuse.
                     string gecici = yol + ".tmp";
-                    File.WriteAllBytes(gecici, sunucu);
+                    File.WriteAllBytes(gecici, indirilen);
                     if (File.Exists(yol)) File.Delete(yol);
                     File.Move(gecici, yol);
                     return yol;

@@ -55,15 +55,15 @@ namespace ShopierPanel.Api.Modeller
         {
             if (basliklar == null) return null;
             int sayfa = 0, kayit = 0;
-            bool var = false;
+            bool bulundu = false;
             foreach (KeyValuePair<string, string> kv in basliklar)
             {
                 if (string.Equals(kv.Key, "X-Total-Pages", StringComparison.OrdinalIgnoreCase))
-                    var |= int.TryParse(kv.Value, out sayfa);
+                    bulundu |= int.TryParse(kv.Value, out sayfa);
                 else if (string.Equals(kv.Key, "X-Total-Count", StringComparison.OrdinalIgnoreCase))
-                    var |= int.TryParse(kv.Value, out kayit);
+                    bulundu |= int.TryParse(kv.Value, out kayit);
             }
-            return var ? new SayfaBilgisi { ToplamSayfa = sayfa, ToplamKayit = kayit } : null;
+            return bulundu ? new SayfaBilgisi { ToplamSayfa = sayfa, ToplamKayit = kayit } : null;
         }
     }
 }
