@@ -138,7 +138,7 @@ namespace ShopierPanel
         {
             // DBNull.Value is treated like null, so values read straight from a data row show "-"
             // instead of an empty string.
-            if (hamDeger == null || hamDeger == (object)DBNull.Value)
+            if (hamDeger == null || hamDeger == DBNull.Value)
                 return "-";
             // Any other object goes through Convert.ToString and then the string overload. A
             // number such as 5 becomes "5", which is not in the table, so "5" is returned.

@@ -345,10 +345,9 @@ namespace ShopierPanel.Excel
             {
                 // The value is sent together with the stored currency; if nothing is stored, "TRY"
                 // is used.
-                string gonderilecek = yeniTutar;
                 Ekle(kayit, "fiyat", eskiTutar, yeniTutar);
                 // Para birimi daima aynadaki kalsın.
-                kayit.Govde["priceData"] = new Dictionary<string, object> { { "currency", eskiPara ?? "TRY" }, { "price", gonderilecek } };
+                kayit.Govde["priceData"] = new Dictionary<string, object> { { "currency", eskiPara ?? "TRY" }, { "price", yeniTutar } };
             }
 
             // --- Stok ---

@@ -104,11 +104,11 @@ ON CONFLICT(id) DO UPDATE SET
                 c.Parameters.AddWithValue("@tip",        Bos(u.Tip));
                 // With no price object, the numeric columns get 0 and the currency becomes NULL.
                 // These rows therefore still pass a `fiyat >= 0` filter.
-                c.Parameters.AddWithValue("@fiyat",      u.Fiyat != null ? u.Fiyat.FiyatSayi            : (object)0m);
-                c.Parameters.AddWithValue("@para",       u.Fiyat != null ? Bos(u.Fiyat.ParaBirimi)        : (object)DBNull.Value);
+                c.Parameters.AddWithValue("@fiyat",      u.Fiyat != null ? u.Fiyat.FiyatSayi            : 0m);
+                c.Parameters.AddWithValue("@para",       u.Fiyat != null ? Bos(u.Fiyat.ParaBirimi)        : DBNull.Value);
                 c.Parameters.AddWithValue("@indirim",    u.Fiyat != null && u.Fiyat.Indirim ? 1 : 0);
-                c.Parameters.AddWithValue("@indfiyat",   u.Fiyat != null ? u.Fiyat.IndirimliFiyatSayi    : (object)0m);
-                c.Parameters.AddWithValue("@kargofiyat", u.Fiyat != null ? FiyatBilgisi.Sayiya(u.Fiyat.KargoFiyati) : (object)0m);
+                c.Parameters.AddWithValue("@indfiyat",   u.Fiyat != null ? u.Fiyat.IndirimliFiyatSayi    : 0m);
+                c.Parameters.AddWithValue("@kargofiyat", u.Fiyat != null ? FiyatBilgisi.Sayiya(u.Fiyat.KargoFiyati) : 0m);
                 c.Parameters.AddWithValue("@stokdurum",  Bos(u.StokDurumu));
                 c.Parameters.AddWithValue("@stok",       u.StokAdedi);
                 c.Parameters.AddWithValue("@kargoodeyen", Bos(u.KargoOdeyen));
