@@ -147,7 +147,7 @@ namespace ShopierPanel.Yukleme
             {
                 // Aynı adres için süren indirme varsa ona katıl.
                 if (_surenler.TryGetValue(url, out devam)) return Bekle(devam, iptal);
-                devam = IndirAsync(url, yol, CancellationToken.None);
+                devam = IndirAsync(url, yol);
                 // A task that already finished has run its finally block, so registering it would
                 // leave an entry nobody removes.
                 if (!devam.IsCompleted) _surenler[url] = devam;
@@ -166,13 +166,13 @@ namespace ShopierPanel.Yukleme
             return await indirme.ConfigureAwait(false);
         }
 
-        private static async Task<string> IndirAsync(string url, string yol, CancellationToken iptal)
+        private static async Task<string> IndirAsync(string url, string yol)
         {
             try
             {
                 // Reading headers first lets an oversized Content-Length be rejected before the
                 // body is downloaded.
-                using (var yanit = await _istemci.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, iptal).ConfigureAwait(false))
+                using (var yanit = await _istemci.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                 {
                     if (!yanit.IsSuccessStatusCode) return null;
                     long? uzunluk = yanit.Content.Headers.ContentLength;
