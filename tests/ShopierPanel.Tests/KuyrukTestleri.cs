@@ -381,8 +381,11 @@ namespace ShopierPanel.Tests
                 {
                     iptal.Cancel();
                     Assert.True(Servis(s.Oturum).UygulaAsync(iptalGrubu, null, iptal.Token).Result.IptalEdildi);
+                    // İptal, grubun hata almış işini de bekleyenlerden çıkarır.
+                    Servis(s.Oturum).UygulaAsync(grupId, null, iptal.Token).Wait();
                 }
                 Assert.Equal(0, kuyruk.GeriAlinabilirSayisi(iptalGrubu));
+                Assert.Empty(kuyruk.BekleyenleriAl(grupId));
 
                 var geri = Servis(s.Oturum).GeriAlAsync(grupId, null, CancellationToken.None).Result;
                 Assert.Equal(1, geri.Basarili);

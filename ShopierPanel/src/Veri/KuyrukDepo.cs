@@ -127,11 +127,11 @@ namespace ShopierPanel.Veri
             }
         }
 
-        /// <summary>Grubun bekleyen işlerinin tamamını bir kerede iptal eder.</summary>
+        /// <summary>Grubun bekleyen işlerinin (hata alanlar dahil) tamamını bir kerede iptal eder.</summary>
         public void GrubuIptalEt(string grupId)
         {
             using (var cmd = _db.Komut(
-                "UPDATE kuyruk SET durum='iptal', guncelleme=@t WHERE grup_id=@g AND durum='bekliyor'", null))
+                "UPDATE kuyruk SET durum='iptal', guncelleme=@t WHERE grup_id=@g AND durum IN ('bekliyor','hata')", null))
             {
                 cmd.Parameters.AddWithValue("@t", DateTime.UtcNow.ToString("o"));
                 cmd.Parameters.AddWithValue("@g", grupId);
