@@ -395,7 +395,8 @@ namespace ShopierPanel.UI
             d.FlatAppearance.BorderColor = Cizgi;
             d.FlatAppearance.MouseOverBackColor = Color.FromArgb(240, 244, 249);
             d.BackColor = Kart;
-            d.ForeColor = Yazi;
+            // A danger button keeps its Hata text.
+            if (d.ForeColor != Hata) d.ForeColor = Yazi;
             d.Font = Normal;
         }
 

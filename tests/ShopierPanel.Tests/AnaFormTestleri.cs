@@ -43,6 +43,10 @@ namespace ShopierPanel.Tests
                 Assert.Equal(new[] { "Panel", "Ürünler", "Siparişler", "Finans", "İndirimler", "Dükkan",
                     "Varyasyonlar", "Lisans", "Keşif", "Ayarlar", "Hakkında" }, adlar);
                 Assert.Equal("Panel", FormYardimi.Alan<Label>(form, "_lblBolumBasligi").Text);
+                // Tema uygulanınca tehlike düğmesi kırmızı yazısını korur.
+                var sil = FormYardimi.Alan<Button>(FormYardimi.Alan<UrunlerPaneli>(form, "_urunler"), "_btnSil");
+                sil.Enabled = true;
+                Assert.Equal(Tema.Hata, sil.ForeColor);
             }
         }
 
