@@ -52,6 +52,13 @@ namespace ShopierPanel.Tests
             Assert.Same(lisans, servis.Ayar.Lisans);
             Assert.Same(api, servis.Ayar.Api);
             Assert.Equal("", servis.Ayar.Lisans.KayitUcu);
+
+            // Elle bozulan dosya okunamaz; profil listesi eldeki gibi kalır.
+            servis.Ayar.Profiller.Add("elle-bozulan");
+            File.WriteAllText(servis.DosyaYolu, "{ \"AynaYenilemeDakika\": 7x, \"Profiller\": [] }");
+            File.SetLastWriteTimeUtc(servis.DosyaYolu, System.DateTime.UtcNow.AddSeconds(10));
+            Assert.Contains("elle-bozulan", servis.Ayar.Profiller);
+            servis.Ayar.Profiller.Remove("elle-bozulan");
             servis.Ayar.AynaYenilemeDakika = 30;
             servis.Kaydet();
         }

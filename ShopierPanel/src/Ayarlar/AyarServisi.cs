@@ -136,6 +136,7 @@ namespace ShopierPanel.Ayarlar
                 try
                 {
                     string json = File.ReadAllText(DosyaYolu);
+                    Newtonsoft.Json.Linq.JToken.Parse(json);   // bozuk dosya hicbir seye dokunmadan dusar
                     _ayar.Profiller.Clear();
                     JsonConvert.PopulateObject(json, _ayar);
                 }
