@@ -174,6 +174,7 @@ namespace ShopierPanel.Tests
         [Fact]
         public void UygulamaAyarlariDenetlenipKaydedilirOtomatikBaglanHemenYazilir()
         {
+            AyarServisi.Ornek.Kaydet();
             using (var panel = YeniPanel("varsayilan"))
             {
                 Kontrol<TextBox>(panel, "_txtBekleme").Text = "abc";
